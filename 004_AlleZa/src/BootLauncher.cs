@@ -9,23 +9,24 @@ using System.Runtime.InteropServices;
 namespace AlleZa
 {
 /// <summary>
-/// Both marker records are accepted, so a stick written by the previous menu still starts the
-/// chosen tool.
+/// The current marker record and the two before it are accepted, so a stick written by an earlier
+/// menu still starts the chosen tool.
 /// </summary>
 public static class BootChoice {
- public const string PreviousRecord="UEFI USB menu: signed-menu-v2-password";
- public const string Record="UEFI USB menu: signed-menu-v3-file-manager";
+ public const string OlderRecord="UEFI USB menu: signed-menu-v2-password";
+ public const string PreviousRecord="UEFI USB menu: signed-menu-v3-file-manager";
+ public const string Record="UEFI USB menu: signed-menu-v4-disk-tools";
  public const string RelativePath=@"ZALDAVO-Tools\launch.env";
  public static byte[] Create(string choice){
-  if(choice!="picker"&&choice!="recovery"&&choice!="password"&&choice!="files")throw new IOException("Unknown rescue tool.");
+  if(choice!="picker"&&choice!="recovery"&&choice!="password"&&choice!="files"&&choice!="disks")throw new IOException("Unknown rescue tool.");
   string text="# GRUB Environment Block\nzaldavo_tool="+choice+"\n";
   // The block is always exactly 1024 ASCII bytes padded with '#'. For "files" that is 25 header
   // bytes plus 19 for the variable line, then 980 '#'.
   return Encoding.ASCII.GetBytes(text.PadRight(1024,'#'));}
  public static string Read(byte[] bytes){
-  // Only byte-for-byte copies of the four canonical blocks are accepted. Any edit, extra variable
+  // Only byte-for-byte copies of the five canonical blocks are accepted. Any edit, extra variable
   // or other tool name falls through to the exception.
-  foreach(string choice in new []{"picker","recovery","password","files"}){
+  foreach(string choice in new []{"picker","recovery","password","files","disks"}){
    byte[] expected=Create(choice);
    if(bytes.Length==expected.Length){bool same=true;for(int i=0;i<bytes.Length;i++)if(bytes[i]!=expected[i]){same=false;break;}if(same)return choice;}
   }
@@ -66,10 +67,13 @@ static class BootLauncher{
  [DllImport("kernel32.dll",SetLastError=true,CharSet=CharSet.Unicode)] private static extern bool FindNextVolume(IntPtr handle,StringBuilder name,uint length);
  [DllImport("kernel32.dll")] private static extern bool FindVolumeClose(IntPtr handle);
  private static List<string> Volumes(){
-  var result=new List<string>();StringBuilder name=new StringBuilder(1024);IntPtr handle=FindFirstVolume(name,1024);
+  var result=new List<string>();StringBuilder name=new StringBuilder(1024);IntPtr handle=Environment.OSVersion.Platform==PlatformID.Win32NT?FindFirstVolume(name,1024):new IntPtr(-1);
   // -1 is the invalid-handle result. The loop stops at 1024 volumes, and drive roots are used when
   // volume enumeration fails.
   if(handle!=new IntPtr(-1)){try{do{result.Add(name.ToString());name.Clear();}while(result.Count<1024&&FindNextVolume(handle,name,1024));}finally{FindVolumeClose(handle);}}
+  // Elsewhere every mount point stands for a volume, as FindFirstVolume also lists volumes without a
+  // drive letter (Mono's DriveInfo leaves memory file systems out).
+  else if(File.Exists("/proc/mounts"))foreach(string line in File.ReadAllLines("/proc/mounts")){string point=line.Split(' ')[1];if(!result.Contains(point))result.Add(point);}
   else foreach(DriveInfo drive in DriveInfo.GetDrives())result.Add(drive.RootDirectory.FullName);
   return result;
  }
@@ -79,7 +83,7 @@ static class BootLauncher{
    string marker=Path.Combine(root,"ZALDAVO-UEFI-MENU.txt"),file=Path.Combine(root,BootChoice.RelativePath);
    // The marker must be under 128 bytes before it is read whole. This caps the read and skips
    // oversized files.
-   if(File.Exists(marker)&&new FileInfo(marker).Length<128&&(File.ReadAllText(marker)==BootChoice.Record+"\r\n"||File.ReadAllText(marker)==BootChoice.PreviousRecord+"\r\n")&&File.Exists(file))matches.Add(file);
+   if(File.Exists(marker)&&new FileInfo(marker).Length<128&&(File.ReadAllText(marker)==BootChoice.Record+"\r\n"||File.ReadAllText(marker)==BootChoice.PreviousRecord+"\r\n"||File.ReadAllText(marker)==BootChoice.OlderRecord+"\r\n")&&File.Exists(file))matches.Add(file);
   }catch(IOException){}catch(UnauthorizedAccessException){}
   // With no match, or with several marked sticks, nothing is consumed and the picker is shown.
   if(matches.Count!=1)return "picker";
@@ -92,7 +96,7 @@ static class BootLauncher{
   if(args.Length==2&&args[0]=="--self-test"){
    string directory=Path.GetFullPath(args[1]);Directory.CreateDirectory(directory);
    string file=Path.Combine(directory,"launch.env");
-   foreach(string allowed in new []{"picker","recovery","password","files"}){
+   foreach(string allowed in new []{"picker","recovery","password","files","disks"}){
     File.WriteAllBytes(file,BootChoice.Create(allowed));
     // Each choice must come back from Consume, and the file must afterwards read as "picker". A
     // failure exits with code 2.
@@ -103,16 +107,16 @@ static class BootLauncher{
     bool refused=false;try{BootChoice.Read(invalid);}catch(IOException){refused=true;}
     if(!refused)return 3;
    }
-   File.WriteAllText(Path.Combine(directory,"RESULT.txt"),"PASS: four allowed selections, consume/reset, malformed and arbitrary program selections refused.");return 0;
+   File.WriteAllText(Path.Combine(directory,"RESULT.txt"),"PASS: five allowed selections, consume/reset, malformed and arbitrary program selections refused.");return 0;
   }
   Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
   string choice=Selection();
   while(true){
    // Closing the picker without a button exits the launcher with code 0.
    if(choice=="picker"){using(RescuePicker picker=new RescuePicker()){if(picker.ShowDialog()!=DialogResult.OK)return 0;choice=picker.Choice;}}
-   // Any choice other than "files" or "password" starts the recovery tool.
+   // Any choice other than "files" or "password" starts the recovery tool; "disks" opens its disk tools.
    string tool=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,choice=="files"?@"engine\MB.FileManager.exe":choice=="password"?@"PasswordRecovery\ZALDAVO.PasswordRecovery.exe":"ZALDAVO.Rescue.exe");
-   try{using(Process process=Process.Start(new ProcessStartInfo(tool){WorkingDirectory=Path.GetDirectoryName(tool),UseShellExecute=false})){process.WaitForExit();}}
+   try{using(Process process=Process.Start(new ProcessStartInfo(tool,choice=="disks"?"--disk-tools":""){WorkingDirectory=Path.GetDirectoryName(tool),UseShellExecute=false})){process.WaitForExit();}}
    catch(Exception error){MessageBox.Show("Could not start this tool: "+error.Message,"MB Rescue",MessageBoxButtons.OK,MessageBoxIcon.Warning);}
    // When a tool exits or fails to start, the picker is shown again, so a single boot choice never
    // reruns.
