@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using MBDesign;
+using SelsaFen;
 
 namespace AlleZa
 {
@@ -87,7 +87,7 @@ namespace AlleZa
             Button("Memory test guide", tools, () => MemoryGuide());
             tools.Controls.Add(new Label { Text = "BitLocker needs your key. Load storage drivers with drvload.", AutoSize = true, Margin = new Padding(8) });
             poll.Tick += (s, e) => Poll();
-            MBDesign.Theme.GroupRows(layout, new int[] { 0 }, new int[] { 1 }, new int[] { 2 }, new int[] { 3, 4 }, new int[] { 5 });
+            SelsaFen.Theme.GroupRows(layout, new int[] { 0 }, new int[] { 1 }, new int[] { 2 }, new int[] { 3, 4 }, new int[] { 5 });
             FormClosing += (s, e) =>
             {
                 // Closing is refused while any work is running. Disposing the runner under a live
@@ -157,7 +157,7 @@ namespace AlleZa
             // Only folders are opened on double-click. A failure to load one, including a rejected
             // reparse point, is shown here and leaves the previous listing in place.
             list.DoubleClick += (s, e) => { if (list.SelectedIndex >= 0) { var p = items[list.SelectedIndex]; if (Directory.Exists(p)) try { load(p); } catch (Exception ex) { MessageBox.Show(f, ex.Message, "Workspace folder"); } } };
-            load(root); MBDesign.Theme.Apply(f); return f;
+            load(root); SelsaFen.Theme.Apply(f); return f;
         }
         private void ScanInfo()
         {

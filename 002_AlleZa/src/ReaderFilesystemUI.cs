@@ -62,7 +62,7 @@ internal static class ReaderTheme
                 // The walk starts at the control itself, so a CardPanel, or anything at any depth
                 // inside one, takes Surface. Everything else takes Canvas.
                 for (Control ancestor = child; ancestor != null; ancestor = ancestor.Parent)
-                    if (ancestor is MBDesign.CardPanel) card = true;
+                    if (ancestor is SelsaFen.CardPanel) card = true;
                 child.BackColor = card ? Surface : Canvas;
             }
             Apply(child);
@@ -73,7 +73,7 @@ internal static class ReaderTheme
     }
 }
 
-internal sealed class DarkButton : MBDesign.ActionButton { public DarkButton() { } }
+internal sealed class DarkButton : SelsaFen.ActionButton { public DarkButton() { } }
 
 internal sealed class DarkFileList : ListView
 {
