@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 
 namespace AlleZa {
     public sealed partial class MetadataRecovery {
@@ -444,6 +445,80 @@ namespace AlleZa {
             // rejected.
             if (node.Directory && runs.Any(x => x.Zero)) throw new InvalidDataException();
             return runs;
+        }
+        /// <summary>
+        /// Walks every inode table, reads the directories into the folder tree and saves each
+        /// regular file under the name a directory gives it. In thorough mode a deleted inode is
+        /// saved too when a directory still holds its removed entry.
+        /// </summary>
+        void ScanExt(Volume v) {
+            ExtInfo e = v.Ext;
+            try { ExtGroups(v); }
+            catch (InvalidDataException x) { result.Rejected++; log.WriteLine(v.Kind + " at byte " + v.Start + " skipped: " + x.Message); return; }
+            folders[FolderKey(v, 2)] = new FolderNode { Root = true };
+            var nodes = new List<ExtNode>();
+            for (int g = 0; g < e.Groups.Count; g++) {
+                Update((e.First + g * e.PerGroup) * v.Cluster, "Searching EXT file records");
+                byte[] map;
+                // A group whose inode bitmap was never initialised has never held an inode.
+                try { map = ExtBitmap(v, g, true); } catch (InvalidDataException) { continue; }
+                for (long i = 0; i < e.InodesPerGroup; i += 4096) {
+                    long count = Math.Min(4096, e.InodesPerGroup - i);
+                    byte[] table = reader.Read(v.Start + e.Groups[g].Table * v.Cluster + i * e.InodeSize, (int)(count * e.InodeSize));
+                    for (long k = 0; k < count; k++) {
+                        long id = g * e.InodesPerGroup + i + k + 1;
+                        // Inodes below the first ordinary one are reserved, except the root folder.
+                        if (id > e.Inodes || (id < e.FirstInode && id != 2)) continue;
+                        byte[] b = new byte[e.InodeSize]; Buffer.BlockCopy(table, (int)(k * e.InodeSize), b, 0, b.Length);
+                        try { ExtNode node = ExtReadInode(v, (uint)id, b, ExtBit(map, i + k)); if (node != null) nodes.Add(node); }
+                        catch (InvalidDataException) { result.Rejected++; }
+                    }
+                }
+            }
+            var names = new Dictionary<uint, KeyValuePair<string, uint>>();
+            var removed = new Dictionary<uint, KeyValuePair<string, uint>>();
+            foreach (ExtNode d in nodes.Where(n => n.Directory)) {
+                token.ThrowIfCancellationRequested();
+                try {
+                    foreach (Extent run in ExtRuns(v, d))
+                        for (long o = 0; o < run.Length; o += v.Cluster) ExtDirectory(reader.Read(run.Offset + o, v.Cluster), d.Id, names, removed);
+                } catch (InvalidDataException) { result.Rejected++; } catch (OverflowException) { result.Rejected++; }
+            }
+            KeyValuePair<string, uint> entry;
+            foreach (ExtNode d in nodes.Where(n => n.Directory))
+                if (names.TryGetValue(d.Id, out entry)) RegisterFolder(FolderKey(v, d.Id), new FolderNode { Name = entry.Key, Parent = FolderKey(v, entry.Value) });
+            foreach (ExtNode f in nodes.Where(n => !n.Directory)) {
+                token.ThrowIfCancellationRequested();
+                if (!names.TryGetValue(f.Id, out entry) && !(f.Deleted && removed.TryGetValue(f.Id, out entry))) continue;
+                try {
+                    Save(entry.Key, v.Kind + " / " + entry.Key + " (folder unknown)", (f.Deleted ? "Deleted record" : "Surviving record") + " · check contents",
+                        f.Length, ExtRuns(v, f), null, "ext:" + v.Start + ":" + f.Id + ":" + f.Generation, FolderKey(v, entry.Value), Prefix(v), f.Deleted ? "EXT deleted records" : "File records", 0);
+                } catch (InvalidDataException) { result.Rejected++; } catch (OverflowException) { result.Rejected++; }
+            }
+        }
+        /// <summary>
+        /// Reads one directory block. A live entry names its inode. Removing an entry only adds
+        /// its length to the entry before it, so whole entries found in the space after a live
+        /// name are removed ones, kept apart as names for deleted inodes.
+        /// </summary>
+        static void ExtDirectory(byte[] b, uint folder, Dictionary<uint, KeyValuePair<string, uint>> names, Dictionary<uint, KeyValuePair<string, uint>> removed) {
+            for (int p = 0; p <= b.Length - 12; ) {
+                uint id = U32(b, p); int length = U16(b, p + 4), n = b[p + 6];
+                // Entry lengths are 4-byte multiples of at least 12 that hold the name and stay in
+                // the block; anything else ends the block.
+                if (length < 12 || length % 4 != 0 || length > b.Length - p || 8 + n > length) return;
+                string name = Encoding.UTF8.GetString(b, p + 8, n);
+                if (id != 0 && n > 0 && name != "." && name != ".." && !names.ContainsKey(id)) names[id] = new KeyValuePair<string, uint>(name, folder);
+                for (int q = p + ((8 + n + 3) & ~3); q <= p + length - 12; q += 4) {
+                    uint lost = U32(b, q); int size = U16(b, q + 4), m = b[q + 6];
+                    // File types run from 1 to 7.
+                    if (lost == 0 || m == 0 || size < 8 + m || size % 4 != 0 || 8 + m > p + length - q || b[q + 7] < 1 || b[q + 7] > 7) continue;
+                    string old = Encoding.UTF8.GetString(b, q + 8, m);
+                    if (NameOK(old) && !removed.ContainsKey(lost)) removed[lost] = new KeyValuePair<string, uint>(old, folder);
+                    q += ((8 + m + 3) & ~3) - 4;
+                }
+                p += length;
+            }
         }
     }
 }

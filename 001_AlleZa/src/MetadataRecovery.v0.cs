@@ -153,7 +153,7 @@ namespace AlleZa
                         long data = hit.At - (r.Cluster - 2L) * cluster;
                         // A guess is dropped if it lies before the record, is not sector aligned,
                         // or overlaps a volume that is already known.
-                        if (data < 0 || (data & 511) != 0 || r.At < data || (hit.At - data) % cluster != 0 || known.Any(v => v.Start < hit.At + hit.Length && v.end > data)) continue;
+                        if (data < 0 || (data & 511) != 0 || r.At < data || (hit.At - data) % cluster != 0 || known.Any(v => v.Start < hit.At + hit.Length && v.Start + v.Length > data)) continue;
                         string key = data + ":" + cluster;
                         LayoutGuess guess;
                         if (!guesses.TryGetValue(key, out guess))

@@ -266,4 +266,20 @@ namespace AlleZa
             return result;
         }
     }
+    /// <summary>What one save did: its folder, the files and bytes copied, and every failure.</summary>
+    public sealed class ExportResult
+    {
+        public string Folder;
+        public int Copied;
+        public long Bytes;
+        public bool Cancelled;
+        public List<string> Errors = new List<string>();
+    }
+
+    public sealed class ExportProgress
+    {
+        public int Completed, Total;
+        public long BytesCopied, TotalBytes;
+        public string FileName;
+    }
 }

@@ -240,7 +240,7 @@ namespace AlleZa
             ParseNvme(log, r);
         }
 
-        internal static void ParseNvme(byte[] b, SmartReport r)
+        public static void ParseNvme(byte[] b, SmartReport r)
         {
             // Pages of all zeros or all 0xFF, or spare percentages above 100, are treated as a
             // device that returned no real log rather than as a healthy drive.
@@ -266,7 +266,7 @@ namespace AlleZa
                 r.Temperature = (kelvin - 273.15).ToString("F1", CultureInfo.InvariantCulture) + " °C";
             Add(r, "01", "Composite temperature", r.Temperature, "", (b[0] & 2) != 0 ? HealthSeverity.Critical : HealthSeverity.None);
             Add(r, "03", "Available spare", b[3] + " %", "Threshold " + b[4] + " %", b[3] < b[4] ? HealthSeverity.Critical : HealthSeverity.None);
-            r.Wear = b[5] + " % used"; Add(r, "05", "Estimated endurance used", r.Wear, "Manufacturer estimate; can exceed 100%. Review at 90% used; not a failure prediction.", b[5] >= 90 ? HealthSeverity.Warning : HealthSeverity.None);
+            r.Wear = b[5] + " % used"; Add(r, "05", "Estimated endurance used", r.Wear, "Manufacturer estimate; can exceed 100%. Review at 90% used; not a failure prediction.", b[5] >= 90 ? HealthSeverity.Caution : HealthSeverity.None);
             string[] names = { "Data units read", "Data units written", "Host read commands", "Host write commands", "Controller busy minutes", "Power cycles", "Power-on hours", "Unsafe shutdowns", "Media / data integrity errors", "Error log entries" };
             // Counters are 16 bytes apart starting at 32, so index 8 lands at 160, the media-error
             // counter tested above, and index 6 at 128, the power-on hours.
@@ -346,7 +346,7 @@ namespace AlleZa
                 bad |= exhausted || rawIssue;
                 // Nonzero raw counts for 187, 197 and 198 rank as critical, while the other ids
                 // listed in rawIssue only rank as warnings.
-                HealthSeverity severity = exhausted || (raw > 0 && new[] { 187, 197, 198 }.Contains(id)) ? HealthSeverity.Critical : (rawIssue ? HealthSeverity.Warning : HealthSeverity.None);
+                HealthSeverity severity = exhausted || (raw > 0 && new[] { 187, 197, 198 }.Contains(id)) ? HealthSeverity.Critical : (rawIssue ? HealthSeverity.Caution : HealthSeverity.None);
                 parsed.Add(new SmartRow {
                     Id = id.ToString("X2"), Name = AtaName(id), Value = raw.ToString(CultureInfo.InvariantCulture) + " (0x" + raw.ToString("X12") + ")",
                     Current = data[i + 3].ToString(), Worst = data[i + 4].ToString(), Threshold = hasThreshold ? threshold.ToString() : "—",
