@@ -447,18 +447,42 @@ namespace AlleZa {
             return runs;
         }
         /// <summary>
-        /// Walks every inode table, reads the directories into the folder tree and saves each
-        /// regular file under the name a directory gives it. In thorough mode a deleted inode is
-        /// saved too when a directory still holds its removed entry.
+        /// Reads the directories into the folder tree, then saves each regular file under the
+        /// name a directory gives it. In thorough mode a deleted inode is saved too when a
+        /// directory still holds its removed entry.
         /// </summary>
         void ScanExt(Volume v) {
-            ExtInfo e = v.Ext;
             try { ExtGroups(v); }
             catch (InvalidDataException x) { result.Rejected++; log.WriteLine(v.Kind + " at byte " + v.Start + " skipped: " + x.Message); return; }
             folders[FolderKey(v, 2)] = new FolderNode { Root = true };
-            var nodes = new List<ExtNode>();
+            var names = new Dictionary<uint, KeyValuePair<string, uint>>();
+            var removed = new Dictionary<uint, KeyValuePair<string, uint>>();
+            var directories = new List<ExtNode>();
+            ExtInodes(v, "Reading EXT folders", true, directories.Add);
+            foreach (ExtNode d in directories) {
+                try {
+                    foreach (Extent run in ExtRuns(v, d))
+                        for (long o = 0; o < run.Length; o += v.Cluster) ExtDirectory(reader.Read(run.Offset + o, v.Cluster), d.Id, names, removed);
+                } catch (InvalidDataException) { result.Rejected++; } catch (OverflowException) { result.Rejected++; }
+            }
+            KeyValuePair<string, uint> entry;
+            foreach (ExtNode d in directories)
+                if (names.TryGetValue(d.Id, out entry)) RegisterFolder(FolderKey(v, d.Id), new FolderNode { Name = entry.Key, Parent = FolderKey(v, entry.Value) });
+            ExtInodes(v, "Searching EXT file records", false, f => {
+                if (!names.TryGetValue(f.Id, out entry) && !(f.Deleted && removed.TryGetValue(f.Id, out entry))) return;
+                Save(entry.Key, v.Kind + " / " + entry.Key + " (folder unknown)", (f.Deleted ? "Deleted record" : "Surviving record") + " · check contents",
+                    f.Length, ExtRuns(v, f), null, "ext:" + v.Start + ":" + f.Id + ":" + f.Generation, FolderKey(v, entry.Value), Prefix(v), f.Deleted ? "EXT deleted records" : "File records", 0);
+            });
+        }
+        /// <summary>
+        /// Walks every inode table and hands each folder inode, or each other inode, that
+        /// ExtReadInode accepts to the action. A damaged inode, or one the action finds damaged,
+        /// is counted as rejected.
+        /// </summary>
+        void ExtInodes(Volume v, string message, bool directories, Action<ExtNode> each) {
+            ExtInfo e = v.Ext;
             for (int g = 0; g < e.Groups.Count; g++) {
-                Update((e.First + g * e.PerGroup) * v.Cluster, "Searching EXT file records");
+                Update((e.First + g * e.PerGroup) * v.Cluster, message);
                 byte[] map;
                 // A group whose inode bitmap was never initialised has never held an inode.
                 try { map = ExtBitmap(v, g, true); } catch (InvalidDataException) { continue; }
@@ -468,32 +492,13 @@ namespace AlleZa {
                     for (long k = 0; k < count; k++) {
                         long id = g * e.InodesPerGroup + i + k + 1;
                         // Inodes below the first ordinary one are reserved, except the root folder.
-                        if (id > e.Inodes || (id < e.FirstInode && id != 2)) continue;
+                        // Each walk takes either the folder inodes or all the others.
+                        if (id > e.Inodes || (id < e.FirstInode && id != 2) || ((U16(table, (int)(k * e.InodeSize)) & 0xF000) == 0x4000) != directories) continue;
                         byte[] b = new byte[e.InodeSize]; Buffer.BlockCopy(table, (int)(k * e.InodeSize), b, 0, b.Length);
-                        try { ExtNode node = ExtReadInode(v, (uint)id, b, ExtBit(map, i + k)); if (node != null) nodes.Add(node); }
-                        catch (InvalidDataException) { result.Rejected++; }
+                        try { ExtNode node = ExtReadInode(v, (uint)id, b, ExtBit(map, i + k)); if (node != null) each(node); }
+                        catch (InvalidDataException) { result.Rejected++; } catch (OverflowException) { result.Rejected++; }
                     }
                 }
-            }
-            var names = new Dictionary<uint, KeyValuePair<string, uint>>();
-            var removed = new Dictionary<uint, KeyValuePair<string, uint>>();
-            foreach (ExtNode d in nodes.Where(n => n.Directory)) {
-                token.ThrowIfCancellationRequested();
-                try {
-                    foreach (Extent run in ExtRuns(v, d))
-                        for (long o = 0; o < run.Length; o += v.Cluster) ExtDirectory(reader.Read(run.Offset + o, v.Cluster), d.Id, names, removed);
-                } catch (InvalidDataException) { result.Rejected++; } catch (OverflowException) { result.Rejected++; }
-            }
-            KeyValuePair<string, uint> entry;
-            foreach (ExtNode d in nodes.Where(n => n.Directory))
-                if (names.TryGetValue(d.Id, out entry)) RegisterFolder(FolderKey(v, d.Id), new FolderNode { Name = entry.Key, Parent = FolderKey(v, entry.Value) });
-            foreach (ExtNode f in nodes.Where(n => !n.Directory)) {
-                token.ThrowIfCancellationRequested();
-                if (!names.TryGetValue(f.Id, out entry) && !(f.Deleted && removed.TryGetValue(f.Id, out entry))) continue;
-                try {
-                    Save(entry.Key, v.Kind + " / " + entry.Key + " (folder unknown)", (f.Deleted ? "Deleted record" : "Surviving record") + " · check contents",
-                        f.Length, ExtRuns(v, f), null, "ext:" + v.Start + ":" + f.Id + ":" + f.Generation, FolderKey(v, entry.Value), Prefix(v), f.Deleted ? "EXT deleted records" : "File records", 0);
-                } catch (InvalidDataException) { result.Rejected++; } catch (OverflowException) { result.Rejected++; }
             }
         }
         /// <summary>

@@ -140,7 +140,8 @@ namespace AlleZa {
     // Offsets are visited in ascending order, so any candidate that falls inside an already
     // accepted volume is skipped. The check below also rejects a volume that overlaps an accepted
     // one.
-    if(parsed.Any(v=>pair.Key>=v.Start&&pair.Key<v.Start+v.Length))continue;
+    // The sector just after an NTFS volume holds its backup boot sector, which belongs to it.
+    if(parsed.Any(v=>pair.Key>=v.Start&&pair.Key<v.Start+v.Length+(v.Kind=="NTFS"?v.Sector:0)))continue;
     var found=Boot(pair.Key,pair.Key,pair.Value)??ExtVolume(pair.Key+1024,pair.Key,pair.Value);
     // When the primary boot sector fails, this tries the backup copy: sector 6 for FAT32 and
     // sector 12 for exFAT, with 512- and 4096-byte sectors. A match is only accepted when the kind

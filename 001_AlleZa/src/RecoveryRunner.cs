@@ -172,13 +172,15 @@ namespace AlleZa
     /// </summary>
     sealed class ChildJob : IDisposable
     {
-        IntPtr handle;
+        IntPtr handle; Process child;
         [DllImport("kernel32.dll",CharSet=CharSet.Unicode)] static extern IntPtr CreateJobObject(IntPtr attributes,string name);
         [DllImport("kernel32.dll",SetLastError=true)] static extern bool SetInformationJobObject(IntPtr h,int info,IntPtr data,uint size);
         [DllImport("kernel32.dll",SetLastError=true)] static extern bool AssignProcessToJobObject(IntPtr h,IntPtr process);
         [DllImport("kernel32.dll")] static extern bool CloseHandle(IntPtr h);
         public ChildJob(Process process)
         {
+            // Off Windows there are no job objects: the engine is killed when this is disposed.
+            if(Environment.OSVersion.Platform==PlatformID.Unix){child=process;return;}
             handle=CreateJobObject(IntPtr.Zero,null);
             // The buffer is zeroed first so every limit except the one flag stays unset.
             IntPtr limits=Marshal.AllocHGlobal(144);
@@ -195,7 +197,7 @@ namespace AlleZa
             catch{if(handle!=IntPtr.Zero)CloseHandle(handle);handle=IntPtr.Zero;throw;}
             finally{Marshal.FreeHGlobal(limits);}
         }
-        public void Dispose(){if(handle!=IntPtr.Zero){CloseHandle(handle);handle=IntPtr.Zero;}}
+        public void Dispose(){if(child!=null){try{if(!child.HasExited)child.Kill();}catch(InvalidOperationException){}child=null;}if(handle!=IntPtr.Zero){CloseHandle(handle);handle=IntPtr.Zero;}}
     }
     public sealed class RecoveryRunner : IDisposable
     {

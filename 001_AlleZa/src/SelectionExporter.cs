@@ -26,7 +26,7 @@ namespace AlleZa
             // "NTFS-volume-0\Docs\a.txt" passes, while "Docs\a.txt" or a bare "NTFS-volume-0"
             // throws.
             if (parts.Length < 2 || !Regex.IsMatch(parts[0],
-                "^(FAT16|FAT32|NTFS|exFAT|EXT2|EXT3|EXT4)-volume-\\d+$"))
+                "^(FAT12|FAT16|FAT32|NTFS|exFAT|EXT2|EXT3|EXT4)-volume-\\d+$"))
             {
                 throw new IOException("A recovered path is missing its source-volume folder.");
             }
@@ -61,10 +61,10 @@ namespace AlleZa
 
             // Trimming makes "C:\scan\" equal "C:\scan". Adding "\\" before StartsWith stops
             // "C:\scan2" from counting as inside "C:\scan".
-            string full = Path.GetFullPath(destination).TrimEnd('\\');
-            string scan = Path.GetFullPath(session.Folder).TrimEnd('\\');
+            string full = Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar);
+            string scan = Path.GetFullPath(session.Folder).TrimEnd(Path.DirectorySeparatorChar);
             if (full.Equals(scan, StringComparison.OrdinalIgnoreCase)
-                || full.StartsWith(scan + "\\", StringComparison.OrdinalIgnoreCase))
+                || full.StartsWith(scan + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 throw new IOException("Choose a save folder outside the scan cache. "
                     + "You can use another folder on the same safe drive.");

@@ -155,6 +155,7 @@ namespace AlleZa
         /// </summary>
         public static bool IsPeRamPath(string path)
         {
+            if (Environment.OSVersion.Platform == PlatformID.Unix) return false; // no WinPE off Windows
             string root = System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(path));
             string sysRoot = System.IO.Path.GetPathRoot(Environment.SystemDirectory);
             if (!string.Equals(root, sysRoot, StringComparison.OrdinalIgnoreCase)) return false;
@@ -177,7 +178,7 @@ namespace AlleZa
         /// </summary>
         public static void RequireLocalPath(string path)
         {
-            if (string.IsNullOrWhiteSpace(path) || !Regex.IsMatch(path, @"^[A-Za-z]:\\"))
+            if (string.IsNullOrWhiteSpace(path) || !Regex.IsMatch(path, @"^[A-Za-z]:\\") && !(Environment.OSVersion.Platform == PlatformID.Unix && path.StartsWith("/")))
                 throw new IOException("Choose a local drive folder. Network and device paths are not supported as destinations or image files.");
         }
         /// <summary>
@@ -199,9 +200,27 @@ namespace AlleZa
         }
         public static string VolumeRoot(string path)
         {
+            if (Environment.OSVersion.Platform == PlatformID.Unix) return Mount(path)[0];
             StringBuilder b = new StringBuilder(1024);
             if (!GetVolumePathName(path, b, b.Capacity)) throw new IOException("Cannot identify the drive for " + path);
             return b.ToString();
+        }
+        /// <summary>
+        /// Off Windows: the mount point that holds the path, its device number ("major:minor") and
+        /// its source device, from the longest matching line of /proc/self/mountinfo.
+        /// </summary>
+        static string[] Mount(string path)
+        {
+            string full = System.IO.Path.GetFullPath(path); string[] found = null;
+            foreach (string line in File.ReadAllLines("/proc/self/mountinfo"))
+            {
+                string[] f = line.Split(' ');
+                string point = Regex.Replace(f[4], @"\\([0-7]{3})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 8)).ToString());
+                if ((full == point || full.StartsWith(point.TrimEnd('/') + "/")) && (found == null || point.Length >= found[0].Length))
+                    found = new[] { point, f[2], f[Array.IndexOf(f, "-") + 2] };
+            }
+            if (found == null) throw new IOException("Cannot identify the drive for " + path);
+            return found;
         }
         /// <summary>
         /// Returns every physical disk number under the volume that holds the path. A spanned
@@ -211,6 +230,16 @@ namespace AlleZa
         public static HashSet<int> PhysicalDisks(string existingPath)
         {
             if (IsPeRamPath(existingPath)) return new HashSet<int>();
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // Off Windows the disk is the block device that holds the mount, as
+                // (major << 20) | minor; a partition counts as the disk it is part of.
+                string[] mount = Mount(existingPath); string device = mount[1];
+                foreach (string disk in Directory.Exists("/sys/block") ? Directory.GetDirectories("/sys/block") : new string[0])
+                    if (Directory.Exists(System.IO.Path.Combine(disk, System.IO.Path.GetFileName(mount[2])))) device = File.ReadAllText(System.IO.Path.Combine(disk, "dev")).Trim();
+                string[] number = device.Split(':');
+                return new HashSet<int> { int.Parse(number[0]) << 20 | int.Parse(number[1]) };
+            }
             string volume = VolumeRoot(existingPath);
             StringBuilder name = new StringBuilder(1024);
             if (!GetVolumeNameForVolumeMountPoint(volume, name, name.Capacity))
