@@ -148,7 +148,7 @@ public static class BootMedia
  /// The loop restarts the launcher after the user exits the command prompt, so closing it never
  /// leaves the PE without the tool.
  /// </summary>
- internal static string Startup(){return "@echo off\r\nwpeinit\r\ncd /d %SystemDrive%\\MBDR\r\n:again\r\nMBDR.BootLauncher.exe\r\necho MB Rescue closed. Type exit to return to it, or wpeutil reboot to restart.\r\ncmd.exe\r\ngoto again\r\n";}
+ internal static string Startup(){return "@echo off\r\nwpeinit\r\ncd /d %SystemDrive%\\MBDR\r\n:again\r\nZALDAVO.BootLauncher.exe\r\necho MB Rescue closed. Type exit to return to it, or wpeutil reboot to restart.\r\ncmd.exe\r\ngoto again\r\n";}
 
  public static RescueBuild Build(string kitRoot,string parent,string app,bool boot2023,CancellationToken token,Action<string> progress)
  {
@@ -162,7 +162,7 @@ public static class BootMedia
   // tools.
   if(!Directory.Exists(parent)||parent.Length>100)throw new IOException("Choose an existing local build folder with a path shorter than 100 characters.");
   var folderDrive=new DriveInfo(Safety.VolumeRoot(parent));if(folderDrive.DriveFormat!="NTFS"||folderDrive.AvailableFreeSpace<8L<<30)throw new IOException("The build folder needs an NTFS drive with at least 8 GiB free.");
-  foreach(var item in new[]{Path.Combine(app,"MBDR.Rescue.exe"),Path.Combine(app,"MBDR.BootLauncher.exe"),Path.Combine(app,@"PasswordRecovery\MBDR.PasswordRecovery.exe"),Path.Combine(app,@"PasswordRecovery\offreg.dll"),Path.Combine(app,@"engine\photorec_win.exe"),Path.Combine(app,@"engine\MB.FileManager.exe")})
+  foreach(var item in new[]{Path.Combine(app,"ZALDAVO.Rescue.exe"),Path.Combine(app,"ZALDAVO.BootLauncher.exe"),Path.Combine(app,@"PasswordRecovery\ZALDAVO.PasswordRecovery.exe"),Path.Combine(app,@"PasswordRecovery\offreg.dll"),Path.Combine(app,@"engine\photorec_win.exe"),Path.Combine(app,@"engine\MB.FileManager.exe")})
    if(!File.Exists(item))throw new IOException("Rescue components are missing. Extract the complete MELRORIA ZIP.");
   var drivers=StorageDrivers.Validate(app);
   if(includeMemtest){MemtestMedia.ValidateBundle(app);SignedBootMenu.ValidateBundle(app);SignedMemtest.Ensure(token,progress);}
@@ -194,7 +194,7 @@ public static class BootMedia
     foreach(var driver in drivers){token.ThrowIfCancellationRequested();Run(kit.Dism,"/Image:"+Format.Quote(mount)+" /Add-Driver /Driver:"+Format.Quote(driver),build.Folder,w,progress);}
     token.ThrowIfCancellationRequested();
     string app2=Path.Combine(mount,"MBDR");Directory.CreateDirectory(app2);
-    File.Copy(Path.Combine(app,"MBDR.Rescue.exe"),Path.Combine(app2,"MBDR.Rescue.exe"));File.Copy(Path.Combine(app,"MBDR.BootLauncher.exe"),Path.Combine(app2,"MBDR.BootLauncher.exe"));
+    File.Copy(Path.Combine(app,"ZALDAVO.Rescue.exe"),Path.Combine(app2,"ZALDAVO.Rescue.exe"));File.Copy(Path.Combine(app,"ZALDAVO.BootLauncher.exe"),Path.Combine(app2,"ZALDAVO.BootLauncher.exe"));
     CopyFolder(Path.Combine(app,"PasswordRecovery"),Path.Combine(app2,"PasswordRecovery"));CopyFolder(Path.Combine(app,"engine"),Path.Combine(app2,"engine"));
     File.WriteAllText(Path.Combine(mount,@"Windows\System32\startnet.cmd"),Startup(),Encoding.ASCII);
     File.WriteAllText(Path.Combine(app2,"RESCUE-README.txt"),"MBDR Rescue uses the MBDR recovery engine. Scan to a separate NTFS/exFAT drive, then save selected files. X: is temporary RAM. BitLocker volumes need your recovery key and must be unlocked before access. Bundled storage drivers are selected automatically by Windows when hardware matches. Additional drivers can be loaded with drvload from the command prompt. No scan or repair starts automatically.\r\n",Encoding.UTF8);
@@ -215,7 +215,7 @@ public static class BootMedia
     // change to boot.wim blocks USB writing.
     build.WimHash=Hash(wim);
     File.WriteAllText(Path.Combine(build.Folder,"LOCAL-BUILD.txt"),"MB Rescue created locally by MELRORIA 0.37.0\r\nMicrosoft tools: "+kit.Root+"\r\nOriginal WinPE SHA256: "+Hash(Path.Combine(kit.Root,@"Windows Preinstallation Environment\amd64\en-us\winpe.wim"))+"\r\nDriver manifest SHA256: 560cab87323ac994555042eb7af39858ba325b3af3889c925ff6d542b962d0e9\r\nWindows PE is supplied by your Microsoft installation and retains Microsoft’s terms. This generated image is not an MB Tools redistribution package.\r\n",Encoding.UTF8);
-    File.WriteAllText(Path.Combine(build.Folder,"BUILD-READY.txt"),"ISO: "+build.Iso+"\r\nBoot files: "+(boot2023?"Windows UEFI CA 2023":"Kit default signing")+"\r\nBoot WIM SHA256: "+build.WimHash+"\r\n"+(build.SignedMenu?"UEFI USB menu: signed-menu-v3-file-manager\r\n":"")+"Created; boot testing on the target PC is still required.\r\n");
+    File.WriteAllText(Path.Combine(build.Folder,"BUILD-READY.txt"),"ISO: "+build.Iso+"\r\nBoot files: "+(boot2023?"Windows UEFI CA 2023":"Kit default signing")+"\r\nBoot WIM SHA256: "+build.WimHash+"\r\n"+(build.SignedMenu?BootChoice.Record+"\r\n":"")+"Created; boot testing on the target PC is still required.\r\n");
     progress("ISO created: "+build.Iso);return build;
    }
    catch(Exception ex)
@@ -264,9 +264,9 @@ public static class BootMedia
   if(hashLines.Length!=1||!Regex.IsMatch(hashLines[0],"^Boot WIM SHA256: [a-f0-9]{64}$")||bootLines.Length!=1||(bootLines[0]!="Boot files: Windows UEFI CA 2023"&&bootLines[0]!="Boot files: Kit default signing"))throw new IOException("This build record is incomplete. Prepare a new rescue image.");
   // Substring(17) strips the "Boot WIM SHA256: " prefix, which is 17 characters long.
   var b=new RescueBuild{Folder=folder,Kit=kit,Work=Path.Combine(folder,"winpe"),Iso=Path.Combine(folder,File.Exists(Path.Combine(folder,"MB-Rescue-x64.iso"))?"MB-Rescue-x64.iso":"MBDR-Rescue-x64.iso"),WimHash=hashLines[0].Substring(17),Boot2023=bootLines[0].EndsWith("2023")};
-  b.IncludeMemtest=Directory.Exists(Path.Combine(b.Work,@"media\MBDR-Tools"))||File.Exists(Path.Combine(b.Work,@"media\EFI\MBDR\memtest64.efi"));
-  var menuLines=lines.Where(x=>x.StartsWith("UEFI USB menu:")).ToArray();if(menuLines.Length>1||(menuLines.Length==1&&menuLines[0]!="UEFI USB menu: signed-menu-v1"&&menuLines[0]!="UEFI USB menu: signed-menu-v3-file-manager"&&menuLines[0]!="UEFI USB menu: signed-menu-v2-password"))throw new IOException("Unsupported startup-menu version. Update MELRORIA.");
-  b.SignedMenu=menuLines.Length==1;bool legacyMarker=File.Exists(Path.Combine(b.Work,"media","MBDR-UEFI-MENU.txt"))||File.Exists(Path.Combine(b.Work,"media","EFI\\MBDR\\MemTest86\\BOOTX64.efi"));
+  b.IncludeMemtest=Directory.Exists(Path.Combine(b.Work,@"media\ZALDAVO-Tools"))||File.Exists(Path.Combine(b.Work,@"media\EFI\ZALDAVO\memtest64.efi"));
+  var menuLines=lines.Where(x=>x.StartsWith("UEFI USB menu:")).ToArray();if(menuLines.Length>1||(menuLines.Length==1&&menuLines[0]!="UEFI USB menu: signed-menu-v1"&&menuLines[0]!="UEFI USB menu: signed-menu-v3-file-manager"&&menuLines[0]!="UEFI USB menu: signed-menu-v2-password"&&menuLines[0]!="UEFI USB menu: signed-menu-v4-disk-tools"))throw new IOException("Unsupported startup-menu version. Update MELRORIA.");
+  b.SignedMenu=menuLines.Length==1;bool legacyMarker=File.Exists(Path.Combine(b.Work,"media","ZALDAVO-UEFI-MENU.txt"))||File.Exists(Path.Combine(b.Work,"media","EFI\\ZALDAVO\\MemTest86\\BOOTX64.efi"));
   // The menu record and the files on disk must agree, and a signed menu needs Memtest media.
   if(legacyMarker!=b.SignedMenu||(b.SignedMenu&&!b.IncludeMemtest))throw new IOException("The saved image has an incomplete startup-menu record. Prepare it again.");
   ValidateMedia(b);return b;

@@ -225,7 +225,7 @@ public static class DiskSpaceScan
         if (string.IsNullOrWhiteSpace(path))
             throw new IOException("Choose a drive or folder to scan.");
         path = path.Trim();
-        if (!path.StartsWith(@"\\"))
+        if (!path.StartsWith(@"\\") && !(SpaceNative.Portable && path.StartsWith("/")))
         {
             // Only rooted drive paths are accepted, because relative ones would resolve against
             // the current directory.
@@ -260,6 +260,11 @@ internal static class SpaceNative
 {
     public const uint Directory = 0x10;
     public const uint ReparsePoint = 0x400;
+    /// <summary>
+    /// Off Windows the same listing comes from .NET's own file calls, whose attribute values are
+    /// the Windows ones.
+    /// </summary>
+    public static bool Portable => Environment.OSVersion.Platform == PlatformID.Unix;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct FindData
@@ -297,6 +302,8 @@ internal static class SpaceNative
 
     public static string FullPath(string path)
     {
+        if (Portable)
+            return Path.GetFullPath(path);
         var buffer = new StringBuilder(32768);
         var length = GetFullPathNameW(path, (uint)buffer.Capacity, buffer, IntPtr.Zero);
         if (length == 0)
@@ -309,6 +316,8 @@ internal static class SpaceNative
 
     public static uint Attributes(string path)
     {
+        if (Portable)
+            return (uint)File.GetAttributes(path);
         var result = GetFileAttributesW(Extended(path));
         if (result == uint.MaxValue)
             throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -318,6 +327,12 @@ internal static class SpaceNative
     public static IEnumerable<Entry> Entries(string path)
     {
         const nint invalid = -1;
+        if (Portable)
+        {
+            foreach (var info in new DirectoryInfo(path).EnumerateFileSystemInfos())
+                yield return new Entry { Name = info.Name, Bytes = info is FileInfo file ? file.Length : 0, IsDirectory = info is DirectoryInfo, IsReparse = (info.Attributes & FileAttributes.ReparsePoint) != 0 };
+            yield break;
+        }
         // Trimming the separator keeps a drive root C:\ from becoming C:\\*.
         var handle = FindFirstFileW(Extended(path.TrimEnd('\\') + @"\*"), out var data);
         if (handle == invalid)

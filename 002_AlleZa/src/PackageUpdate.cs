@@ -16,7 +16,7 @@ public static class PackageUpdate {
  /// If this release's folder already holds plan.json, a fresh stage folder is used instead of
  /// reusing it.
  /// </summary>
- public static string DownloadStage(VerifiedUpdate update){UpdateInstaller.NewStage(); string folder=Path.Combine(UpdateInstaller.Root,update.Release.sha256.Substring(0,32)); if(File.Exists(Path.Combine(folder,"plan.json")))return UpdateInstaller.NewStage(); UpdateEnvironment.Protect(folder); return folder;}
+ public static string DownloadStage(VerifiedUpdate update){string folder=Path.Combine(UpdateInstaller.Root,update.Release.sha256.Substring(0,32)); if(File.Exists(Path.Combine(folder,"plan.json")))return UpdateInstaller.NewStage(); UpdateEnvironment.Protect(folder); return folder;}
  internal static bool Digest(string value){return value!=null&&Regex.IsMatch(value,"^[0-9a-f]{64}$");}
  internal static void ValidateRelease(UpdateRelease r){string expected=r.kind=="app"?"MELRORIA-"+r.version+"-app.zip":r.kind=="iso"?"MB-Rescue-"+r.version+".iso":r.kind=="usb"?"MB-Rescue-"+r.version+"-USB-Update.zip":null; if(expected==null||r.file!=expected||r.size<1024||r.size>Maximum||!Digest(r.sha256)||string.IsNullOrWhiteSpace(r.notes)||r.notes.Length>3000||r.parts==null||r.parts.Length==0||r.parts.Length>44)throw new IOException("Invalid package information.");
   // Part names must run in order with three-digit suffixes starting at 000, each part may be at

@@ -17,6 +17,8 @@ public static class UpdateEnvironment {
     Directory.CreateDirectory(directory);
     // The path is checked again once the folder exists.
     UpdateInstaller.RequireNormalPath(directory, true);
+    // Off Windows there are no ACLs; the folder keeps the access of the user's own data folder.
+    if (Environment.OSVersion.Platform == PlatformID.Unix) return;
     // No inherited deny ACE. Current owner plus LocalSystem need full control.
     var security = new DirectorySecurity();
     // Inheritance is cut and inherited rules are dropped, so only the two rules below apply.
