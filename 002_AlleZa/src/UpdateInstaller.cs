@@ -36,9 +36,8 @@ namespace AlleZa
         /// </summary>
         public static void RequireNormalPath(string path, bool mustExist)
         {
-            try { Safety.RequireLocalPath(path); }
-            catch (IOException) { throw new IOException("Updates need a normal local folder, not a network or device path."); }
-            if (path.IndexOf(':', 2) >= 0) throw new IOException("Updates cannot use alternate data streams.");
+            Safety.RequireLocalPath(path);
+            if (path.LastIndexOf(':') > 1) throw new IOException("Updates cannot use alternate data streams.");
             Safety.RejectReparsePoints(path);
             if (mustExist && !File.Exists(path) && !Directory.Exists(path)) throw new IOException("An update file is missing: " + path);
         }
