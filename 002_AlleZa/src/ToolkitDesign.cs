@@ -18,6 +18,7 @@ namespace AlleZa
         internal static readonly Brush Ink = Brush("#E8F1FA");
         internal static readonly Brush Muted = Brush("#9BB3C8");
         internal static readonly Brush Cyan = Brush("#21C8FF");
+        internal static readonly Brush Text = Ink;
 
         /// <summary>
         /// Each call makes a new brush. The static fields above are single shared instances, so
@@ -83,6 +84,77 @@ namespace AlleZa
         }
 
         /// <summary>
+        /// An empty card of the given width limit, for a caller that fills its panel later.
+        /// </summary>
+        internal static Border Card(Thickness padding, HorizontalAlignment alignment, double width)
+        {
+            Border card = Card(new StackPanel(), padding);
+            card.HorizontalAlignment = alignment; card.MaxWidth = width;
+            return card;
+        }
+
+        /// <summary>
+        /// The child in a border with the given padding. A child still held by a border, panel or
+        /// content control (a page built earlier) is taken out of it first, because a WPF element
+        /// can have only one parent.
+        /// </summary>
+        internal static Border Padded(UIElement child, Thickness padding)
+        {
+            DependencyObject parent = LogicalTreeHelper.GetParent(child) ?? VisualTreeHelper.GetParent(child);
+            if (parent is Decorator) ((Decorator)parent).Child = null;
+            else if (parent is Panel) ((Panel)parent).Children.Remove(child);
+            else if (parent is ContentControl) ((ContentControl)parent).Content = null;
+            return new Border { Child = child, Padding = padding };
+        }
+
+        internal static TextBlock Title(string title)
+        {
+            return new TextBlock { Text = title, FontSize = 24, FontWeight = FontWeights.SemiBold, Foreground = Ink,
+                Margin = new Thickness(0, 0, 0, 16), TextWrapping = TextWrapping.Wrap };
+        }
+
+        /// <summary>
+        /// The quieter look beside Accent, for actions that are not the main step.
+        /// </summary>
+        internal static void Secondary(Button button)
+        {
+            button.Background = Brush("#102D43");
+            button.Foreground = Ink;
+            button.BorderBrush = Brush("#284962");
+        }
+
+        /// <summary>
+        /// Lays the cells out in rows of the given number of columns: the first column as muted
+        /// labels, the others as values. {"Build", "1.0", "Backend", "x"} with 2 columns gives two
+        /// label and value rows.
+        /// </summary>
+        internal static System.Windows.Controls.Grid Grid(string[] cells, int columns)
+        {
+            var grid = new System.Windows.Controls.Grid();
+            for (int column = 0; column < columns; column++)
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = column == 0 ? GridLength.Auto : new GridLength(1, GridUnitType.Star) });
+            for (int i = 0; i < cells.Length; i++)
+            {
+                if (i % columns == 0) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                var cell = new TextBlock { Text = cells[i], FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 24, 9),
+                    Foreground = i % columns == 0 ? Muted : Ink };
+                System.Windows.Controls.Grid.SetRow(cell, i / columns); System.Windows.Controls.Grid.SetColumn(cell, i % columns);
+                grid.Children.Add(cell);
+            }
+            return grid;
+        }
+
+        /// <summary>
+        /// A row of buttons and other controls below a section.
+        /// </summary>
+        internal static WrapPanel ActionBar(params UIElement[] items)
+        {
+            var bar = new WrapPanel { Margin = new Thickness(0, 16, 0, 0) };
+            foreach (UIElement item in items) bar.Children.Add(item);
+            return bar;
+        }
+
+        /// <summary>
         /// Swaps the child for a card holding it, keeping its index (z-order) and grid row, column
         /// and spans. A child not in the grid is left alone.
         /// </summary>
@@ -90,14 +162,14 @@ namespace AlleZa
         {
             int index = parent.Children.IndexOf(child);
             if (index < 0) return;
-            int row = Grid.GetRow(child), column = Grid.GetColumn(child);
-            int rows = Grid.GetRowSpan(child), columns = Grid.GetColumnSpan(child);
+            int row = System.Windows.Controls.Grid.GetRow(child), column = System.Windows.Controls.Grid.GetColumn(child);
+            int rows = System.Windows.Controls.Grid.GetRowSpan(child), columns = System.Windows.Controls.Grid.GetColumnSpan(child);
             // Removal must come before Card takes the child, because a WPF element can have only
             // one parent.
             parent.Children.RemoveAt(index);
             Border card = Card(child, new Thickness(padding));
-            Grid.SetRow(card, row); Grid.SetColumn(card, column);
-            Grid.SetRowSpan(card, rows); Grid.SetColumnSpan(card, columns);
+            System.Windows.Controls.Grid.SetRow(card, row); System.Windows.Controls.Grid.SetColumn(card, column);
+            System.Windows.Controls.Grid.SetRowSpan(card, rows); System.Windows.Controls.Grid.SetColumnSpan(card, columns);
             parent.Children.Insert(index, card);
         }
 
