@@ -72,7 +72,7 @@ namespace AlleZa
                     () => new DriveHealthWindow(window, capture, readOnlyImage),
                     () => new DiskSpaceWindow(window),
                     () => new BootMediaWindow(window, appDirectory, true),
-                    () => new RescueCreatorWindow(window)
+                    () => new BootMediaWindow(window, appDirectory, true)
                 };
                 int index = 0;
                 foreach (Func<ToolkitPageWindow> factory in retained)

@@ -17,7 +17,7 @@ namespace AlleZa
         {
             // Guards against re-entry, since the method is also called directly by the smoke test
             // and not only through the enabled button.
-            if (cancellation != null || Source == null || folder == null)
+            if (cancellation != null || Source == null || folder == null || !CanStartOperation(false))
                 return;
             RecoverySource source = Source;
             CancellationTokenSource token = new CancellationTokenSource();
@@ -69,14 +69,14 @@ namespace AlleZa
             DiskCheckMode mode = modes.SelectedIndex == 0 ? DiskCheckMode.RepairFilesystem : DiskCheckMode.RepairAndBadClusters;
             string message = WindowsDiskCheck.ModeName(mode) + " on " + volume + "?\n\nThis writes to the filesystem and can change or discard damaged records. Recover important files first. It cannot repair physical hardware.\n\nWindows must obtain a volume lock. MBUT will decline forced dismount and restart scheduling; close other apps using this volume if it cannot lock.\n\nOnce repair starts, let it finish. Do not unplug the drive.";
             // Defaults to No, so pressing Enter or closing the box never starts a write.
-            if (MessageBox.Show(this, message, "Confirm volume repair", MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.No) != MessageBoxResult.Yes)
+            if (MessageBox.Show(DialogOwner, message, "Confirm volume repair", MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.No) != MessageBoxResult.Yes)
                 return;
             await Check(mode, true);
         }
 
         async Task Check(DiskCheckMode mode, bool confirmed)
         {
-            if (cancellation != null || Source == null || folder == null || volumes.SelectedItem == null)
+            if (cancellation != null || Source == null || folder == null || volumes.SelectedItem == null || !CanStartOperation(mode != DiskCheckMode.CheckOnly))
                 return;
             RecoverySource source = Source;
             DiskVolume volume = (DiskVolume)volumes.SelectedItem;

@@ -12,7 +12,7 @@ using Microsoft.Win32;
 
 namespace AlleZa
 {
-    public sealed partial class DiskToolsWindow : Window
+    public sealed partial class DiskToolsWindow : ToolkitPageWindow
     {
         /// <summary>
         /// Application directory passed by the caller; reports go under its "logs" subfolder and it
@@ -234,6 +234,9 @@ namespace AlleZa
             // skipped and the test supplies its own image source.
             if (!test)
                 Loaded += async (s, e) => await RefreshSources();
+            // A scan or check keeps the page busy; a repair writes, so no other work may run then.
+            WorkRunning = () => cancellation != null;
+            ExclusiveWork = () => repairing;
             UpdateControls();
         }
 
@@ -341,7 +344,7 @@ namespace AlleZa
         void ChooseImage()
         {
             OpenFileDialog dialog = new OpenFileDialog { Filter = "Raw disk images|*.img;*.dd;*.raw;*.bin", CheckFileExists = true };
-            if (dialog.ShowDialog(this) != true) return;
+            if (dialog.ShowDialog(DialogOwner) != true) return;
             // The image replaces the device list entirely; setting SelectedItem triggers
             // LoadVolumes, which shows the image-specific hint.
             try { RecoverySource source = RecoverySource.Image(dialog.FileName); sources.ItemsSource = new[] { source }; sources.SelectedItem = source; }

@@ -16,7 +16,7 @@ namespace AlleZa
     /// Shows one recovered file as an image, a text excerpt or a short video sample; every outcome
     /// message says that a preview does not prove the file is intact.
     /// </summary>
-    public sealed class PreviewWindow : Window
+    public sealed class PreviewWindow : ToolkitPageWindow
     {
         private readonly RecoveredFile file;
         private readonly TextBlock message;

@@ -146,6 +146,27 @@ namespace AlleZa
     }
 
     /// <summary>
+    /// Moves an open tool page that shows as a window of its own, found by its navigation key, to
+    /// the given bounds. Embedded pages and keys that no open page has are left alone.
+    /// </summary>
+    internal static class GotoWindow
+    {
+        internal static class SetWindowRect
+        {
+            internal static void SetValue<T>(string key, T value)
+            {
+                Rect bounds = (Rect)(object)value;
+                foreach (Window window in Application.Current.Windows)
+                {
+                    var page = window as ToolkitPageWindow;
+                    if (page == null || page.Embedded || page.NavigationKey != key) continue;
+                    page.Left = bounds.Left; page.Top = bounds.Top; page.Width = bounds.Width; page.Height = bounds.Height;
+                }
+            }
+        }
+    }
+
+    /// <summary>
     /// Keeps an element's tooltip equal to its text, so a long path cut off on screen can still be
     /// read in full.
     /// </summary>

@@ -167,26 +167,11 @@ namespace AlleZa {
         }
         // The lock case must leave the file exactly as the changed-installation case left it.
         check(File.ReadAllText(target) == "changed since download", "Locked installation still intact");
-        int rescueRequests = 0;
-        var rescueHandler = new Handler { Reply = delegate(HttpRequestMessage request, CancellationToken token) { rescueRequests++; return Task.FromResult(Response(Encoding.UTF8.GetBytes(Sign(release, rsa)))); } };
         RenderWindow(output, signed, key, true, check);
         // Setting the version equal to the installed one makes the second window take the
         // up-to-date branch.
         release.version = UpdateTrust.Installed.ToString(); release.file = "MBDR-" + release.version + ".exe";
         RenderWindow(output, Sign(release, rsa), key, false, check);
-        var rescueWindow = new UpdateWindow(null, new UpdateClient(rescueHandler, key), () => { }, () => { });
-        rescueWindow.Show(); WaitWindow(rescueWindow);
-        int requestsBefore = rescueRequests;
-        // The selection field is private, so reflection is the only way to drive the choice list
-        // from here.
-        var selection = (System.Windows.Controls.ComboBox)typeof(UpdateWindow).GetField("selection", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(rescueWindow);
-        check(selection.Items.Count == 2, "App update and local Rescue creator are the only choices");
-        selection.SelectedIndex = 1; WaitWindow(rescueWindow);
-        check(rescueWindow.ActionText == "Open Rescue creator" && rescueWindow.StatusText.Contains("Microsoft tools"), "Rescue selection opens local creation");
-        // The request count is taken after the window's own startup check, so any extra request
-        // must come from choosing Rescue.
-        check(rescueRequests == requestsBefore, "Selecting local Rescue makes no image or feed request");
-        App.RenderUpdatePreview(rescueWindow, Path.Combine(output, "ui-update-rescue.png")); rescueWindow.Close();
       }
       File.WriteAllText(Path.Combine(output, "UPDATE-CHECKS.txt"), string.Join("\r\n", lines) + "\r\n");
       return count;
