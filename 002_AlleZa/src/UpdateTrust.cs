@@ -25,6 +25,15 @@ namespace AlleZa
             }
         }
 
+        /// <summary>
+        /// The record a verified release carries beside MELRORIA.exe, key=value lines such as
+        /// Verification and Update status, which About shows. Without it About says "Not complete".
+        /// </summary>
+        public static string Sidecar
+        {
+            get { return Assembly.GetExecutingAssembly().Location + ".sidecar"; }
+        }
+
         public static string PublicKey
         {
             get
