@@ -84,16 +84,6 @@ namespace AlleZa
         }
 
         /// <summary>
-        /// An empty card of the given width limit, for a caller that fills its panel later.
-        /// </summary>
-        internal static Border Card(Thickness padding, HorizontalAlignment alignment, double width)
-        {
-            Border card = Card(new StackPanel(), padding);
-            card.HorizontalAlignment = alignment; card.MaxWidth = width;
-            return card;
-        }
-
-        /// <summary>
         /// The child in a border with the given padding. A child still held by a border, panel or
         /// content control (a page built earlier) is taken out of it first, because a WPF element
         /// can have only one parent.
