@@ -263,7 +263,13 @@ namespace DalleZa
                 // Both paths get the \\?\ prefix so the native move accepts paths longer than
                 // MAX_PATH. ReplaceExisting is passed only when the user chose to overwrite;
                 // otherwise an existing target makes the move fail rather than be replaced.
-                if (!MoveFileEx(Native(partial), Native(target),
+                // Off Windows the portable calls do the same move: Replace renames over the file
+                // the user chose to overwrite, and Move fails when the target exists.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    if (replace) File.Replace(partial, target, null); else File.Move(partial, target);
+                }
+                else if (!MoveFileEx(Native(partial), Native(target),
                     WriteThrough | (replace ? ReplaceExisting : 0)))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 keep = false;
