@@ -75,7 +75,7 @@ namespace AlleZa.Tests
         }
 
         [Fact]
-        public void LinksAreRefusedInTheTreeAndAsTheDestination()
+        public void LinksAndCopiesIntoTheSourceAreRefused()
         {
             string source = Source(), destination = Programs.TempFolder();
             Link(Path.Combine(source, "c.txt"), Path.Combine(source, "docs", "link.txt"));
@@ -87,6 +87,7 @@ namespace AlleZa.Tests
             string linked = Path.Combine(Programs.TempFolder(), "linked");
             Link(destination, linked);
             Assert.Throws<IOException>(() => Copy(source, linked, null));
+            Assert.Contains("inside it", Assert.Throws<IOException>(() => Copy(source, Path.Combine(source, "docs", "deep"), null)).Message);
         }
 
         [Fact]
