@@ -99,7 +99,10 @@ namespace AlleZa {
       if (busy) return;
       SetBusy(true);
       try {
-        string[] found = await Task.Run<string[]>(() => Directory.GetLogicalDrives());
+        // Off Windows there are no drive letters: the mounted storage volumes (a device or RAM
+        // behind them) stand for the drives.
+        string[] found = await Task.Run<string[]>(() => Environment.OSVersion.Platform != PlatformID.Unix ? Directory.GetLogicalDrives()
+          : File.ReadAllLines("/proc/self/mountinfo").Select(line => line.Split(' ')).Where(f => f[Array.IndexOf(f, "-") + 2].StartsWith("/") || f[Array.IndexOf(f, "-") + 1] == "tmpfs").Select(f => f[4]).Distinct().OrderBy(p => p).ToArray());
         if (IsDisposed) return;
         // No drive is preselected, so listing drives never opens a folder by itself.
         refreshing = true; drives.Items.Clear(); drives.Items.AddRange(found); drives.SelectedIndex = -1;
@@ -136,7 +139,7 @@ namespace AlleZa {
         // Setting SelectedItem raises SelectedIndexChanged; the refreshing flag stops that handler
         // from starting another navigation.
         refreshing = true;
-        try { drives.SelectedItem = Path.GetPathRoot(current); } finally { refreshing = false; }
+        try { drives.SelectedItem = Environment.OSVersion.Platform == PlatformID.Unix ? Safety.VolumeRoot(current) : Path.GetPathRoot(current); } finally { refreshing = false; }
         folders.BeginUpdate();
         // At most 10,000 names are shown; the 10,001st only triggers the overflow message below.
         try { folders.Items.Clear(); folders.Items.AddRange(result.Item2.Take(10000).ToArray()); }
@@ -152,9 +155,10 @@ namespace AlleZa {
     }
     internal static string NewFolder(string parent, string name, Action<string> validate) {
       parent = ExistingFolder(parent); name = (name ?? "").Trim();
-      // The name is trimmed first. Invalid file-name characters include path separators, so only a
-      // single folder name passes. A trailing dot is rejected because Windows drops it from names.
-      if (name.Length == 0 || name == "." || name == ".." || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.EndsWith("."))
+      // The name is trimmed first. Invalid file-name characters include path separators, and a
+      // backslash is refused on every system, so only a single folder name passes. A trailing dot
+      // is rejected because Windows drops it from names.
+      if (name.Length == 0 || name == "." || name == ".." || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.Contains("\\") || name.EndsWith("."))
         throw new IOException("Enter a single valid folder name.");
       // A null callback means no source has been chosen, so creation is refused.
       if (validate == null) throw new IOException("Choose a source before creating a workspace folder.");

@@ -45,7 +45,7 @@ namespace AlleZa
             {
                 Size[] sizes = { new Size(800, 600), new Size(1024, 768), new Size(1280, 720), new Size(900, 650) }; // 900x650 emulates Windows 150% DPI
                 foreach (Size size in sizes)
-                    using (var form = new RescueForm(dryRun: true))
+                    using (var form = new RescueForm(test: true))
                     {
                         // Only the 900-wide entry is scaled by 1.5, and Size is set afterwards, so
                         // the window stays 900x650 while its contents grow. Widths must stay
@@ -67,7 +67,7 @@ namespace AlleZa
                         }
                         form.Hide();
                     }
-                using (var tools = new RescueDiskTools(dryRun: true))
+                using (var tools = new RescueDiskTools(test: true))
                 {
                     tools.Size = new Size(800, 600);
                     tools.Show();

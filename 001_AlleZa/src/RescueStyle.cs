@@ -5,6 +5,12 @@ using SelsaFen;
 
 namespace AlleZa
 {
+    /// <summary>
+    /// The Rescue windows' drop-down list: the UI library's SelectBox, which RescueStyle.Apply
+    /// then draws in the Rescue colours.
+    /// </summary>
+    internal sealed class RescueComboBox : SelectBox { }
+
     internal static class RescueStyle
     {
         internal static readonly Color Navy = Theme.Canvas;
