@@ -66,7 +66,7 @@ namespace AlleZa
             if (!(confirmed == true) || volumes.SelectedItem == null)
                 return;
             DiskVolume volume = (DiskVolume)volumes.SelectedItem;
-            DiskCheckMode mode = modes.SelectedIndex == 0 ? DiskCheckMode.RepairFilesystem : DiskCheckMode.RepairAndBadClusters;
+            DiskCheckMode mode = modes.SelectedIndex == 0 ? DiskCheckMode.FixFilesystem : DiskCheckMode.RecoverBadClusters;
             string message = WindowsDiskCheck.ModeName(mode) + " on " + volume + "?\n\nThis writes to the filesystem and can change or discard damaged records. Recover important files first. It cannot repair physical hardware.\n\nWindows must obtain a volume lock. MBUT will decline forced dismount and restart scheduling; close other apps using this volume if it cannot lock.\n\nOnce repair starts, let it finish. Do not unplug the drive.";
             // Defaults to No, so pressing Enter or closing the box never starts a write.
             if (MessageBox.Show(DialogOwner, message, "Confirm volume repair", MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.No) != MessageBoxResult.Yes)
