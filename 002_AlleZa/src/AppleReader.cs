@@ -167,6 +167,8 @@ class AppleReader : SurfaceForm
         statusCard.Controls.Add(activity);
         Shown += delegate {
             // This runs on Shown so the placeholder text is applied once the form is displayed.
+            // Elsewhere there is no user32 to ask, and the boxes stay without placeholders.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             SendMessage(source.Handle, 0x1501, IntPtr.Zero, "No disk selected");
             SendMessage(path.Handle, 0x1501, IntPtr.Zero, "Choose a volume to browse");
         };
@@ -537,6 +539,19 @@ class AppleReader : SurfaceForm
                 status.Text = "Copied " + data["files"] + " files; skipped " + data["skipped"] + " links/special files. Saved to " + data["folder"];
             });
         }
+    }
+
+    /// <summary>A physical disk as the disk dialog lists it.</summary>
+    sealed class Disk { public string Path, Model, Capacity, Label; }
+
+    /// <summary>
+    /// A volume as the reader's discover reply gives it. The volume list and the unlock dialog show
+    /// its name and format, and whether it is locked.
+    /// </summary>
+    sealed class Volume
+    {
+        public Dictionary<string, object> Data;
+        public override string ToString() { return Data["name"] + " · " + Data["format"] + (Convert.ToBoolean(Data["locked"]) ? " · locked" : ""); }
     }
 
     [STAThread] static void Main(string[] args)

@@ -176,6 +176,8 @@ internal sealed class DarkFileList : ListView
     {
         // Needs a native handle. OnHandleCreated calls this again once one exists.
         if (!IsHandleCreated) return;
+        // Elsewhere there is no user32: the colours set through BackColor stand.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
         SendMessage(Handle, 0x1001, IntPtr.Zero, (IntPtr)ColorTranslator.ToWin32(ReaderTheme.Surface));
         SendMessage(Handle, 0x1026, IntPtr.Zero, (IntPtr)ColorTranslator.ToWin32(ReaderTheme.Surface));
         Invalidate();
@@ -185,6 +187,8 @@ internal sealed class DarkFileList : ListView
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e); RefreshColors();
+        // Elsewhere there is no native header to hook.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
         // Hooked once per handle. OnHandleDestroyed releases it, so a recreated handle gets a
         // fresh HeaderFill.
         IntPtr headerHandle = SendMessage(
