@@ -13,6 +13,8 @@ namespace AlleZa.Tests
 {
     /// The Apple Drive Reader's own steps (Discover, OpenVolume, Browse, Copy), called on its form
     /// through reflection as the App's reader test does, against images made here.
+    // Forms made in the test process share Mono's one synchronization-context setting: one at a time.
+    [Collection("Windows Forms")]
     public class AppleReaderTests
     {
         const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;

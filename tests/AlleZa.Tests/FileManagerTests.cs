@@ -10,6 +10,8 @@ using Xunit;
 
 namespace AlleZa.Tests
 {
+    // Forms made in the test process share Mono's one synchronization-context setting: one at a time.
+    [Collection("Windows Forms")]
     public class FileManagerTests
     {
         static readonly DateTime Stamp = new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Utc);
