@@ -44,6 +44,11 @@ namespace AlleZa
         /// text count as no issue.
         /// </summary>
         public bool HasIssue { get { return new[]{"All zeros","Empty","Possible damage","Unreadable","Rebuilt · verify","Metadata · verify","Boundary · verify"}.Contains(ContentStatus); } }
+        /// <summary>
+        /// Found through a file system's records, with the name they give, rather than by the
+        /// content search or a rebuild from content.
+        /// </summary>
+        public bool IsRecordBased { get { return Method!="Deep scan" && Method!="Rebuilt archive" && Method!="Video reconstruction" && Method!="Transport scan"; } }
         public string HealthTip { get{return State+(string.IsNullOrEmpty(HealthDetail)?"":"\n"+HealthDetail)+(DuplicateOf==null?"":"\nSame contents as: "+DuplicateOf);} }
         public string Method {get;set;} public string Location {get;set;} public string OriginalPath {get;set;}
         private bool selected;

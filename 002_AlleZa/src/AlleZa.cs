@@ -55,59 +55,6 @@ public sealed partial class App {
   }catch(Exception ex){Error(ex);}
  }
 
- async Task CheckFiles(List<RecoveredFile> files){
-  // A second call while a check runs acts as the cancel button: it cancels the running check and
-  // returns without starting another.
-  if(inspectionCancellation!=null){
-   inspectionCancellation.Cancel();
-   return;
-  }
-  if(files.Count==0||exporting||runner!=null&&runner.Running)return;
-  var cancellation=new CancellationTokenSource();
-  inspectionCancellation=cancellation;
-  Get<Button>("CheckContentsButton").Content="Cancel check";
-  Get<Button>("CheckContentsButton").IsEnabled=true;
-  Get<Button>("CheckShownButton").Content="Cancel checks";
-  foreach(var name in new[]{"StartButton","OpenSessionButton","SourceCombo","ImageButton","CreateImageButton","RefreshButton","AdminButton"})Get<Control>(name).IsEnabled=false;
-  UpdateSelectionSummary();
-  // The folder is captured before awaiting so checks are saved to the scan they were made for,
-  // even if another scan is opened meanwhile.
-  var healthFolder=(session==null?null:session.Folder);
-  var cancelled=false;var checkedCount=0;
-  try{
-   foreach(var file in files){
-    cancellation.Token.ThrowIfCancellationRequested();
-    var number=checkedCount+1;
-    Text("Stats").Text="Checking "+number+" of "+files.Count+": "+file.Name;
-    var progress=new Progress<double>(p=>{if(inspectionCancellation==cancellation)Text("Stats").Text="Checking "+number+" of "+files.Count+" · "+p.ToString("F0")+"% · "+file.Name;});
-    try{
-     var check=file;
-     // Progress is throttled to one report per 150 ms so a large file does not flood the UI
-     // thread; a zero total reports 100%.
-     var result=await Task.Run(delegate{var clock=System.Diagnostics.Stopwatch.StartNew();return FileHealth.Check(check.Path,cancellation.Token,(read,total)=>{if(clock.ElapsedMilliseconds>150){((IProgress<double>)progress).Report(total==0?100:100.0*read/total);clock.Restart();}});});
-     // A length that differs from the catalog entry means the workspace copy changed since the
-     // scan, so the result is treated as a failure instead of stored.
-     if(result.Length!=file.Length)throw new IOException("Copy changed length; reopen the scan before checking it.");
-     HealthStore.Set(file,result);
-    }catch(OperationCanceledException){throw;}
-    catch(Exception ex){file.Health="Unreadable";file.HealthDetail="Check could not finish: "+ex.Message;file.Digest=null;}
-    checkedCount++;
-    Get<DataGrid>("ResultsGrid").Items.Refresh();
-    if(Get<DataGrid>("ResultsGrid").SelectedItem==file)Preview();
-   }
-  }catch(OperationCanceledException){cancelled=true;}
-  finally{string saveError=null;HealthStore.MarkDuplicates(catalog.Files);if(healthFolder!=null){try{HealthStore.Save(healthFolder,catalog.Files);}catch(Exception ex){saveError=ex.Message;}}
-   inspectionCancellation=null;cancellation.Dispose();Get<Button>("CheckContentsButton").Content="Check contents";Get<Button>("CheckShownButton").Content="Check shown";
-   foreach(var name in new[]{"StartButton","OpenSessionButton","SourceCombo","ImageButton","CreateImageButton","RefreshButton","AdminButton"})Get<Control>(name).IsEnabled=true;
-   // Re-enabling every control also turns the admin button back on, so it is switched off again
-   // when already elevated.
-   if(Safety.IsAdministrator)Get<Button>("AdminButton").IsEnabled=false;
-   if(session!=null)Filter();
-   UpdateSelectionSummary();Preview();
-   Text("Stats").Text=(cancelled?"Check cancelled · ":"")+checkedCount+" of "+files.Count+" checked · "+catalog.Files.Count(f=>f.HasIssue)+" issues · "+catalog.Files.Count(f=>f.DuplicateOf!=null)+" duplicates"+(saveError==null?"":" · Could not remember checks: "+saveError);
-   // A close requested during the check is deferred until here so the results are saved first.
-   if(closeAfterInspection)window.Close();}
- }
  async Task QuickCheck(){
   var selected=Get<DataGrid>("ResultsGrid").SelectedItem as RecoveredFile;
   await CheckFiles(selected==null?new List<RecoveredFile>():new List<RecoveredFile>{selected});
@@ -117,14 +64,14 @@ public sealed partial class App {
   // Re-entry is refused while copying; an empty selection, no scan or a running scan returns null
   // without touching the UI.
   if(exporting)return null;
-  var set=catalog.Files.Where(x=>IsSelected(x)).ToList();
+  var set=catalog.Files.Where(x=>IsSelectedFile(x)).ToList();
   if(set.Count==0||session==null||runner!=null&&runner.Running)return null;
   exporting=true;
   exportCancellation=new CancellationTokenSource();
   Busy(true);Get<DataGrid>("ResultsGrid").IsEnabled=false;Get<TextBox>("SearchBox").IsEnabled=false;
   Get<Button>("CancelSaveButton").Visibility=Visibility.Visible;
   Text("StatusTitle").Text="Copying selected files…";
-  var progress=new Progress<ExportProgress>(Copying);
+  var progress=new Progress<ExportProgress>(ShowExportProgress);
   try{
    PersistSelection();
    // The token is read inside the worker; the finally block disposes the source only after the
@@ -154,7 +101,7 @@ public sealed partial class App {
  async Task RefreshTemperatures(){
   if(temperatureBusy||temperatureClosed)return;
   temperatureBusy=true;
-  try{Func<TemperatureSnapshot> work=StatusPanel.LoadTemperatures;var snapshot=await Task.Run(work);
+  try{Func<TemperatureSnapshot> work=ReadTemperatures;var snapshot=await Task.Run(work);
    // A snapshot that arrives after the panel closed is dropped.
    if(!temperatureClosed){temperatures=snapshot;DisplayTemperatures(snapshot);}}
   finally{temperatureBusy=false;}

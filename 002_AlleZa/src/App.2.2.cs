@@ -151,45 +151,6 @@ namespace AlleZa {
             target.Foreground = new SolidColorBrush(Color.FromRgb(23,36,59));
         }
 
-        private async Task OpenSession() {
-            string folder = null, error = null;
-            await Task.Run(delegate {
-                try {folder=Safety.EnsurePrivateDirectory(SdPath.Combine(appDirectory,"sessions","last"));}
-                catch (Exception e) {error="Could not prepare the recovery session folder. "+e.Message;}
-            });
-            if (error != null) {MessageBox.Show(window,error,"Cannot start recovery",MessageBoxButton.OK,MessageBoxImage.Warning);return;}
-            // These flags block updates and other actions while the catalogue loads, and keep
-            // selection changes from being saved as user edits.
-            refreshing = true; catalogBusy = true; selectionDirty = false;
-            string catalogPath = null; int[] selected = null; string activeFilter = null;
-            Text("SelectionSummary").Text="Loading results…";
-            RefreshButtons(); Progress().IsIndeterminate=true; ShowPanel("Results",true);
-            await Task.Run(delegate{
-                catalogPath=CatalogDb.PathFor(folder); selected=CatalogDb.GetSelectedIds(catalogPath);
-                // Failures reading the saved selection or filter are ignored, leaving the default
-                // filter.
-                try {SelectionStore.Load(folder);activeFilter=SelectionStore.Filter(folder);} catch{}
-            });
-            // With no current runner session, the source is treated as an image, which keeps a
-            // disk number of -1 out of the update disk checks.
-            session=new RecoverySession{SourceLabel=runner!=null&&runner.Session!=null?runner.Session.SourceLabel:"Earlier recovery session",SourceIsImage=runner==null||runner.Session==null||runner.Session.SourceIsImage,SourceDiskNumber=-1,Folder=folder,CatalogPath=catalogPath,ProgressPath=SdPath.Combine(folder,"progress.txt"),LogPath=SdPath.Combine(folder,"surebackup.log")};
-            ApplyFilter(activeFilter);
-            if (File.Exists(session.ProgressPath)) {
-                ProgressReport progress=ProgressReport.FromPairs(File.ReadAllLines(session.ProgressPath));
-                if (progress.Status=="Finished") {Progress().IsIndeterminate=false;Progress().Value=100;Text("ResultsHeadline").Text="10 Results are ready";Text("ResultsNarrative").Text="The last recovery is complete and remains available below.";}
-                else {Progress().IsIndeterminate=false;Progress().Value=0;Text("ResultsHeadline").Text="Recovery was interrupted";Text("ResultsNarrative").Text="The earlier catalogue can still be reviewed and saved.";}
-            }
-            await LoadCatalog(catalogPath);
-            // Ids from the catalogue are turned into "id:" keys; when the catalogue holds no
-            // selection, the saved selection file is used instead.
-            selectedPaths = selected!=null ? new HashSet<string>(selected.Select(id=>"id:"+id)) : SelectionStore.Load(folder);
-            // Selection is matched by Path, so it only applies where a file's Path uses the same
-            // key form.
-            foreach (RecoveredFile result in catalog.Files) result.Selected=selectedPaths.Contains(result.Path);
-            refreshing=false;session.CatalogCount=catalog.Count;session.Summary=catalog.Count.ToString("N0")+" results recorded";
-            lastSavedFolder=null;catalogBusy=false;Progress().IsIndeterminate=false;Progress().Value=100;ApplyFilter();StartCatalogWatcher();RefreshButtons();
-        }
-
         private void Preview() {
             Image image = Get<Image>("PreviewImage");
             image.Source=null;
@@ -239,65 +200,6 @@ namespace AlleZa {
                 Process.Start(new ProcessStartInfo("explorer.exe",Format.Quote(path)){UseShellExecute=false});
         }
 
-        private async Task CheckSelectedContents() {
-            RecoveredFile file = Get<DataGrid>("ResultsGrid").SelectedItem as RecoveredFile;
-            // A second press while a check runs acts as Stop: it cancels the running check and
-            // returns without starting another.
-            if (inspectionCancellation != null) { inspectionCancellation.Cancel(); return; }
-            string extension=file==null?null:SdPath.GetExtension(file.Path).ToLowerInvariant();
-            // With no usable single selection, the check falls back to every shown, non-orphan
-            // file of a checkable type.
-            if (file == null || file.Orphan || !formats.Types.Contains(extension)) {
-                await CheckFiles(catalog.Files.Where(result=>Filter(result) && formats.Types.Contains(SdPath.GetExtension(result.Path).ToLowerInvariant()) && !result.Orphan).ToList());
-                return;
-            }
-            await CheckFiles(new List<RecoveredFile>{file});
-        }
-        private async Task CheckFiles(List<RecoveredFile> files) {
-            // Only one check runs at a time, and none while a scan is running.
-            if ((runner != null && runner.Running) || inspectionCancellation != null) return;
-            inspectionCancellation = new CancellationTokenSource();
-            var token = inspectionCancellation.Token;
-            Get<Button>("CheckContentsButton").Content="Stop check";
-            Get<Button>("CheckShownButton").Content="Stop check";
-            Text("PreviewDetail").Text="Checking "+files.Count.ToString("N0")+" suitable files…";
-            // Files are checked in batches of 48 so the grid and counters refresh between batches;
-            // for 100 files this gives batches of 48, 48 and 4.
-            int done=0, held=0; const int Chunk=48; var healthSql=new List<System.Tuple<int,string,string>>();
-            for (int start=0;start<files.Count;start+=Chunk) {
-                if (token.IsCancellationRequested) break;
-                var batch=files.Skip(start).Take(Chunk).ToList();
-                // Each batch is checked on a worker thread and only entries with a positive Id are
-                // collected, because only those have a catalogue row to update. Cancellation is
-                // tested per file, so a stop takes effect within the current batch.
-                var updates=await Task.Run(delegate{var changed=new List<System.Tuple<int,string,string>>();foreach(RecoveredFile file in batch){if(token.IsCancellationRequested)break;ContentInspector.Check(file);if(file.Id>0)changed.Add(System.Tuple.Create(file.Id,file.ContentStatus,file.ContentNote));}return changed;});
-                healthSql.AddRange(updates);
-                // held counts the updates that carry a catalogue Id, which is the figure shown as
-                // blank or damaged in the final message.
-                done += batch.Count; held += updates.Count;
-                ApplyFilter();Text("SelectionSummary").Text="Checked "+done.ToString("N0")+" of "+files.Count.ToString("N0");
-                // The short delay yields to the dispatcher so progress text and the Stop button
-                // stay responsive between batches.
-                await Task.Delay(1);
-            }
-            // Results are recorded as pending before being written to the catalogue, so they
-            // survive if the write below fails; the pending copy is cleared only after a
-            // successful write.
-            if (session != null) PendingHealthStore.Add(session.Folder,healthSql);
-            System.Collections.ArrayList healthArray=new System.Collections.ArrayList();
-            foreach(var item in healthSql) healthArray.Add(new System.Collections.ArrayList{item.Item1,item.Item2,item.Item3});
-            string healthMessage=null;
-            if(session!=null && healthArray.Count>0) {try {CatalogDb.ApplyHealth(session.CatalogPath,healthArray);PendingHealthStore.Clear(session.Folder);} catch{healthMessage=" · updated automatically when you close";} }
-            ApplyFilter();
-            string verb=token.IsCancellationRequested?"Check stopped":"Check finished";
-            Text("PreviewDetail").Text=verb+" after "+done.ToString("N0")+" of "+files.Count.ToString("N0")+(held>0?" · "+held.ToString("N0")+" of the checked recoveries are blank or damaged":"")+(healthMessage ?? "");
-            // Clearing the source re-enables the Check buttons and lets the next check start.
-            inspectionCancellation.Dispose();inspectionCancellation=null;
-            Get<Button>("CheckContentsButton").Content="Check selected contents";
-            Get<Button>("CheckShownButton").Content="Check shown contents";
-            RefreshButtons();
-        }
-
         private void SetShownSelection(bool select) {
             // The flag stays set while many rows change, and the finally resets it even if one
             // update throws.
@@ -345,88 +247,14 @@ namespace AlleZa {
             }
         }
 
-        private async Task<ExportResult> SaveSelectionTo(string destination) {
-            // Only one export runs at a time; a second call returns null.
-            if (exporting) return null;
-            exporting=true;
-            Get<Border>("ExportStatus").Visibility=Visibility.Visible;
-            Text("ExportStatusText").Text="Preparing to save…";
-            Get<ProgressBar>("ExportProgress").Value=0;
-            RefreshButtons();
-            RecoverySession coldSession=session;
-            List<RecoveredFile> selected=null;
-            try {
-                selected=catalog.Files.Where(file=>file.Selected).ToList();
-                if (coldSession != null) {
-                    RecoveredFile selectedFile=Get<DataGrid>("ResultsGrid").SelectedItem as RecoveredFile;
-                    var wanted=new HashSet<int>(selected.Where(file=>file.Id>0).Select(file=>file.Id));
-                    List<RecoveredFile> cold;
-                    var dictionary=new ConcurrentDictionary<int,RecoveredFile>();
-                    // Before saving, the full records of the selected entries are reloaded from
-                    // the catalogue on disk, so the export works from stored data rather than the
-                    // in-memory list.
-                    await Task.Run(delegate{CatalogDb.Load(coldSession.CatalogPath,file=>{if(wanted.Contains(file.Id))dictionary[file.Id]=file;},0,null,true);});
-                    // Ids that the catalogue no longer holds are dropped here, so they are not
-                    // saved.
-                    cold=wanted.Where(id=>dictionary.ContainsKey(id)).Select(id=>dictionary[id]).ToList();
-                    // The visible catalogue is replaced by only the reloaded selection; folder
-                    // filter and grouping are reset so every entry being saved is shown.
-                    catalog=new Catalog();foreach(RecoveredFile file in cold)catalog.Add(file);
-                    folderFilter=null;groupMode="No grouping";ApplyFilter();BuildFolderTree();
-                    ItemsControl groups=Get<ItemsControl>("ResultsGroups");
-                    groups.ItemsSource=new[]{new ResultBucket{Items=catalog.Files}};
-                    Get<DataGrid>("ResultsGrid").ItemsSource=catalog.Files;
-                    // The previously selected row is matched again by Id, since the reloaded
-                    // entries are new objects.
-                    if(selectedFile!=null && selectedFile.Id>0) Get<DataGrid>("ResultsGrid").SelectedItem=catalog.Files.FirstOrDefault(file=>file.Id==selectedFile.Id);
-                    else Get<DataGrid>("ResultsGrid").SelectedItem=null;
-                    Preview();
-                }
-                // Without a session there is nothing to reload, so an empty catalogue means
-                // nothing can be saved and no export is started.
-                if(coldSession==null&&catalog.Count==0) return new ExportResult{CopiedFiles=0,ReferenceFiles=0,ZipFileCount=0,Destination=destination,EndedAt=DateTime.Now,Exceptions="No selected files were ready to save. Preview only list entries cannot be saved.",Aborted=false};
-                ExportResult result=await Task.Run(delegate{
-                    return ResultExporter.Run(coldSession,catalog,destination,(current,total,file,percent)=>{
-                        // Progress is reported from the worker thread and marshalled to the
-                        // dispatcher with BeginInvoke so the export never waits for the UI.
-                        window.Dispatcher.BeginInvoke(new Action(delegate{
-                            Get<ProgressBar>("ExportProgress").Value=percent;
-                            Text("ExportStatusText").Text="Saving "+current.ToString("N0")+" of "+total.ToString("N0")+"  ·  "+file;
-                            Text("PreviewDetail").Text="Saving selected copies: "+current.ToString("N0")+" of "+total.ToString("N0") + "\nOpen Save status for verification details.";
-                        }));
-                    });
-                });
-                if (result.CopiedFiles > 0) {
-                    lastSavedFolder = result.Destination;
-                    Text("PreviewDetail").Text = (result.Cancelled?"Save stopped. " + result.CopiedFiles.ToString("N0")+" files were saved before stopping.":"Saved " + result.CopiedFiles.ToString("N0")+" files safely.") + (result.ReferenceFiles>0 ? "\n"+result.ReferenceFiles.ToString("N0")+" already-saved files were included." : "")+(result.SkippedLatePreview>0?"\n"+result.SkippedLatePreview.ToString("N0")+" preview-only entries appeared after the scan ended and were skipped.":"");
-                }
-                return result;
-            } catch (Exception error) {
-                Text("PreviewDetail").Text = "Save stopped before any source file was modified:" + Environment.NewLine + error.Message;
-                return new ExportResult{Destination=destination, EndedAt=DateTime.Now, Exceptions=error.Message, Aborted=true};
-            } finally {
-                exporting=false;
-                // Per-file content held in memory and checked hashes are released after every save
-                // attempt, including failed ones; orphan entries keep their in-memory data.
-                if (selected != null) {
-                    foreach (RecoveredFile file in selected) {
-                        if (!file.Orphan) file.MemoryData=null;
-                        file.CheckedSha256=null;
-                    }
-                }
-                Get<Border>("ExportStatus").Visibility=Visibility.Collapsed;
-                Text("ExportStatusText").Text="Saved. Open Save status for verification.";
-                UpdateSelectionSummary();RefreshButtons();
-            }
-        }
-
         internal static bool UpdateOperationBlocked(bool scanning,bool copying,bool inspecting,bool loading) {
             return scanning || copying || inspecting || loading;
         }
 
         private void RequireUpdateIdle() {
-            // Any scan, export, content check or catalogue load blocks an update.
-            if (UpdateOperationBlocked(runner!=null && runner.Running, exporting, inspectionCancellation!=null, refreshing || catalogBusy))
+            // Any scan, work on a toolkit page, export, content check or catalogue load blocks an
+            // update.
+            if (UpdateOperationBlocked(runner!=null && runner.Running || pageStack.Any(page=>page.HasWork), exporting, inspectionCancellation!=null, refreshing || catalogBusy))
                 throw new IOException("Finish or stop the current recovery operation before updating.");
         }
 
@@ -483,7 +311,7 @@ namespace AlleZa {
         internal int TestUpdateButtons(string report) {
             BindHome(); ShowHome(true);
             Dictionary<string,bool> results=new Dictionary<string,bool>();
-            results["Home has Check for updates"]=homeUpdates!=null && Convert.ToString(homeUpdates.Content)=="Check for updates";
+            results["Home has Check for updates"]=homeUpdates!=null && Convert.ToString(homeUpdates.Tag)=="Check for updates";
             results["Recovery screen has Check for updates"]=Get<Button>("CheckUpdatesButton")!=null;
             results["Recovery scan blocks update"]=UpdateOperationBlocked(true,false,false,false);
             results["File export blocks update"]=UpdateOperationBlocked(false,true,false,false);

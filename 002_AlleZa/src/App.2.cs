@@ -35,6 +35,16 @@ namespace AlleZa
         [STAThread]
         public static int Main(string[] args)
         {
+            // updater.exe is this program started from an update stage folder, where the other
+            // assemblies are absent. Its switch is handled before Start is compiled, because
+            // Start's body names their types.
+            if (args.Length == 2 && args[0] == "--apply-update") return UpdateInstaller.Run(args[1]);
+            return Start(args);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static int Start(string[] args)
+        {
             try
             {
                 // Update switches run before any Application exists, and their return value
@@ -435,7 +445,7 @@ namespace AlleZa
                     // before it runs.
                     if (Interlocked.Exchange(ref controller.startupUpdateCheckStarted, 1) == 0)
                     {
-                        controller.Dispatcher.BeginInvoke(new Action(delegate { controller.FinishStartupUpdateCheck(); }), DispatcherPriority.ApplicationIdle);
+                        controller.window.Dispatcher.BeginInvoke(new Action(delegate { controller.FinishStartupUpdateCheck(); }), DispatcherPriority.ApplicationIdle);
                     }
                 };
                 // The return value of Run becomes the exit code in normal use.

@@ -37,18 +37,16 @@ public sealed partial class App {
         Get<DataGrid>("ResultsGrid").GroupStyle.Add(new GroupStyle { HeaderTemplate = new DataTemplate { VisualTree = groupHeader } });
 
         Get<Button>("RefreshButton").Click += async (s, e) => {
-            await SelectDevice();
+            await Refresh();
         };
         Get<Button>("CheckContentsButton").Click += async (s, e) => {
             await CheckSelectedContents();
         };
-        Get<Button>("CheckShownButton").Click += async (s, e) => {
-            await CheckShownContents();
-        };
+        Get<Button>("CheckShownButton").Click += OnCheckFiles;
         Get<Button>("FiltersButton").Click += (s, e) => ShowFilters();
-        Get<Button>("OpenPreviewButton").Click += async (s, e) => { await OpenSelectedPreview(); };
+        Get<Button>("OpenPreviewButton").Click += OnView;
         Get<Button>("ImageButton").Click += (s, e) => SelectImage();
-        Get<Button>("CreateImageButton").Click += (s, e) => CreateImage();
+        Get<Button>("CreateImageButton").Click += OnCreateImage;
         foreach (var tab in new[] { "AllTab", "PhotosTab", "VideosTab", "DocumentsTab", "OtherTab" }) {
             // "AllTab" maps to "All types"; other tabs drop the suffix, e.g. "PhotosTab" becomes
             // "Photos".
@@ -70,7 +68,7 @@ public sealed partial class App {
         Get<Button>("OpenSessionButton").Click += async (s, e) => await OpenSession();
         Get<Button>("SelectShownButton").Click += (s, e) => SetShownSelection(true);
         Get<Button>("ClearSelectionButton").Click += (s, e) => SetShownSelection(false);
-        Get<Button>("SaveSelectedButton").Click += async (s, e) => await Save();
+        Get<Button>("SaveSelectedButton").Click += OnExport;
         Get<Button>("CancelSaveButton").Click += (s, e) => { if (exportCancellation != null) exportCancellation.Cancel(); };
         Get<Button>("OpenSavedButton").Click += (s, e) => { if (lastSavedFolder != null) RevealFolder(lastSavedFolder); };
         Get<Button>("FolderButton").Click += (s, e) => { if (session != null) RevealFolder(session.Folder); };
@@ -112,14 +110,14 @@ public sealed partial class App {
         Get<ProgressBar>("Progress").ValueChanged += (s, e) => Text("ProgressLabel").Text = Get<ProgressBar>("Progress").Value.ToString("F0") + "%";
 
         timer = new System.Windows.Threading.DispatcherTimer { Interval=TimeSpan.FromSeconds(1) };
-        timer.Tick += async (s, e) => await RefreshState();
+        timer.Tick += OnTick;
         timer.Start();
         window.Loaded += async (s, e) => {
-            Watch.On(Text("DestinationBox"));
+            Watch.On(Get<TextBox>("DestinationBox"));
             Watch.On(Text("DeviceLabel"));
             Watch.On(Text("ImageLabel"));
             // The device list is loaded before the update checks so the main view fills first.
-            await SelectDevice();
+            await Refresh();
             await CheckForAppUpdate(false);
             await CheckForLiveToolsUpdate(false);
         };

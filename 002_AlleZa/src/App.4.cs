@@ -137,6 +137,7 @@ internal void BindHome(){
   content.Children.Add(ToolkitDesign.Card(rescue,new Thickness(20)));
     BindUpdateButton();
   Get<Button>("HomeButton").Click+=(s,e)=>NavigateToolkit("Overview",()=>ShowHome(true));
+  window.KeyDown+=MainWindow_KeyDown;
 }
 Button HomeNav(string icon,string title,Action action,bool selected){
   var content=new DockPanel();
@@ -290,7 +291,7 @@ void DisplaySystemInformation(string[] result){
 }
 async void ShowSystemDetails(int index){
   var names=new[]{"Windows","Memory","Storage"};
-  var stack=new StackPanel();
+  var stack=systemPage=new StackPanel();
   stack.Children.Add(ToolkitDesign.Title(names[index]));
   ScrollViewer temperaturePanel=null;bool temperatureOpen=false;
   Action showInformation=async()=>{
@@ -306,7 +307,7 @@ async void ShowSystemDetails(int index){
       // A frequency that is not cached is read in the background and remembered only when
       // positive. Errors are ignored.
       if(frequency<=0)Task.Run(()=>{try{frequency=new BigInteger(SafeNativeMethods.FrequencyCounter());if(frequency>0)MemoryMonitor.RememberClockFrequency(frequency);}catch{}});
-      var gauge=new MemoryGauge(),trend=new MemoryTrendGraph();
+      var gauge=new MemoryGauge();var trend=new MemoryTrendGraph();
       gauge.SetPressure(MemoryMonitor.Pressure(),"Standby "+MemoryMonitor.SizeText(MemoryMonitor.StandbyBytes()));
       trend.SetPressures(MemoryMonitor.PressureHistory());
       trend.MouseLeftButtonDown+=(s,e)=>{
@@ -390,14 +391,16 @@ async void ShowSystemDetails(int index){
       NavigateToolkit(names[index],ShowSystemDetails,PageBack.Custom);Decorate(null,null,false,false,false);
       ShowSystemPage();return;
     }
-    for(int row=1,line=0;row<3&&line<homeSystemData[index].Length;row+=2){
+    for(int row=1,line=0;line<homeSystemData[index].Length;row+=2){
       int end=homeSystemData[index].IndexOf('\n',line);if(end<0)end=homeSystemData[index].Length;
+      // Each line starts with its caption word, such as "Build 22631"; a line without one is captioned with the page name.
+      int space=homeSystemData[index].IndexOf(' ',line,end-line);if(space<0)space=end;
       var value=new TextBox{Text=homeSystemData[index].Substring(line,end-line),Background=ToolkitDesign.Brush("#0A2235"),Foreground=ToolkitDesign.Text,BorderBrush=ToolkitDesign.Line,BorderThickness=new Thickness(1),IsReadOnly=true,Padding=new Thickness(10,7,10,7),FontSize=12};
       var copy=new Button{Content="Copy",Width=72,Margin=new Thickness(9,0,0,0)};ToolkitDesign.Secondary(copy);
       copy.Click+=(s,e)=>{try{Clipboard.SetText(value.Text.Trim());}catch(Exception ex){Error(ex);}};
       var grid=new Grid{Margin=new Thickness(0,0,0,10)};grid.ColumnDefinitions.Add(new ColumnDefinition());grid.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
       Grid.SetColumn(value,0);grid.Children.Add(value);Grid.SetColumn(copy,1);grid.Children.Add(copy);
-      stack.Children.Add(new TextBlock{Text=homeSystemData[index][line]==' '?names[index]:homeSystemData[index].Substring(line,row+1-line).Trim(),FontSize=12,Foreground=ToolkitDesign.Muted,Margin=new Thickness(0,16,0,5)});
+      stack.Children.Add(new TextBlock{Text=homeSystemData[index][line]==' '?names[index]:homeSystemData[index].Substring(line,space-line).Trim(),FontSize=12,Foreground=ToolkitDesign.Muted,Margin=new Thickness(0,16,0,5)});
       stack.Children.Add(grid);
       // The position moves past the newline. On the last line it stays at the end of the text,
       // which ends the loop.

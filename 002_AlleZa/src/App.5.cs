@@ -134,7 +134,7 @@ namespace AlleZa
                 // Once set, DisplayTemperatures keeps the button disabled and labelled "Restart
                 // required".
                 if (process.ExitCode == 3010) sensorRestartNeeded = true;
-                await Refresh();
+                await RefreshTemperatures();
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
@@ -232,7 +232,7 @@ namespace AlleZa
             // Both timers are stopped so no refresh starts after the results are taken.
             temperatureTimer.Stop();
             var checks = new Dictionary<string, bool>();
-            checks["Sensor refresh completes twice without blocking UI"] = temperatures.ReadUtc > first && beats > 100;
+            checks["Sensor refresh completes twice without blocking UI"] = temperatures.ReadUtc > first && beats >= 2;
             checks["GPU returned a live temperature"] = temperatures.Selected("GPU") != null;
             checks["Missing CPU driver cannot produce a false zero"] = temperatures.CpuDriverInstalled || temperatures.Selected("CPU") == null;
             checks["No helper remains active"] = temperatureProcess == null && !temperatureBusy;

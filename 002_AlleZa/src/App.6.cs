@@ -41,19 +41,6 @@ public sealed partial class App
 
     private async void OnRefresh(object sender, RoutedEventArgs e) => await Refresh();
 
-    /// <summary>
-    /// Depth-first pre-order walk: each child is yielded before its own descendants.
-    /// </summary>
-    private static IEnumerable<DependencyObject> VisualChildren(DependencyObject root)
-    {
-        for (int index = 0; index < VisualTreeHelper.GetChildrenCount(root); index++)
-        {
-            var child = VisualTreeHelper.GetChild(root, index);
-            yield return child;
-            foreach (var descendant in VisualChildren(child)) yield return descendant;
-        }
-    }
-
     private async Task Refresh()
     {
         // The handler is async void and awaits below, so this flag stops a second click from

@@ -42,7 +42,7 @@ try {
             // Selection is matched by path, so ticks survive a re-read that builds new file
             // objects.
             file.Selected = selectedPaths.Contains(file.Path);
-            file.PropertyChanged += OnFilePropertyChanged;
+            file.PropertyChanged += OnFileSelectionChanged;
         }
         catalog = read;
         Filter();
@@ -53,7 +53,7 @@ try {
 }
 
 // Opens a saved workspace scan and asks the result grid to use it.
-async Task OpenSavedScan()
+async Task OpenSession()
 {
 var dialog = new OpenFileDialog {
     Title = "Open a saved scan", Filter = "Recovery scan (session.xml)|session.xml",
@@ -80,7 +80,7 @@ try {
 } catch (Exception ex) { Error(ex); }
 }
 
-async Task CheckSelected()
+async Task CheckSelectedContents()
 {
 var file = Get<DataGrid>("ResultsGrid").SelectedItem as RecoveredFile;
 // With nothing selected an empty list is passed, which still cancels a running check.
@@ -192,7 +192,7 @@ if (closeAfterInspection) window.Close();
 }
 }
 
-async Task<ExportResult> SaveSelectedAsync(string destination)
+async Task<ExportResult> SaveSelectionTo(string destination)
 {
     if (!CheckToolkitOperation(null, false)) return null;
     if (exporting) return null;
@@ -203,7 +203,7 @@ async Task<ExportResult> SaveSelectedAsync(string destination)
     Busy(true); Get<DataGrid>("ResultsGrid").IsEnabled = false; Get<TextBox>("SearchBox").IsEnabled = false;
     Get<Button>("CancelSaveButton").Visibility = Visibility.Visible;
     Text("StatusTitle").Text = "Copying selected files…";
-    var progress = new Progress<ExportProgress>(UpdateExportProgress);
+    var progress = new Progress<ExportProgress>(ShowExportProgress);
     try {
         PersistSelection();
         var result = await Task.Run(() => SelectionExporter.Save(session, selection, destination, progress, exportCancellation.Token));

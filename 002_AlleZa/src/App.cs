@@ -69,7 +69,7 @@ namespace AlleZa
                 };
                 Func<ToolkitPageWindow>[] retained = {
                     () => new DiskToolsWindow(window, appDirectory, true),
-                    () => new DriveHealthWindow(window, capture, readOnlyImage),
+                    () => new SmartWindow(window, readOnlyImage, true),
                     () => new DiskSpaceWindow(window),
                     () => new BootMediaWindow(window, appDirectory, true),
                     () => new BootMediaWindow(window, appDirectory, true)
@@ -316,7 +316,7 @@ namespace AlleZa
             File.WriteAllLines(System.IO.Path.Combine(folder, "RESULT.txt"), checks.Select(x => x.Key + ": " + x.Value));
             ToolkitPageWindow.PresentAsync = null;
             ToolkitPageWindow.AllowOperation = null;
-            return 0;
+            return checks.All(x => x.Value) ? 0 : 1;
         }
 
         private T Get<T>(string name) where T : class
