@@ -12,12 +12,12 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using SelsaFen;
 
-class AppleReader : SurfaceForm
+public class AppleReader : SurfaceForm
 {
     /// <summary>
     /// Optional gate checked before each reader run. When it is null, runs are always allowed.
     /// </summary>
-    internal Func<bool> OperationAllowed;
+    public Func<bool> OperationAllowed;
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, string text);
@@ -44,7 +44,7 @@ class AppleReader : SurfaceForm
     /// </summary>
     JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 16 * 1024 * 1024 };
 
-    internal bool OperationRunning { get { return busy; } }
+    public bool OperationRunning { get { return busy; } }
 
     public AppleReader()
     {

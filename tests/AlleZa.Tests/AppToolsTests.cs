@@ -88,7 +88,7 @@ namespace AlleZa.Tests
         public async Task AppPackageDownloadsInPartsAndApplyUpdateInstallsIt()
         {
             // The package's MELRORIA.exe is this build, whose version the release must name.
-            byte[] app = File.ReadAllBytes(Programs.Bin("MELRORIA.dll")), zip;
+            byte[] app = File.ReadAllBytes(Programs.Bin("MELRORIA.exe")), zip;
             using (var buffer = new MemoryStream())
             {
                 using (var archive = new ZipArchive(buffer, ZipArchiveMode.Create, true))
@@ -122,7 +122,7 @@ namespace AlleZa.Tests
         [Fact]
         public void ApplyUpdateReplacesTheAppKeepsTheBackupAndRestoresOnFailure()
         {
-            byte[] program = File.ReadAllBytes(Programs.Bin("MELRORIA.dll"));
+            byte[] program = File.ReadAllBytes(Programs.Bin("MELRORIA.exe"));
             string target = App(Encoding.UTF8.GetBytes("old app"));
             string stage = Stage(target, Sign(Release(program)), "payload.exe", program);
             Assert.Equal(0, UpdateInstaller.Run(stage, Key));
@@ -146,7 +146,7 @@ namespace AlleZa.Tests
         [Fact]
         public void UpdateCleanupKeepsOneRollbackCopyAndRemovesCompletedStages()
         {
-            string target = App(File.ReadAllBytes(Programs.Bin("MELRORIA.dll"))), folder = Path.GetDirectoryName(target);
+            string target = App(File.ReadAllBytes(Programs.Bin("MELRORIA.exe"))), folder = Path.GetDirectoryName(target);
             var copies = Enumerable.Range(0, 3).Select(i => Path.Combine(folder, "MELRORIA-update-" + Guid.NewGuid().ToString("N") + ".previous")).ToArray();
             for (int i = 0; i < 3; i++) { File.Copy(target, copies[i]); File.SetLastWriteTimeUtc(copies[i], DateTime.UtcNow.AddDays(i - 3)); }
             string stages = Programs.TempFolder(), envelope = Sign(Release(new byte[4096], UpdateTrust.Installed.ToString()));
