@@ -35,9 +35,9 @@ namespace AlleZa
         [STAThread]
         public static int Main(string[] args)
         {
-            // updater.exe is this program started from an update stage folder, where the other
-            // assemblies are absent. Its switch is handled before Start is compiled, because
-            // Start's body names their types.
+            // updater.exe is this program started from an update stage folder, where only
+            // ZALDAVO.Rescue.exe is copied beside it. Its switch is handled before Start is
+            // compiled, because Start's body names the other assemblies' types.
             if (args.Length == 2 && args[0] == "--apply-update") return UpdateInstaller.Run(args[1]);
             return Start(args);
         }

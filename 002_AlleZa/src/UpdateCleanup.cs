@@ -13,7 +13,7 @@ internal static class UpdateCleanup {
   // Files a staging folder may hold.
   static readonly string[] StageFiles = {
     "plan.json", "result.txt", "ready", "commit", "payload.exe", "payload.zip",
-    "updater.exe", "download.part", "payload.zip.part" };
+    "updater.exe", "ZALDAVO.Rescue.exe", "download.part", "payload.zip.part" };
 
   /// <summary>
   /// Removes older rollback copies but keeps the newest, refreshes recognised documents, then

@@ -75,6 +75,8 @@ namespace AlleZa
                 File.WriteAllText(Path.Combine(stage, "plan.json"), UpdateTrust.Json().Serialize(new UpdatePlan { target = target, envelope = u.Envelope }));
                 string updater = Path.Combine(stage, "updater.exe");
                 File.Copy(target, updater, true);
+                // The updater's path checks are Safety's, which ZALDAVO.Rescue.exe holds.
+                File.Copy(typeof(Safety).Assembly.Location, Path.Combine(stage, Path.GetFileName(typeof(Safety).Assembly.Location)), true);
                 cancel.ThrowIfCancellationRequested();
                 Process.Start(new ProcessStartInfo(updater, "--apply-update \"" + stage + "\"") { UseShellExecute = false, WorkingDirectory = stage }).Dispose();
             }, cancel);
