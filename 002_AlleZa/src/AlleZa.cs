@@ -21,7 +21,6 @@ using System.Windows.Shell;
 using Microsoft.Win32;
 
 namespace AlleZa {
-#if APP
 public sealed partial class App {
  async Task Recent(){
   var d=new OpenFileDialog();
@@ -114,7 +113,6 @@ public sealed partial class App {
   if(!temperatureBusy&&DateTime.UtcNow-temperatures.ReadUtc>=TimeSpan.FromSeconds(15))await RefreshTemperatures();
  }
 }
-#endif
 
 /// <summary>
 /// The signed envelope: the signature covers the payload text, which holds the release description.
