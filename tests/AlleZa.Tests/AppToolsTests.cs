@@ -254,6 +254,7 @@ namespace AlleZa.Tests
         public void TheLauncherReadsEveryBootChoiceTheBuilderWrites()
         {
             Assert.Equal(LauncherChoice.Record, BootChoice.Record);
+            Assert.Equal(LauncherChoice.PreviousRecord, BootChoice.PreviousRecord);
             string file = Path.Combine(Programs.TempFolder(), "launch.env");
             foreach (string choice in new[] { "picker", "recovery", "password", "files", "disks" })
             {

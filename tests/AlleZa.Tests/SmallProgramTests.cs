@@ -1,11 +1,8 @@
-extern alias launcher;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Xml.Serialization;
 using Xunit;
-using LauncherChoice = launcher::AlleZa.BootChoice;
 
 namespace AlleZa.Tests
 {
@@ -17,30 +14,6 @@ namespace AlleZa.Tests
             string folder = Programs.TempFolder();
             Assert.Equal(0, Programs.Run("ZALDAVO.BootLauncher.exe", "--self-test \"" + folder + "\"").Code);
             Assert.StartsWith("PASS:", File.ReadAllText(Path.Combine(folder, "RESULT.txt")));
-        }
-
-        // The launch.env block as the media builder's GRUB menu saves it.
-        static string SavedBlock(string folder, string tool)
-        {
-            string file = Path.Combine(folder, "launch.env");
-            File.WriteAllBytes(file, Encoding.ASCII.GetBytes(("# GRUB Environment Block\nzaldavo_tool=" + tool + "\n").PadRight(1024, '#')));
-            return file;
-        }
-
-        [Fact]
-        public void ReadsTheBuildersV4DiskToolsChoiceOnce()
-        {
-            Assert.Equal("UEFI USB menu: signed-menu-v4-disk-tools", LauncherChoice.Record);
-            string file = SavedBlock(Programs.TempFolder(), "disks");
-            Assert.Equal("disks", LauncherChoice.Consume(file));
-            Assert.Equal("picker", LauncherChoice.Consume(file));
-        }
-
-        [Fact]
-        public void StillReadsAV3SticksFileManagerChoice()
-        {
-            Assert.Equal("UEFI USB menu: signed-menu-v3-file-manager", LauncherChoice.PreviousRecord);
-            Assert.Equal("files", LauncherChoice.Consume(SavedBlock(Programs.TempFolder(), "files")));
         }
     }
 
