@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -79,12 +78,6 @@ namespace AlleZa.Tests
             if (failure != null) throw failure;
         }
 
-        static void Tool(string file, string arguments)
-        {
-            using (var p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
-            { p.StandardOutput.ReadToEnd(); p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
-        }
-
         [Fact]
         public void OpensAnHfsImageBrowsesAndCopiesFilesAndFoldersByteForByte()
         {
@@ -94,7 +87,7 @@ namespace AlleZa.Tests
             File.WriteAllBytes(Path.Combine(source, "top.bin"), data);
             File.WriteAllText(Path.Combine(source, "Docs", "report.txt"), "quarterly report");
             File.WriteAllBytes(Path.Combine(source, "Docs", "Sub", "deep.bin"), data.Reverse().ToArray());
-            Tool("python3", "\"" + Programs.Bin("make_hfsplus.py") + "\" \"" + source + "\" \"" + image + "\" --label Test");
+            DiskImages.Tool("python3", "\"" + Programs.Bin("make_hfsplus.py") + "\" \"" + source + "\" \"" + image + "\" --label Test");
             WithReader(() => {
                 Step("Discover", image);
                 Assert.Equal("Test · HFS+", Field<ComboBox>("volumes").SelectedItem.ToString());
@@ -123,7 +116,7 @@ namespace AlleZa.Tests
         {
             string image = Path.Combine(Programs.TempFolder(), "apfs.img");
             using (var file = File.Create(image)) file.SetLength(600L << 20);
-            Tool("mkapfs", "-L Data \"" + image + "\"");
+            DiskImages.Tool("mkapfs", "-L Data \"" + image + "\"");
             WithReader(() => {
                 Step("Discover", image);
                 Assert.Equal("Data · APFS", Field<ComboBox>("volumes").SelectedItem.ToString());
