@@ -162,7 +162,7 @@ public static class BootMedia
   // tools.
   if(!Directory.Exists(parent)||parent.Length>100)throw new IOException("Choose an existing local build folder with a path shorter than 100 characters.");
   var folderDrive=new DriveInfo(Safety.VolumeRoot(parent));if(folderDrive.DriveFormat!="NTFS"||folderDrive.AvailableFreeSpace<8L<<30)throw new IOException("The build folder needs an NTFS drive with at least 8 GiB free.");
-  foreach(var item in new[]{Path.Combine(app,"ZALDAVO.Rescue.exe"),Path.Combine(app,"ZALDAVO.BootLauncher.exe"),Path.Combine(app,@"PasswordRecovery\ZALDAVO.PasswordRecovery.exe"),Path.Combine(app,@"PasswordRecovery\offreg.dll"),Path.Combine(app,@"engine\photorec_win.exe"),Path.Combine(app,@"engine\MB.FileManager.exe")})
+  foreach(var item in new[]{Path.Combine(app,"ZALDAVO.Rescue.exe"),Path.Combine(app,"SelsaFen.dll"),Path.Combine(app,"ZALDAVO.BootLauncher.exe"),Path.Combine(app,@"PasswordRecovery\ZALDAVO.PasswordRecovery.exe"),Path.Combine(app,@"PasswordRecovery\offreg.dll"),Path.Combine(app,@"engine\photorec_win.exe"),Path.Combine(app,@"engine\MB.FileManager.exe")})
    if(!File.Exists(item))throw new IOException("Rescue components are missing. Extract the complete MELRORIA ZIP.");
   var drivers=StorageDrivers.Validate(app);
   if(includeMemtest){MemtestMedia.ValidateBundle(app);SignedBootMenu.ValidateBundle(app);SignedMemtest.Ensure(token,progress);}
@@ -194,7 +194,7 @@ public static class BootMedia
     foreach(var driver in drivers){token.ThrowIfCancellationRequested();Run(kit.Dism,"/Image:"+Format.Quote(mount)+" /Add-Driver /Driver:"+Format.Quote(driver),build.Folder,w,progress);}
     token.ThrowIfCancellationRequested();
     string app2=Path.Combine(mount,"MBDR");Directory.CreateDirectory(app2);
-    File.Copy(Path.Combine(app,"ZALDAVO.Rescue.exe"),Path.Combine(app2,"ZALDAVO.Rescue.exe"));File.Copy(Path.Combine(app,"ZALDAVO.BootLauncher.exe"),Path.Combine(app2,"ZALDAVO.BootLauncher.exe"));
+    File.Copy(Path.Combine(app,"ZALDAVO.Rescue.exe"),Path.Combine(app2,"ZALDAVO.Rescue.exe"));File.Copy(Path.Combine(app,"ZALDAVO.BootLauncher.exe"),Path.Combine(app2,"ZALDAVO.BootLauncher.exe"));File.Copy(Path.Combine(app,"SelsaFen.dll"),Path.Combine(app2,"SelsaFen.dll"));
     CopyFolder(Path.Combine(app,"PasswordRecovery"),Path.Combine(app2,"PasswordRecovery"));CopyFolder(Path.Combine(app,"engine"),Path.Combine(app2,"engine"));
     File.WriteAllText(Path.Combine(mount,@"Windows\System32\startnet.cmd"),Startup(),Encoding.ASCII);
     File.WriteAllText(Path.Combine(app2,"RESCUE-README.txt"),"MBDR Rescue uses the MBDR recovery engine. Scan to a separate NTFS/exFAT drive, then save selected files. X: is temporary RAM. BitLocker volumes need your recovery key and must be unlocked before access. Bundled storage drivers are selected automatically by Windows when hardware matches. Additional drivers can be loaded with drvload from the command prompt. No scan or repair starts automatically.\r\n",Encoding.UTF8);

@@ -23,6 +23,7 @@ namespace DalleZa {
         private BrowserPane active;
         private string[] copied = new string[0];
         private CancellationTokenSource job;
+        private bool closing;
 
         public FileManagerForm() {
             Text = "MB File Manager"; ClientSize = new Size(1200, 720); MinimumSize = new Size(900, 480); StartPosition = FormStartPosition.CenterScreen;
@@ -48,8 +49,8 @@ namespace DalleZa {
             copy.Click += (s, e) => Copy();
             paste.Click += (s, e) => Paste();
             cancel.Click += (s, e) => job?.Cancel();
-            // Closing waits for a running copy to stop, so no partial file is left behind.
-            FormClosing += (s, e) => { if (job != null) { job.Cancel(); e.Cancel = true; } };
+            // Closing during a copy waits for it to stop, so no partial file is left behind, then closes.
+            FormClosing += (s, e) => { if (job != null) { closing = true; job.Cancel(); e.Cancel = true; } };
             SetActive(left);
             Shown += async (s, e) => {
                 var drive = DriveInfo.GetDrives().FirstOrDefault();
@@ -85,7 +86,7 @@ namespace DalleZa {
                 if (result.Details.Count > 0) MessageBox.Show(this, string.Join(Environment.NewLine, result.Details.Take(20)), result.ToString());
             }
             catch (Exception ex) { Say("Cannot copy: " + ex.Message); }
-            finally { job.Dispose(); job = null; cancel.Enabled = false; progress.Visible = false; }
+            finally { job.Dispose(); job = null; cancel.Enabled = false; progress.Visible = false; if (closing) Close(); }
         }
 
         /// <summary>Asks about one existing file; closing the prompt cancels the copy.</summary>

@@ -72,8 +72,9 @@ static class BootLauncher{
   // volume enumeration fails.
   if(handle!=new IntPtr(-1)){try{do{result.Add(name.ToString());name.Clear();}while(result.Count<1024&&FindNextVolume(handle,name,1024));}finally{FindVolumeClose(handle);}}
   // Elsewhere every mount point stands for a volume, as FindFirstVolume also lists volumes without a
-  // drive letter (Mono's DriveInfo leaves memory file systems out).
-  else if(File.Exists("/proc/mounts"))foreach(string line in File.ReadAllLines("/proc/mounts")){string point=line.Split(' ')[1];if(!result.Contains(point))result.Add(point);}
+  // drive letter (Mono's DriveInfo leaves memory file systems out). The kernel writes a space in a
+  // mount point as \040, and the other escapes the same way.
+  else if(File.Exists("/proc/mounts"))foreach(string line in File.ReadAllLines("/proc/mounts")){string point=System.Text.RegularExpressions.Regex.Replace(line.Split(' ')[1],@"\\([0-7]{3})",m=>((char)Convert.ToInt32(m.Groups[1].Value,8)).ToString());if(!result.Contains(point))result.Add(point);}
   else foreach(DriveInfo drive in DriveInfo.GetDrives())result.Add(drive.RootDirectory.FullName);
   return result;
  }

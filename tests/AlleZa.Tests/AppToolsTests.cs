@@ -84,6 +84,9 @@ namespace AlleZa.Tests
             }
         }
 
+        // The files this build puts beside MELRORIA.exe, which the App loads or starts.
+        static readonly string[] Beside = { "ZALDAVO.BootLauncher.exe", "SelsaFen.dll", "MB.AppleReader.exe", "AlleZa.SensorProbe.exe", "LibreHardwareMonitorLib.dll" };
+
         [Fact]
         public async Task AppPackageDownloadsInPartsAndApplyUpdateInstallsIt()
         {
@@ -92,7 +95,7 @@ namespace AlleZa.Tests
             using (var buffer = new MemoryStream())
             {
                 using (var archive = new ZipArchive(buffer, ZipArchiveMode.Create, true))
-                    foreach (var entry in new[] { ("MELRORIA.exe", app), ("ZALDAVO.BootLauncher.exe", File.ReadAllBytes(Programs.Bin("ZALDAVO.BootLauncher.exe"))) })
+                    foreach (var entry in new[] { ("MELRORIA.exe", app) }.Concat(Beside.Select(n => (n, File.ReadAllBytes(Programs.Bin(n))))))
                         using (var stream = archive.CreateEntry(entry.Item1).Open()) stream.Write(entry.Item2, 0, entry.Item2.Length);
                 zip = buffer.ToArray();
             }
@@ -115,8 +118,10 @@ namespace AlleZa.Tests
             Assert.Equal(0, UpdateInstaller.Run(stage, Key));
             Assert.StartsWith("Updated to " + version + ". Previous app: ", File.ReadAllText(Path.Combine(stage, "result.txt")));
             Assert.Equal(app, File.ReadAllBytes(target));
-            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(target), "ZALDAVO.BootLauncher.exe")));
+            Assert.All(Beside, n => Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(target), n))));
             Directory.Delete(stage, true);
+            // Any other top-level name is still refused.
+            Assert.False(PackageUpdate.Allowed("MB.FileManager.exe"));
         }
 
         [Fact]

@@ -103,6 +103,31 @@ namespace AlleZa.Tests
             Assert.Empty(Directory.GetFiles(destination, "*.partial", SearchOption.AllDirectories));
         }
 
+        static void Pump(Func<bool> done) { var end = DateTime.UtcNow.AddSeconds(30); while (!done() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(5); } }
+
+        static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
+
+        [Fact]
+        public void ClosingTheWindowDuringACopyClosesItOnceTheCopyHasStopped()
+        {
+            string source = Programs.TempFolder(), destination = Programs.TempFolder();
+            using (var f = File.Create(Path.Combine(source, "big.bin"))) f.SetLength(1L << 30);
+            var form = new FileManagerForm();
+            form.Show();
+            var left = Descendants(form).OfType<BrowserPane>().First();
+            Func<string, Button> button = text => Descendants(form).OfType<Button>().Single(b => b.Text == text);
+            Pump(() => Descendants(form).OfType<BrowserPane>().All(p => p.Folder != null));
+            var open = left.Open(source); Pump(() => open.IsCompleted);
+            left.Files.Items[0].Selected = true; button("Copy").PerformClick();
+            open = left.Open(destination); Pump(() => open.IsCompleted);
+            button("Paste").PerformClick();
+            form.Close();
+            Assert.False(form.IsDisposed);
+            Pump(() => form.IsDisposed);
+            Assert.True(form.IsDisposed);
+            Assert.Empty(Directory.GetFiles(destination, "*", SearchOption.AllDirectories));
+        }
+
         [Fact]
         public void PaneListsAFolderFoldersFirstWithLinksMarked()
         {
