@@ -106,7 +106,7 @@ public sealed partial class App {
   finally{temperatureBusy=false;}
  }
  async void ViewTick(object s,EventArgs e){
-  if(home.Visibility!=Visibility.Visible)return;
+  if(home.Visibility!=Visibility.Visible&&temperatureCopy?.IsVisible!=true)return;
   DisplayTemperatures(temperatures);
   // Temperatures are reread at most every 15 seconds; in between the tick only redraws the last
   // snapshot.

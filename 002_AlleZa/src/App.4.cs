@@ -86,7 +86,7 @@ internal void BindHome(){
   navigation.Children.Add(new ScrollViewer{Content=navigationContent,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled});
   overviewNav=HomeNav("grid","Overview",()=>{if(CanSwitchTools()){ShowHome(true);}},true);
   navigationContent.Children.Add(overviewNav);
-  recoveryNav=HomeNav("recover","Data Recovery",()=>{if(CanSwitchTools())ShowHome(false);},false);
+  recoveryNav=HomeNav("recover","Data Recovery",()=>{if(!ActivateToolkitTool("Data Recovery")&&CanSwitchTools())ShowHome(false);},false);
   navigationContent.Children.Add(recoveryNav);
   navigationContent.Children.Add(HomeNav("disk","Disk Tools",OpenDiskTools,false));
   navigationContent.Children.Add(HomeNav("pulse","Drive Health",OpenDriveHealth,false));
@@ -117,7 +117,7 @@ internal void BindHome(){
   grid.RowDefinitions.Add(new RowDefinition());
   grid.RowDefinitions.Add(new RowDefinition{Height=new GridLength(14)});
   grid.RowDefinitions.Add(new RowDefinition());
-  grid.Children.Add(HomeCard("recover","Data Recovery","Find deleted files and recover them to a safe workspace.","Recover files, preview results, browse folders and copy your selection.","Open data recovery",()=>{if(CanSwitchTools())ShowHome(false);}));
+  grid.Children.Add(HomeCard("recover","Data Recovery","Find deleted files and recover them to a safe workspace.","Recover files, preview results, browse folders and copy your selection.","Open data recovery",()=>{if(!ActivateToolkitTool("Data Recovery")&&CanSwitchTools())ShowHome(false);}));
   var disk=HomeCard("disk","Disk Tools","Read-test a drive, inspect its health or check its filesystem.","Quick or full scans, SMART, imaging and Windows filesystem checks.","Open disk tools",OpenDiskTools);
   Grid.SetColumn(disk,2);grid.Children.Add(disk);
   var space=HomeCard("chart","Disk Space Explorer","See which folders and files are using your storage.","Folder sizes, largest files and Windows Explorer shortcuts.","Open space explorer",async()=>{await Go(true);ShowSpace();});
@@ -168,7 +168,7 @@ void CreateDesktopShortcut(){
 }
 async void ShowToolkitAbout(){
     // The previous tool page is cleared before the files are read on a worker thread.
-    toolPageHost.Child=null;toolPageHost.Visibility=Visibility.Collapsed;
+    LeaveSystemPage();toolPageHost.Child=null;toolPageHost.Visibility=Visibility.Collapsed;
     var info=new Dictionary<string,string>();
     // This check runs on the UI thread and decides whether the Licences button is added.
     bool notices=File.Exists(Path.Combine(Paths.Engine,"THIRD_PARTY_NOTICES.txt"));

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Threading;
 
 namespace AlleZa
@@ -12,21 +13,24 @@ namespace AlleZa
     public sealed partial class App
     {
         Button sensorSetupButton;
+        // The latest bound card; ViewTick also reads while it shows.
+        StackPanel temperatureCopy;
         bool sensorInstalling, sensorRestartNeeded;
         string sensorSetupMessage;
 
         /// <summary>
-        /// The card shows the latest snapshot; later readings go to the card built last.
+        /// The card shows the latest snapshot. The first card built, the overview's, takes each
+        /// reading; a later one, such as the Windows page's Temperatures panel, is bound to it.
         /// </summary>
         Border BuildTemperatures()
         {
             var stack = new StackPanel();
             var header = new DockPanel();
-            sensorSetupButton = new Button { Content = "Enable sensors", Padding = new Thickness(12, 5, 12, 5) };
-            ToolkitDesign.Secondary(sensorSetupButton);
-            sensorSetupButton.Click += SensorButtonClick;
-            DockPanel.SetDock(sensorSetupButton, Dock.Right);
-            header.Children.Add(sensorSetupButton);
+            var button = new Button { Content = "Enable sensors", Padding = new Thickness(12, 5, 12, 5) };
+            ToolkitDesign.Secondary(button);
+            button.Click += SensorButtonClick;
+            DockPanel.SetDock(button, Dock.Right);
+            header.Children.Add(button);
             header.Children.Add(new TextBlock { Text = "TEMPERATURES", FontSize = 10, Foreground = ToolkitDesign.Muted, VerticalAlignment = VerticalAlignment.Center });
             stack.Children.Add(header);
             var readings = new UniformGrid { Columns = 2, Margin = new Thickness(0, 12, 0, 0) };
@@ -42,11 +46,23 @@ namespace AlleZa
                 readings.Children.Add(column);
                 return value;
             }
-            cpuTemperature = Reading("CPU", out cpuSensor);
-            gpuTemperature = Reading("GPU", out gpuSensor);
-            sensorTime = new TextBlock { FontSize = 10, Foreground = ToolkitDesign.Muted, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0) };
-            stack.Children.Add(sensorTime);
-            DisplayTemperatures(temperatures);
+            TextBlock cpu = Reading("CPU", out TextBlock cpuDetail), gpu = Reading("GPU", out TextBlock gpuDetail);
+            var time = new TextBlock { FontSize = 10, Foreground = ToolkitDesign.Muted, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0) };
+            stack.Children.Add(time);
+            if (cpuTemperature == null)
+            {
+                cpuTemperature = cpu; gpuTemperature = gpu; cpuSensor = cpuDetail; gpuSensor = gpuDetail; sensorTime = time; sensorSetupButton = button;
+                DisplayTemperatures(temperatures);
+            }
+            else
+            {
+                foreach (var (copy, first) in new[] { (cpu, cpuTemperature), (gpu, gpuTemperature), (cpuDetail, cpuSensor), (gpuDetail, gpuSensor), (time, sensorTime) })
+                    foreach (DependencyProperty property in new[] { TextBlock.TextProperty, TextBlock.ForegroundProperty, FrameworkElement.ToolTipProperty })
+                        copy.SetBinding(property, new Binding(property.Name) { Source = first, Mode = BindingMode.OneWay });
+                foreach (DependencyProperty property in new[] { ContentControl.ContentProperty, UIElement.IsEnabledProperty, FrameworkElement.ToolTipProperty })
+                    button.SetBinding(property, new Binding(property.Name) { Source = sensorSetupButton, Mode = BindingMode.OneWay });
+                temperatureCopy = stack;
+            }
             Border card = ToolkitDesign.Card(stack, new Thickness(16, 15, 16, 15));
             card.Margin = new Thickness(0, 14, 0, 0);
             return card;
@@ -54,7 +70,7 @@ namespace AlleZa
 
         /// <summary>
         /// The card's tick runs each second, so a reading dims once it is stale; ViewTick reads
-        /// the sensors again every 15 seconds while the overview shows.
+        /// the sensors again every 15 seconds while a card shows.
         /// </summary>
         void StartTemperatures()
         {

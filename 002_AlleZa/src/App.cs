@@ -94,6 +94,7 @@ namespace AlleZa
                         menu.Items.Add("Review menu");
                         menu.IsOpen = true;
                         page.Activate();
+                        page.Close();
                     }, DispatcherPriority.Background);
                     page.ShowDialog();
                     // The check passes only if Loaded and Closed each fired exactly once and no
@@ -143,6 +144,7 @@ namespace AlleZa
                     GotoWindow.SetWindowRect.SetValue<Rect>("Disk Toolz", new Rect());
                     GotoWindow.SetWindowRect.SetValue<Rect>("Disk Tools", new Rect(0, 0, 320000, 240000));
                     CreateCompatibilityReport("AlleZa-native-test-report");
+                    CloseToolkitPages();
                 }, DispatcherPriority.Background);
                 OpenAppleReader();
                 WaitForToolkitPages();
