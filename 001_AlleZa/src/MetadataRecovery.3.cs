@@ -97,7 +97,7 @@ namespace AlleZa
                     bool compressed = (attributeFlags & 0xff) == 1;
                     // Only the compression bits and the sparse flag are accepted; encrypted or
                     // other flagged data is marked unsupported.
-                    if ((attributeFlags & ~0x8000) != 0) unsupported = true;
+                    if ((attributeFlags & ~0x8001) != 0) unsupported = true;
                     if (b[off + 8] == 0)
                     {
                         if (compressed) unsupported = true;
@@ -422,6 +422,30 @@ namespace AlleZa
             return output;
         }
 
+        /// <summary>
+        /// Off Windows there is no ntdll, so one chunk that LzntChunkLength has already checked is
+        /// decoded here, with the same result and status as RtlDecompressBuffer.
+        /// </summary>
+        private static int LzntDecode(byte[] chunk, byte[] destination, out uint actual)
+        {
+            int i = 2, output = 0;
+            if ((chunk[1] & 0x80) == 0) { Buffer.BlockCopy(chunk, 2, destination, 0, chunk.Length - 2); actual = (uint)(chunk.Length - 2); return 0; }
+            while (i < chunk.Length)
+            {
+                int flags = chunk[i++];
+                for (int bit = 0; bit < 8 && i < chunk.Length; bit++)
+                {
+                    if ((flags & (1 << bit)) == 0) { destination[output++] = chunk[i++]; continue; }
+                    int token = chunk[i] | (chunk[i + 1] << 8), shift = 12; i += 2;
+                    for (int n = output - 1; n >= 0x10; n >>= 1) shift--;
+                    int back = (token >> shift) + 1, count = (token & ((1 << shift) - 1)) + 3;
+                    for (int k = 0; k < count; k++, output++) destination[output] = destination[output - back];
+                }
+            }
+            actual = (uint)output;
+            return 0;
+        }
+
         private static byte[] DecodeLzntUnit(byte[] input, int count, int unitBytes, int needed)
         {
             var output = new byte[unitBytes]; int a = 0, produced = 0;
@@ -446,7 +470,7 @@ namespace AlleZa
                 uint actual;
                 // Decompresses one chunk at a time so each result can be matched to the length
                 // worked out independently.
-                int status = RtlDecompressBuffer(2, destination, 4096, chunk, (uint)chunk.Length, out actual);
+                int status = Environment.OSVersion.Platform == PlatformID.Unix ? LzntDecode(chunk, destination, out actual) : RtlDecompressBuffer(2, destination, 4096, chunk, (uint)chunk.Length, out actual);
                 if (status < 0 || actual == 0 || actual != (uint)expected || actual > 4096 || actual > unitBytes - produced)
                     throw new InvalidDataException("Damaged LZNT1 data.");
                 Buffer.BlockCopy(destination, 0, output, produced, (int)actual);
