@@ -9,6 +9,7 @@ using System.Windows.Media;
 namespace AlleZa {
  public sealed partial class App {
   bool exporting;
+  System.Threading.Tasks.Task catalogRead;
   /// <summary>
   /// Children sort case-insensitively, so names that differ only in case share one branch.
   /// </summary>
@@ -41,7 +42,7 @@ namespace AlleZa {
   /// When the scan is running, the catalog is reread only on every third tick to limit disk reads.
   /// Once the scan stops, it is read once more so the final results are shown.
   /// </summary>
-  async System.Threading.Tasks.Task Tick(){PersistSelection();if(runner!=null&&runner.Running){if(runner.Poll()){Busy(false);Get<ProgressBar>("Progress").IsIndeterminate=false;Get<ProgressBar>("Progress").Value=session.Status=="Completed"?100:runner.Percent??0;Text("StatusTitle").Text=session.Status=="Completed"?"Scan finished · files are in your workspace":session.Status;Text("StatusDetail").Text=session.Message;Text("ProgressLabel").Text=session.Status=="Completed"?"100%":"STOPPED";await ReadCatalog();Preview();}else{ShowScanProgress(runner.Progress);if(++ticks%3==0)await ReadCatalog();}}}
+  async System.Threading.Tasks.Task Tick(){PersistSelection();if(runner!=null&&runner.Running){if(runner.Poll()){Busy(false);Get<ProgressBar>("Progress").IsIndeterminate=false;Get<ProgressBar>("Progress").Value=session.Status=="Completed"?100:runner.Percent??0;Text("StatusTitle").Text=session.Status=="Completed"?"Scan finished · files are in your workspace":session.Status;Text("StatusDetail").Text=session.Message;Text("ProgressLabel").Text=session.Status=="Completed"?"100%":"STOPPED";if(catalogRead!=null)await catalogRead;await ReadCatalog();Preview();}else{ShowScanProgress(runner.Progress);if(++ticks%3==0){catalogRead=ReadCatalog();await catalogRead;}}}}
   /// <summary>
   /// The session folder is captured before the background read, and the result is discarded if the
   /// session changed meanwhile, so an old workspace's files never replace the current list.
