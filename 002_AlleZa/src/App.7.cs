@@ -49,7 +49,11 @@ try {
         var elapsed = running ? "  ·  " + (DateTime.Now - started).ToString("hh\\:mm\\:ss") + " elapsed" : "";
         Text("Stats").Text = catalog.Count.ToString("N0") + " files found  ·  " + Format.Bytes(catalog.Bytes) + " in scan workspace" + elapsed;
     } catch (Exception ex) { Text("ListHint").Text = "Could not read results: " + ex.Message; }
-} finally { catalogBusy = false; }
+} finally {
+    catalogBusy = false;
+    // A scan opened during this read was turned away as busy, so it is read now.
+    if (session != null && session.Folder != folder) await ReadCatalog();
+}
 }
 
 // Opens a saved workspace scan and asks the result grid to use it.
