@@ -44,6 +44,7 @@ internal static class CleanVmTools
         // Inheritance from the parent is cut and existing inherited rules are not copied, so only
         // the rules added below apply.
         acl.SetAccessRuleProtection(true,false);
+        acl.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null));
         foreach(WellKnownSidType sid in new[]{WellKnownSidType.BuiltinAdministratorsSid,WellKnownSidType.LocalSystemSid})
             acl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid,null),FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));
         // Ordinary users may read and run the helper but not replace it; only Administrators and
