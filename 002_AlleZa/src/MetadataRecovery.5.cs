@@ -232,7 +232,7 @@ namespace AlleZa {
                 try { byte[] rec = reader.Read(recordAt, v.RecordSize); if (ambiguousUnnamed.Contains(NtReference(rec))) { continue; } JournalHint hint; if (!journalHints.TryGetValue(NtReference(rec), out hint) || hint.Conflict || (U16(rec, 22) & 1) != 0 || U16(rec, 18) > 1 || hint.Directory != ((U16(rec, 22) & 2) != 0)) { continue; }
                     NtfsRecord(v, rec, recordAt, "Journal metadata", hint, false); }
                 catch (InvalidDataException) { result.Rejected++; } catch (OverflowException) { result.Rejected++; } }
-            foreach (var loc in locations.Where(l => l.Name == null && l.State.Contains("without reachable folder"))) {
+            foreach (var loc in locations.Where(l => l.Name != null && l.State.Contains("without reachable folder"))) {
                 ulong reference;
                 if (ntLocationReferences.TryGetValue(loc.Directory, out reference) && journalHints.TryGetValue(reference, out JournalHint hint) && !hint.Conflict && !hint.Directory && hint.Name == loc.Name && loc.Parent != FolderKey(v, hint.Parent) && !folders.ContainsKey(loc.Parent) && !ambiguousFolders.Contains(loc.Parent)) { loc.Parent = FolderKey(v, hint.Parent); loc.Method = "Journal metadata"; loc.State += " · parent from deletion journal; verify"; index.WriteLine(loc.Directory + "\t" + Convert.ToBase64String(Encoding.UTF8.GetBytes(loc.Location)) + "\t" + loc.State + "\t\t" + loc.Method); } }
             log.WriteLine("NTFS journal: " + journalHints.Count + " reference/sequence-matched hint candidates; conflicts excluded."); result.AdvancedFiles += result.Files - filesBefore; }
