@@ -31,6 +31,7 @@ namespace AlleZa.Tests
             [@"FAT16-volume-1048576\DOCS\NOTE.TXT"] = Text("A note kept on the FAT volume", 400),
             [@"NTFS-volume-4194304\report.docx"] = Document(),
             [@"NTFS-volume-4194304\zeros.bin"] = new byte[8192],
+            [@"NTFS-volume-4194304\packed.txt"] = Enumerable.Range(0, 8192).Select(i => (byte)('a' + i / 4096)).ToArray(),
             [@"EXT4-volume-6291456\docs\deep\notes.txt"] = Text("Notes kept two folders down on ext4", 600),
         };
         internal static readonly byte[] Deleted = Text("This file was deleted", 12);
@@ -104,6 +105,36 @@ namespace AlleZa.Tests
             return image;
         }
 
+        /// Makes a root file that ntfscp wrote NTFS-compressed, as Windows stores it: each 4096-byte
+        /// chunk, one repeated byte, becomes an LZNT1 literal and a back-reference in the file's first
+        /// cluster, and $DATA becomes one 16-cluster compression unit with a sparse tail.
+        static void Compress(string image, string name)
+        {
+            byte[] volume = File.ReadAllBytes(image), data = Files[@"NTFS-volume-4194304\" + name];
+            int cluster = BitConverter.ToUInt16(volume, 11) * volume[13];
+            for (int at = (int)BitConverter.ToInt64(volume, 48) * cluster; ; at += 1024)
+            {
+                byte[] r = new byte[1024]; Array.Copy(volume, at, r, 0, 1024);
+                int usa = BitConverter.ToUInt16(r, 4), off = BitConverter.ToUInt16(r, 20), used = BitConverter.ToInt32(r, 24);
+                for (int s = 1; s <= 2; s++) Array.Copy(r, usa + s * 2, r, s * 512 - 2, 2);
+                if (!Encoding.Unicode.GetString(r).Contains(name)) continue;
+                while (BitConverter.ToInt32(r, off) != 0x80) off += BitConverter.ToInt32(r, off + 4);
+                int length = BitConverter.ToInt32(r, off + 4), head = r[off + 64], lcn = BitConverter.ToUInt16(r, off + 65 + (head & 15));
+                var attribute = r.Skip(off).Take(64).Concat(BitConverter.GetBytes((long)cluster)).Concat(new byte[] { 0x21, 1, (byte)lcn, (byte)(lcn >> 8), 0x01, 15, 0, 0 }).ToArray();
+                BitConverter.GetBytes(80).CopyTo(attribute, 4); attribute[12] = 1; BitConverter.GetBytes(15L).CopyTo(attribute, 24);
+                attribute[32] = 72; attribute[34] = 4; BitConverter.GetBytes(16L * cluster).CopyTo(attribute, 40);
+                var record = r.Take(off).Concat(attribute).Concat(r.Skip(off + length)).Take(1024).ToArray();
+                BitConverter.GetBytes(used + 80 - length).CopyTo(record, 24);
+                for (int s = 1; s <= 2; s++) { Array.Copy(record, s * 512 - 2, record, usa + s * 2, 2); Array.Copy(record, usa, record, s * 512 - 2, 2); }
+                record.CopyTo(volume, at);
+                byte[] chunks = new byte[cluster];
+                for (int c = 0; c < data.Length / 4096; c++) new byte[] { 3, 0xB0, 2, data[c * 4096], 0xFC, 0x0F }.CopyTo(chunks, c * 6);
+                chunks.CopyTo(volume, lcn * cluster);
+                File.WriteAllBytes(image, volume);
+                return;
+            }
+        }
+
         /// An MBR disk: FAT16 at 1 MiB, NTFS at 4 MiB, ext4 at 6 MiB, an empty exFAT at 8 MiB, and
         /// the carved files in free space from 12 MiB, 512-byte aligned.
         internal static readonly Lazy<string> Disk = new Lazy<string>(() =>
@@ -116,8 +147,9 @@ namespace AlleZa.Tests
             Tool("mcopy", "-i \"" + fat + "\" \"" + Put(folder, Deleted) + "\" ::/GONE.TXT");
             Tool("mdel", "-i \"" + fat + "\" ::/GONE.TXT");
             Tool("mkntfs", "-F -Q -q \"" + ntfs + "\"");
-            foreach (string name in new[] { "report.docx", "zeros.bin" })
+            foreach (string name in new[] { "report.docx", "zeros.bin", "packed.txt" })
                 Tool("ntfscp", "\"" + ntfs + "\" \"" + Put(folder, Files[@"NTFS-volume-4194304\" + name]) + "\" " + name);
+            Compress(ntfs, "packed.txt");
             Tool("mkfs.exfat", "\"" + exfat + "\"");
             using (var output = File.Create(disk))
             {
