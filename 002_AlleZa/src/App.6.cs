@@ -105,8 +105,11 @@ public sealed partial class App
             Text("StatusTitle").Text = session.Status == "Completed" ? "Scan finished · files are in your workspace" : session.Status;
             Text("StatusDetail").Text = session.Message;
             Text("ProgressLabel").Text = session.Status == "Completed" ? "100%" : "STOPPED";
+            // A read that an earlier tick started is awaited first, so this last read is not turned
+            // away as busy.
+            if (catalogRead != null) await catalogRead;
             await ReadCatalog(); Preview();
         }
-        else { ShowScanProgress(runner.Progress); if (++ticks % 3 == 0) await ReadCatalog(); }
+        else { ShowScanProgress(runner.Progress); if (++ticks % 3 == 0) { catalogRead = ReadCatalog(); await catalogRead; } }
     }
 }

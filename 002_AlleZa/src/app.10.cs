@@ -20,6 +20,7 @@ namespace AlleZa {
   RecoverySession session;
   DispatcherTimer timer;
   bool refreshing, catalogBusy, exporting;
+  System.Threading.Tasks.Task catalogRead;
   bool selectionDirty, batchSelection;
   int ticks;
   System.Threading.CancellationTokenSource exportCancellation, inspectionCancellation;
