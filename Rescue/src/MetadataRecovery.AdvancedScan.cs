@@ -245,7 +245,7 @@ namespace AlleZa
             ushort h = 0;
             foreach (char c in name)
             {
-                ushort code = map[(int)c];
+                ushort code = map[c];
                 // Each character folds in its up-cased low byte and then its high byte, each after
                 // a 16-bit rotate right; this is the exFAT name-hash step.
                 h = (ushort)((h >> 1) + ((h & 1) << 15) + (code & 0xff));

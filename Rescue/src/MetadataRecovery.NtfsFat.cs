@@ -122,8 +122,8 @@ namespace AlleZa
                             unit = checked(v.Cluster * 16);
                         }
                         else if (runOffset != 0) { unsupported = true; off += length; continue; }
-                        dataLength = (long)U64(b, off + 48);
-                        long allocated = (long)U64(b, off + 56), last = (long)U64(b, off + 24);
+                        dataLength = U64(b, off + 48);
+                        long allocated = U64(b, off + 56), last = U64(b, off + 24);
                         int runs1 = U16(b, off + 32);
                         // Mapping pairs must start after the fixed header (72 bytes when
                         // compressed) and allocated size must equal data size, or the stream

@@ -13,7 +13,7 @@ namespace AlleZa {
             // su2 counts sectors plus one, so a 1024-byte record must give 3. The array must also
             // end before the first attribute and fit in the first sector. The attribute area must
             // be 8-aligned and end inside the record.
-            if(su2!=r.Length/512+1||su<42||su+su2*2>510||su+su2*2>at||at<48||at%8!=0||y<at+4||y>r.Length||(long)U32(r,28)!=r.Length||(U16(r,22)&~3)!=0)throw new InvalidDataException();
+            if(su2!=r.Length/512+1||su<42||su+su2*2>510||su+su2*2>at||at<48||at%8!=0||y<at+4||y>r.Length||U32(r,28)!=r.Length||(U16(r,22)&~3)!=0)throw new InvalidDataException();
             // Each 512-byte sector ends in a copy of the update sequence number stored at su. The
             // real last two bytes are restored from the array after it, so a torn write surfaces
             // as a mismatch instead of silent corruption.
@@ -41,7 +41,7 @@ namespace AlleZa {
                 byte[] at=new byte[len];Buffer.BlockCopy(b,q,at,0,len);
                 result.Add(new NtAttribute{Type=U32(b,q),Id=U16(b,q+14),Flags=U16(b,q+12),
                     Name=nameLength==0?"":System.Text.Encoding.Unicode.GetString(b,q+nameAt,nameLength*2),
-                    Bytes=at,Nonresident=!resident,Low=resident?0:(long)U64(at,16)});
+                    Bytes=at,Nonresident=!resident,Low=resident?0:U64(at,16)});
                 q+=len;
             }
             throw new InvalidDataException();
@@ -74,14 +74,14 @@ namespace AlleZa {
                 if(o<24||o>b.Length-length)throw new InvalidDataException();
                 a.Value=new byte[length];Buffer.BlockCopy(b,o,a.Value,0,length);a.Length=length;return;
             }
-            a.High=(long)U64(b,24);
+            a.High=U64(b,24);
             // The compression unit size at offset 34 must be zero, and the last cluster of the
             // extent must lie on the volume.
-            if(a.Low>a.High||a.High>=v.Clusters||(ushort)U16(b,34)!=0)throw new InvalidDataException();
+            if(a.Low>a.High||a.High>=v.Clusters||U16(b,34)!=0)throw new InvalidDataException();
             // Only the extent starting at cluster 0 carries the allocated, real and initialized
             // sizes. A partly initialized tail is refused.
             if(a.Low==0){
-                a.Length=(long)U64(b,48);a.Initialized=(long)U64(b,56);
+                a.Length=U64(b,48);a.Initialized=U64(b,56);
                 if(a.Length>v.Length||a.Initialized!=a.Length)throw new InvalidDataException();
             }
             int q=U16(b,32);
@@ -138,7 +138,7 @@ namespace AlleZa {
                 uint type=U32(list,p);int len=U16(list,p+4),nlen=list[p+6],noff=list[p+7];
                 if(len<26||len%8!=0||len>list.Length-p||(nlen>0&&(noff<26||noff>len-(nlen*2))))throw new InvalidDataException();
                 string name=nlen==0?"":System.Text.Encoding.Unicode.GetString(list,p+noff,nlen*2);
-                long low=(long)U64(list,p+8);ulong recordReference=BitConverter.ToUInt64(list,p+16);
+                long low=U64(list,p+8);ulong recordReference=BitConverter.ToUInt64(list,p+16);
                 ushort id=U16(list,p+24);
                 // Only the unnamed data stream and file names (0x30) are gathered. Other listed
                 // types are skipped.
@@ -212,7 +212,7 @@ namespace AlleZa {
                 long size=BE32(data,q);int head=8;
                 // A size of 1 means a 64-bit size follows the type, which makes the header 16
                 // bytes.
-                if(size==1){if(q>end-16)throw new InvalidDataException();size=(long)BE64(data,q+8);head=16;}
+                if(size==1){if(q>end-16)throw new InvalidDataException();size=BE64(data,q+8);head=16;}
                 if(size<head||size>end-q)throw new InvalidDataException();
                 r.Add(new Atom{At=q,Body=q+head,End=q+(int)size,Type=Ascii(data,q+4,4)});q+=(int)size;
             }
@@ -225,7 +225,7 @@ namespace AlleZa {
             if(at>reader.Length-8)return null;
             byte[] head=reader.Read(at,8);uint size=BE32(head,0);
             // The moov box is capped at 16 MiB and must lie within the source.
-            if(size<16||size>0x1000000||(long)size>reader.Length-at||Ascii(head,4,4)!="moov")return null;
+            if(size<16||size>0x1000000||size>reader.Length-at||Ascii(head,4,4)!="moov")return null;
             byte[] moov=reader.Read(at,(int)size);
             List<Atom> top=Atoms(moov,8,moov.Length);
             One(top,"mvhd");
@@ -264,7 +264,7 @@ namespace AlleZa {
                 RequireSize(offsets,8);uint count=BE32(moov,offsets.Body+4);
                 if(BE32(moov,offsets.Body)!=0||count==0||count>1000000||offsets.End-offsets.Body!=8L+count*(long)size64)return null;
                 t.Offsets=new long[count];
-                for(int q=0;q<count;q++)t.Offsets[q]=size64==4?BE32(moov,offsets.Body+8+q*4):(long)BE64(moov,offsets.Body+8+q*8);
+                for(int q=0;q<count;q++)t.Offsets[q]=size64==4?BE32(moov,offsets.Body+8+q*4):BE64(moov,offsets.Body+8+q*8);
                 uint entries=BE32(moov,stsc.Body+4);
                 // stsc entries cannot outnumber chunks. Their first-chunk numbers are 1-based,
                 // start at 1 and strictly increase.

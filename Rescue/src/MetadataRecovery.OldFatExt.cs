@@ -50,7 +50,7 @@ namespace AlleZa {
                         if (file.Length > (64L << 20)) continue;
                         // Budgets are cumulative across every candidate table, not per table. The
                         // routed count adds each file's length rounded up to whole clusters.
-                        routed += (file.Length + (long)v.Cluster - 1) / v.Cluster;
+                        routed += (file.Length + v.Cluster - 1) / v.Cluster;
                         // Any one exhausted budget abandons the volume, including matches already
                         // gathered in `selected`.
                         if (++attempts > 10000 || routed > 4000000 || oldFatCheckedBytes > MaxProbeBytes - file.Length) {
@@ -253,10 +253,10 @@ namespace AlleZa {
                 e.Groups.Add(g);
                 // A group with a superblock also reserves its descriptor blocks and, with
                 // resize_inode, the reserved descriptor blocks counted at offset 206.
-                if (ExtHasSuper(e, n)) ExtReserve(e, e.First + (long)n * e.PerGroup, 1 + descBlocks + ((e.Compat & 0x10u) == 0 ? 0 : U16(e.Super, 206)));
+                if (ExtHasSuper(e, n)) ExtReserve(e, e.First + n * e.PerGroup, 1 + descBlocks + ((e.Compat & 0x10u) == 0 ? 0 : U16(e.Super, 206)));
             }
             // With the MMP feature, the block number at offset 360 is reserved.
-            if ((e.Incompat & 0x100u) != 0) ExtReserve(e, (long)U64(e.Super, 360), 1);
+            if ((e.Incompat & 0x100u) != 0) ExtReserve(e, U64(e.Super, 360), 1);
             // Reserved ranges are kept sorted so that `ExtPhysical` can binary-search them. Any
             // overlap means inconsistent metadata.
             e.Reserved = e.Reserved.OrderBy(x => x.Offset).ToList();

@@ -135,7 +135,7 @@ public sealed partial class MetadataRecovery {
         if(runs<1||runs>16||32+runs*8>pay.Length||U16(pay,12)==0||U16(pay,16)!=0||off<32+runs*8||off%8!=0||len<64||len>v.RecordSize||off>pay.Length-len||Ascii(pay,off,4)!="FILE")return null;
         for(int i=0;i<runs;i++) if(U64(pay,32+i*8)>=v.Clusters)return null;
         var rec=new byte[v.RecordSize]; Buffer.BlockCopy(pay,off,rec,0,len); int used=checked((int)U32(rec,24)), upd=U16(rec,4), count=U16(rec,6), firstOff=U16(rec,20);
-        if(used>len||used<firstOff+4||(uint)U32(rec,28)!=v.RecordSize||U32(rec,44)<16||U16(rec,16)==0||U16(rec,18)!=1||(U16(rec,22)&~1)!=0||BitConverter.ToUInt64(rec,32)!=0||firstOff<56||firstOff%8!=0||count!=v.RecordSize/512+1||upd<48||upd+count*2>Math.Min(firstOff,510))return null;
+        if(used>len||used<firstOff+4||U32(rec,28)!=v.RecordSize||U32(rec,44)<16||U16(rec,16)==0||U16(rec,18)!=1||(U16(rec,22)&~1)!=0||BitConverter.ToUInt64(rec,32)!=0||firstOff<56||firstOff%8!=0||count!=v.RecordSize/512+1||upd<48||upd+count*2>Math.Min(firstOff,510))return null;
         var attrs=NtAttributes(rec); if(attrs.Any(a=>a.Type==32)||attrs.Count(a=>a.Type==128&&a.Name=="")!=1||!attrs.Any(a=>a.Type==48))return null; foreach(var a in attrs.Where(a=>a.Type==128&&a.Name==""))DecodeNtAttribute(v,a);
         // The log copy holds the real sector tails. They are moved into the update array and the
         // sequence number is written back before normal fixup runs.

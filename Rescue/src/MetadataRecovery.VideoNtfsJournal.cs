@@ -60,7 +60,7 @@ namespace AlleZa
 				if (size == 1)
 				{
 					if (h.Length < 16) return;
-					size = (long)BE64(h, 8);
+					size = BE64(h, 8);
 					header = 16;
 				}
 				// The walk stops at the first box that is unknown or oversized, or at a second
@@ -161,8 +161,8 @@ namespace AlleZa
 				byte[] ind = reader.Read(i1Start, 8);
 				uint indexBytes = U32(ind, 4);
 				if (indexBytes < 48 || indexBytes > 1 << 24 || indexBytes % 16 != 0 ||
-					(long)(indexBytes + 8) != total - moviEnd ||
-					(long)indexBytes > reader.Length - i1Start - 8) continue;
+					indexBytes + 8 != total - moviEnd ||
+					indexBytes > reader.Length - i1Start - 8) continue;
 				ComparisonBudget();
 				byte[] idx = reader.Read(i1Start + 8, (int)indexBytes);
 				// idx1 offsets may be relative to the movi list data or to the file start, so both
@@ -177,7 +177,7 @@ namespace AlleZa
 						token.ThrowIfCancellationRequested();
 						string id = Ascii(idx, entry, 4);
 						uint flags = U32(idx, entry + 12);
-						long offset = (long)U32(idx, entry + 8) + indexBase;
+						long offset = U32(idx, entry + 8) + indexBase;
 						// The index must describe chunks back to back from the movi data onward.
 						// The fourth index field is used here as the chunk's byte size.
 						if (offset != expected || flags == 0 || flags > moviEnd - expected - 8) { valid = false; break; }
