@@ -9,15 +9,15 @@ namespace AlleZa {
         private byte[] FixedNtRecord(Volume v, byte[] raw){
             byte[] r=(byte[])raw.Clone();
             if(r.Length!=v.RecordSize||Ascii(r,0,4)!="FILE")throw new InvalidDataException();
-            int su=U16(r,4),su2=U16(r,6),at=U16(r,20),y=checked((int)U32(r,24));
-            // su2 counts sectors plus one, so a 1024-byte record must give 3. The array must also
+            int updateOffset=U16(r,4),updateWords=U16(r,6),firstAttribute=U16(r,20),used=checked((int)U32(r,24));
+            // updateWords counts sectors plus one, so a 1024-byte record must give 3. The array must also
             // end before the first attribute and fit in the first sector. The attribute area must
             // be 8-aligned and end inside the record.
-            if(su2!=r.Length/512+1||su<42||su+su2*2>510||su+su2*2>at||at<48||at%8!=0||y<at+4||y>r.Length||U32(r,28)!=r.Length||(U16(r,22)&~3)!=0)throw new InvalidDataException();
-            // Each 512-byte sector ends in a copy of the update sequence number stored at su. The
+            if(updateWords!=r.Length/512+1||updateOffset<42||updateOffset+updateWords*2>510||updateOffset+updateWords*2>firstAttribute||firstAttribute<48||firstAttribute%8!=0||used<firstAttribute+4||used>r.Length||U32(r,28)!=r.Length||(U16(r,22)&~3)!=0)throw new InvalidDataException();
+            // Each 512-byte sector ends in a copy of the update sequence number stored at updateOffset. The
             // real last two bytes are restored from the array after it, so a torn write surfaces
             // as a mismatch instead of silent corruption.
-            for(int s=1;s<su2;s++){int q=s*512-2;if(U16(r,q)!=U16(r,su))throw new InvalidDataException();r[q]=r[su+s*2];r[q+1]=r[su+s*2+1];}
+            for(int s=1;s<updateWords;s++){int q=s*512-2;if(U16(r,q)!=U16(r,updateOffset))throw new InvalidDataException();r[q]=r[updateOffset+s*2];r[q+1]=r[updateOffset+s*2+1];}
             return r;
         }
         /// <summary>
@@ -27,21 +27,21 @@ namespace AlleZa {
         private static ulong NtReference(byte[] b){return ((ulong)U16(b,16)<<48)|U32(b,44);}
         private List<NtAttribute> NtAttributes(byte[] b){
             int q=U16(b,20),end=checked((int)U32(b,24));
-            List<NtAttribute> result=new List<NtAttribute>();
+            List<NtAttribute> attributes=new List<NtAttribute>();
             while(q<=end-4){
                 // The 0xffffffff end marker is the only clean exit. Running past the used size
                 // without it throws at the bottom.
-                if(U32(b,q)==0xffffffffu)return result;
+                if(U32(b,q)==0xffffffffu)return attributes;
                 if(q>end-24)throw new InvalidDataException();
                 int len=checked((int)U32(b,q+4));bool resident=b[q+8]==0;
                 int nameLength=b[q+9],nameAt=U16(b,q+10);
                 // Resident headers are at least 24 bytes and non-resident ones at least 64. A name
                 // must start after the header and fit inside the attribute.
                 if(b[q+8]>1||len<(resident?24:64)||len%8!=0||len>end-q||(nameLength>0&&(nameAt<(resident?24:64)||nameAt>len-(nameLength*2))))throw new InvalidDataException();
-                byte[] at=new byte[len];Buffer.BlockCopy(b,q,at,0,len);
-                result.Add(new NtAttribute{Type=U32(b,q),Id=U16(b,q+14),Flags=U16(b,q+12),
+                byte[] bytes=new byte[len];Buffer.BlockCopy(b,q,bytes,0,len);
+                attributes.Add(new NtAttribute{Type=U32(b,q),Id=U16(b,q+14),Flags=U16(b,q+12),
                     Name=nameLength==0?"":System.Text.Encoding.Unicode.GetString(b,q+nameAt,nameLength*2),
-                    Bytes=at,Nonresident=!resident,Low=resident?0:U64(at,16)});
+                    Bytes=bytes,Nonresident=!resident,Low=resident?0:U64(bytes,16)});
                 q+=len;
             }
             throw new InvalidDataException();
@@ -93,18 +93,18 @@ namespace AlleZa {
                 // The low nibble gives the byte count of the run length and the high nibble the
                 // byte count of the cluster delta. For example, 0x21 means one length byte and two
                 // delta bytes. A high nibble of 0 marks a sparse run with no location.
-                int off=h&15,len=h>>4;
-                if(off<1||off>8||len>8||q+off+len>b.Length)throw new InvalidDataException();
-                ulong rel=0;for(int i=0;i<off;i++)rel|=((ulong)b[q++])<<(8*i);
-                if(rel==0||rel>(ulong)v.Clusters)throw new InvalidDataException();
-                if(len>0){
+                int lengthBytes=h&15,deltaBytes=h>>4;
+                if(lengthBytes<1||lengthBytes>8||deltaBytes>8||q+lengthBytes+deltaBytes>b.Length)throw new InvalidDataException();
+                ulong runLength=0;for(int i=0;i<lengthBytes;i++)runLength|=((ulong)b[q++])<<(8*i);
+                if(runLength==0||runLength>(ulong)v.Clusters)throw new InvalidDataException();
+                if(deltaBytes>0){
                     // The delta is signed relative to the previous run. A two-byte 0x00FF
                     // (little-endian FF00) sign-extends to -256.
-                    long delta=0;for(int i=0;i<len;i++)delta|=((long)b[q++])<<(8*i);if(len<8&&(b[q-1]&0x80)!=0)delta|=-1L<<(len*8);lcn=checked(lcn+delta);
-                    if(lcn<0||lcn>v.Clusters-(long)rel)throw new InvalidDataException();
+                    long delta=0;for(int i=0;i<deltaBytes;i++)delta|=((long)b[q++])<<(8*i);if(deltaBytes<8&&(b[q-1]&0x80)!=0)delta|=-1L<<(deltaBytes*8);lcn=checked(lcn+delta);
+                    if(lcn<0||lcn>v.Clusters-(long)runLength)throw new InvalidDataException();
                 }
-                total=checked(total+(long)rel);
-                a.Runs.Add(new Extent{Offset=checked(v.Start+lcn*v.Cluster),Length=checked((long)rel*v.Cluster),Zero=len==0});
+                total=checked(total+(long)runLength);
+                a.Runs.Add(new Extent{Offset=checked(v.Start+lcn*v.Cluster),Length=checked((long)runLength*v.Cluster),Zero=deltaBytes==0});
             }
             // The run lengths must add up exactly to the extent's cluster span. Clusters 0..99
             // need a total of 100.
@@ -125,11 +125,11 @@ namespace AlleZa {
         private void RecoverLinkedRecord(Volume v,long at,Dictionary<ulong,long> links,HashSet<ulong> ambiguous){
             byte[] b=FixedNtRecord(v,reader.Read(at,v.RecordSize));ulong reference=NtReference(b);
             if(ambiguous.Contains(reference))throw new InvalidDataException();
-            List<NtAttribute> base_=NtAttributes(b),local=base_.Where(a=>a.Type==0x20&&a.Name=="").ToList();
-            if(local.Count!=1||(U16(b,22)&2)!=0){result.Unsupported++;return;}
-            byte[] list=SmallNtValue(v,local[0]);
+            List<NtAttribute> baseAttributes=NtAttributes(b),attributeLists=baseAttributes.Where(a=>a.Type==0x20&&a.Name=="").ToList();
+            if(attributeLists.Count!=1||(U16(b,22)&2)!=0){result.Unsupported++;return;}
+            byte[] list=SmallNtValue(v,attributeLists[0]);
             List<NtAttribute> parts=new List<NtAttribute>(),names=new List<NtAttribute>();
-            Dictionary<ulong,List<NtAttribute>> attrs=new Dictionary<ulong,List<NtAttribute>>{{reference,base_}};
+            Dictionary<ulong,List<NtAttribute>> attrs=new Dictionary<ulong,List<NtAttribute>>{{reference,baseAttributes}};
             HashSet<string> seen=new HashSet<string>();int count=0;
             for(int p=0;p<list.Length;){
                 // An attribute list entry has a 26-byte fixed part. The 4096 cap bounds a looping
@@ -167,7 +167,7 @@ namespace AlleZa {
             // Otherwise part of the file would be dropped.
             if(attrs.Values.SelectMany(x=>x).Any(a=>a.Type==0x80&&a.Name==""&&!parts.Contains(a)))throw new InvalidDataException();
             if(parts.Count==0||names.Count==0)throw new InvalidDataException();
-            string file=null;ulong folder=0;int best=-1;
+            string file=null;ulong parent=0;int best=-1;
             foreach(NtAttribute m in names){
                 if(m.Nonresident)throw new InvalidDataException();
                 byte[] value=SmallNtValue(v,m);
@@ -178,32 +178,32 @@ namespace AlleZa {
                 // not.
                 if(file==null||(best==2&&value[65]!=2)){
                     file=System.Text.Encoding.Unicode.GetString(value,66,value[64]*2);
-                    folder=BitConverter.ToUInt64(value,0);best=value[65];
+                    parent=BitConverter.ToUInt64(value,0);best=value[65];
                 }
             }
             // Names beginning with $ are NTFS metadata files and are not saved.
             if(!NameOK(file)||file.StartsWith("$"))return;
             foreach(NtAttribute p in parts)DecodeNtAttribute(v,p);
             parts=parts.OrderBy(a=>a.Low).ToList();
-            NtAttribute first=parts[0];byte[] resident=null;List<Extent> base_ranges=null;
+            NtAttribute first=parts[0];byte[] resident=null;List<Extent> ranges=null;
             if(!first.Nonresident){
                 if(parts.Count!=1)throw new InvalidDataException();resident=first.Value;
             }else{
-                long covered=0;base_ranges=new List<Extent>();
+                long covered=0;ranges=new List<Extent>();
                 foreach(NtAttribute p in parts){
                     // The extents must chain with no gap. Each one starts at the cluster after the
                     // previous one ends and uses the same flags.
                     if(!p.Nonresident||p.Low!=covered||p.Flags!=first.Flags)throw new InvalidDataException();
-                    covered=checked(p.High+1);base_ranges.AddRange(p.Runs);
+                    covered=checked(p.High+1);ranges.AddRange(p.Runs);
                 }
                 // The file size must fit in the clusters that the extents cover.
                 if(first.Length>checked(covered*v.Cluster))throw new InvalidDataException();
-                List<Extent> phys=base_ranges.Where(r=>!r.Zero).OrderBy(r=>r.Offset).ToList();
+                List<Extent> phys=ranges.Where(r=>!r.Zero).OrderBy(r=>r.Offset).ToList();
                 // Physical runs that overlap would give two file offsets the same disk bytes, so
                 // the record set is rejected.
                 for(int i=1;i<phys.Count;i++)if(phys[i-1].Offset+phys[i-1].Length>phys[i].Offset)throw new InvalidDataException();
             }
-            Save(file,"NTFS / "+file+" (linked records)","Linked NTFS records · check contents",first.Length,base_ranges,resident,"nt-linked:"+v.Start+":"+reference+":"+file,FolderKey(v,folder),Prefix(v),"Linked records",0);
+            Save(file,"NTFS / "+file+" (linked records)","Linked NTFS records · check contents",first.Length,ranges,resident,"nt-linked:"+v.Start+":"+reference+":"+file,FolderKey(v,parent),Prefix(v),"Linked records",0);
         }
         private static List<Atom> Atoms(byte[] data,int start,int end){
             var r=new List<Atom>();int q=start;
@@ -250,14 +250,14 @@ namespace AlleZa {
                 }else if(stsz.End-stsz.Body!=12)return null;
                 uint times=BE32(moov,stts.Body+4);
                 if(times>1000000||stts.End-stts.Body!=8L+times*8L)return null;
-                long atTimes=0;
+                long timedSamples=0;
                 for(int q=0;q<times;q++){
-                    atTimes+=BE32(moov,stts.Body+8+q*8);
+                    timedSamples+=BE32(moov,stts.Body+8+q*8);
                     if(BE32(moov,stts.Body+12+q*8)==0)return null;
                 }
                 // The stts sample counts must add up to the stsz sample count, and no entry may
                 // have a zero duration.
-                if(atTimes!=t.Samples)return null;
+                if(timedSamples!=t.Samples)return null;
                 if(stbl.Count(a=>a.Type=="stco"||a.Type=="co64")!=1)return null;
                 Atom offsets=stbl.Single(a=>a.Type=="stco"||a.Type=="co64");
                 int size64=offsets.Type=="stco"?4:8;
@@ -294,7 +294,7 @@ namespace AlleZa {
             return MovieSamples(fileAt,new List<Extent>{new Extent{Offset=dataStart,Length=dataEnd-dataStart}},info);
         }
         private bool MovieSamples(long fileAt,List<Extent> media,MovieInfo info){
-            bool verified=false;long compressed=0;List<Extent> used=new List<Extent>();
+            bool verified=false;long probed=0;List<Extent> used=new List<Extent>();
             foreach(MovieTrack t in info.Tracks){
                 int chunk=0;long sample=0;
                 for(int q=0;q<t.Offsets.Length;q++){
@@ -307,7 +307,7 @@ namespace AlleZa {
                         uint size=t.FixedSize>0?t.FixedSize:t.Sizes[(int)sample];
                         // Total probed sample bytes across all tracks are capped, and every sample
                         // must stay inside the media extent holding its chunk.
-                        if(size>m.Offset+m.Length-pos||(compressed+=size)>MaxProbeBytes)return false;
+                        if(size>m.Offset+m.Length-pos||(probed+=size)>MaxProbeBytes)return false;
                         if(t.NalBytes>0){
                             long at=0;ProbeBytes bytes=new ProbeBytes(reader,fileAt+pos,size);bool key=false;
                             while(at<size){
