@@ -112,26 +112,26 @@ namespace AlleZa
                         // A nonzero starting virtual cluster means this attribute is only a later
                         // piece of the stream, which cannot be rebuilt from this record alone.
                         if (length < 64 || U64(b, off + 16) != 0) { unsupported = true; off += length; continue; }
-                        int runOffset = U16(b, off + 34);
+                        int unitExponent = U16(b, off + 34);
                         if (compressed)
                         {
                             // Compression-unit exponent 4 means 16 clusters per unit; with
                             // clusters above 4096 bytes the unit would exceed the 65536-byte limit
                             // in WriteCompressed.
-                            if (length < 72 || runOffset != 4 || v.Cluster > 4096) { unsupported = true; off += length; continue; }
+                            if (length < 72 || unitExponent != 4 || v.Cluster > 4096) { unsupported = true; off += length; continue; }
                             unit = checked(v.Cluster * 16);
                         }
-                        else if (runOffset != 0) { unsupported = true; off += length; continue; }
+                        else if (unitExponent != 0) { unsupported = true; off += length; continue; }
                         dataLength = U64(b, off + 48);
                         long allocated = U64(b, off + 56), last = U64(b, off + 24);
-                        int runs1 = U16(b, off + 32);
+                        int mappingPairs = U16(b, off + 32);
                         // Mapping pairs must start after the fixed header (72 bytes when
                         // compressed) and allocated size must equal data size, or the stream
                         // layout is not handled.
-                        if (runs1 < (compressed ? 72 : 64) || runs1 >= length || allocated != dataLength) { unsupported = true; off += length; continue; }
+                        if (mappingPairs < (compressed ? 72 : 64) || mappingPairs >= length || allocated != dataLength) { unsupported = true; off += length; continue; }
                         runs = new List<Extent>();
                         long clusterNumber = 0, total = 0;
-                        int pos = off + runs1;
+                        int pos = off + mappingPairs;
                         bool terminated = false;
                         while (pos < off + length)
                         {
@@ -298,12 +298,12 @@ namespace AlleZa
                 bool deleted = first == 229;
                 byte[] shortName = new byte[11]; Buffer.BlockCopy(buffer, i, shortName, 0, 11);
                 if (shortName.Skip(deleted ? 1 : 0).Any(x => x < 32 || x == 127 || "\"*+,/:;<=>?[\\]|".IndexOf((char)x) >= 0)) continue;
-                string b0 = Encoding.GetEncoding(437).GetString(shortName, 0, 8).TrimEnd(' ');
+                string baseName = Encoding.GetEncoding(437).GetString(shortName, 0, 8).TrimEnd(' ');
                 string ext = Encoding.GetEncoding(437).GetString(shortName, 8, 3).TrimEnd(' ');
                 // The first byte of a deleted name is overwritten with 0xE5, so it is shown as
                 // "_".
-                if (deleted && b0.Length > 0) b0 = "_" + b0.Substring(1);
-                string name = b0 + (ext.Length == 0 ? "" : "." + ext);
+                if (deleted && baseName.Length > 0) baseName = "_" + baseName.Substring(1);
+                string name = baseName + (ext.Length == 0 ? "" : "." + ext);
                 string lfn = FatLongName(lfns, shortName, deleted);
                 if (lfn != null) name = lfn;
                 if (!NameOK(name)) continue;
