@@ -176,14 +176,14 @@ namespace AlleZa
 					{
 						token.ThrowIfCancellationRequested();
 						string id = Ascii(idx, entry, 4);
-						uint flags = U32(idx, entry + 12);
+						uint chunkLength = U32(idx, entry + 12);
 						long offset = U32(idx, entry + 8) + indexBase;
 						// The index must describe chunks back to back from the movi data onward.
 						// The fourth index field is used here as the chunk's byte size.
-						if (offset != expected || flags == 0 || flags > moviEnd - expected - 8) { valid = false; break; }
+						if (offset != expected || chunkLength == 0 || chunkLength > moviEnd - expected - 8) { valid = false; break; }
 						List<long> candidates;
-						if (!aviChunks.TryGetValue(id + ":" + flags, out candidates)) { valid = false; break; }
-						long chunkSize = 8 + flags + (flags & 1);
+						if (!aviChunks.TryGetValue(id + ":" + chunkLength, out candidates)) { valid = false; break; }
+						long chunkSize = 8 + chunkLength + (chunkLength & 1);
 						// The first two entries must be found at their original place inside the
 						// file. Later chunks may come from any non-overlapping copy whose bytes
 						// are identical.
@@ -192,8 +192,8 @@ namespace AlleZa
 						if (source > reader.Length - chunkSize || (entry < 32 && source != at + offset)) { valid = false; break; }
 						if (id.EndsWith("dc", StringComparison.Ordinal))
 						{
-							ContentHit payload = Jpeg(source + 8, flags);
-							if (payload == null || payload.Length != flags) { valid = false; break; }
+							ContentHit payload = Jpeg(source + 8, chunkLength);
+							if (payload == null || payload.Length != chunkLength) { valid = false; break; }
 						}
 						else if (!id.EndsWith("wb", StringComparison.Ordinal)) { valid = false; break; }
 						ranges.Add(new Extent { Offset = source, Length = chunkSize });
@@ -309,7 +309,7 @@ namespace AlleZa
 			// the record is not damaged and this path has nothing to do.
 			if (!ok[0] || ok.All(x => x)) return false; // no valid/corrupt sector to complete
 			var safe = new List<byte[]>();
-			int dollarFileName = 0, safeNames = 0; bool terminator = false;
+			int dataStreams = 0, safeNames = 0; bool terminator = false;
 			// The walk stops at the first attribute whose header reaches into a failed sector.
 			// Without a terminator seen inside passing sectors, the record is rejected.
 			for (int a = first; a <= used - 4 && TrustedNtRange(ok, a, 4); )
@@ -317,25 +317,25 @@ namespace AlleZa
 				uint type = U32(fix, a);
 				if (type == 0xffffffff) { terminator = true; break; }
 				if (!TrustedNtRange(ok, a, 24)) break;
-				int dl = checked((int)U32(fix, a + 4));
-				if (dl < 24 || dl % 8 != 0 || dl > used - a || fix[a + 8] > 1) return false;
+				int length = checked((int)U32(fix, a + 4));
+				if (length < 24 || length % 8 != 0 || length > used - a || fix[a + 8] > 1) return false;
 				if (type == 32) return false; // attribute lists can be non-resident/missing
 				// Exactly one unnamed 0x80 data attribute is allowed, and it must lie entirely in
 				// passing sectors. A partial or second data stream would produce wrong file
 				// contents.
-				if (type == 0x80 && fix[a + 9] == 0 && (++dollarFileName != 1 || !TrustedNtRange(ok, a, dl))) return false;
+				if (type == 0x80 && fix[a + 9] == 0 && (++dataStreams != 1 || !TrustedNtRange(ok, a, length))) return false;
 				// Only file-name (0x30) and unnamed data attributes are carried over. Anything
 				// else, even an intact attribute, is dropped from the rebuilt record.
-				if (TrustedNtRange(ok, a, dl) && (type == 0x30 || (type == 0x80 && fix[a + 9] == 0)))
+				if (TrustedNtRange(ok, a, length) && (type == 0x30 || (type == 0x80 && fix[a + 9] == 0)))
 				{
-					byte[] item = new byte[dl];
-					Buffer.BlockCopy(fix, a, item, 0, dl);
+					byte[] item = new byte[length];
+					Buffer.BlockCopy(fix, a, item, 0, length);
 					safe.Add(item);
 					if (type == 0x30) safeNames++;
 				}
-				a += dl;
+				a += length;
 			}
-			if (!terminator || dollarFileName != 1 || safeNames == 0 || U16(fix, 18) != 1) return false;
+			if (!terminator || dataStreams != 1 || safeNames == 0 || U16(fix, 18) != 1) return false;
 			byte[] rebuilt = new byte[fix.Length];
 			Buffer.BlockCopy(fix, 0, rebuilt, 0, U16(fix, 20));
 			int placement = U16(fix, 20);
