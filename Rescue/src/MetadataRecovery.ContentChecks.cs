@@ -173,8 +173,8 @@ namespace AlleZa
                 byte[] lh=reader.Read(containerStart+local,30); if(U32(lh,0)!=0x04034b50||U16(lh,6)!=flags||U16(lh,8)!=method||U16(lh,26)!=nameLen)return null;
                 // The compressed data must end at or before the central directory.
                 long lp=local+30+nameLen+U16(lh,28);if(lp>cdOffset||U32(h,20)>cdOffset-lp)return null;
-                byte[] central=reader.Read(pos+46,nameLen),yours=reader.Read(containerStart+local+30,nameLen);
-                if(!central.SequenceEqual(yours))return null;
+                byte[] central=reader.Read(pos+46,nameLen),localName=reader.Read(containerStart+local+30,nameLen);
+                if(!central.SequenceEqual(localName))return null;
                 string name=Encoding.UTF8.GetString(central);if(!names.Add(name))return null;
                 total+=uncompressed;if(total>MaxProbeBytes)return null;
                 crcs.Add(U32(h,16));sizes.Add(uncompressed);
@@ -241,18 +241,18 @@ namespace AlleZa
         {
             if(at>reader.Length-96)return null;
             byte[] b=reader.Read(at,64);
-            int second=b[1],nameChars=b[35];bool ext=b[0]==5;
+            int second=b[1],nameChars=b[35];bool deleted=b[0]==5;
             // The secondary count must equal one stream extension entry plus one name entry per 15
             // characters. For example, 20 name characters give 1+(20+14)/15 = 3. The stream entry
             // type must match the primary's in-use state, and only the two low flag bits may be
             // set, with bit 0 set.
-            if(second<2||second>18||nameChars==0||second!=1+(nameChars+14)/15||(b[32]&0x7F)!=0x40||((b[32]&0x80)==0)!=ext||(b[33]&~0x3)!=0||(b[33]&1)==0)return null;
+            if(second<2||second>18||nameChars==0||second!=1+(nameChars+14)/15||(b[32]&0x7F)!=0x40||((b[32]&0x80)==0)!=deleted||(b[33]&~0x3)!=0||(b[33]&1)==0)return null;
             int size=(second+1)*32;if(at>reader.Length-size)return null;
             byte[] raw=reader.Read(at,size);ushort sum=0;
             // The set checksum skips bytes 2 and 3, which hold the checksum itself. A deleted set
             // has the in-use bit cleared in each entry type byte, so that bit is restored at every
             // 32-byte entry start to reproduce the sum written while the file existed.
-            for(int i=0;i<size;i++){if(i==2||i==3)continue;byte x=raw[i];if(ext&&i%32==0)x|=0x80;sum=(ushort)((sum>>1)+((sum&1)!=0?0x8000:0)+x);}
+            for(int i=0;i<size;i++){if(i==2||i==3)continue;byte x=raw[i];if(deleted&&i%32==0)x|=0x80;sum=(ushort)((sum>>1)+((sum&1)!=0?0x8000:0)+x);}
             if(sum!=U16(raw,2)||(U16(raw,4)&~0x37)!=0||U16(raw,6)!=0||raw.Skip(25).Take(7).Any(x=>x!=0)||raw[34]!=0||U16(raw,38)!=0||U32(raw,48)!=0)return null;
             uint fat=U32(raw,8);int day=(int)((fat>>16)&31),month=(int)((fat>>21)&15);
             // These are FAT-packed timestamp fields. Seconds are stored halved, so 29 is the
@@ -261,20 +261,18 @@ namespace AlleZa
             var name=new StringBuilder();
             // Each name entry must have the same in-use state as the primary entry and a zero
             // flags byte. The last entry contributes only the characters still left in nameChars.
-            for(int q=2;q<=second;q++){int off=q*32;if((raw[off]&0x7F)!=0x41||((raw[off]&0x80)==0)!=ext||raw[off+1]!=0)return null;
+            for(int q=2;q<=second;q++){int off=q*32;if((raw[off]&0x7F)!=0x41||((raw[off]&0x80)==0)!=deleted||raw[off+1]!=0)return null;
                 name.Append(Encoding.Unicode.GetString(raw,off+2,Math.Min(15,nameChars-name.Length)*2));}
             if(!NameOK(name.ToString()))return null;
             // The name hash is compared only for all-ASCII names, where ToUpperInvariant is used
             // as the upcase step. Other names are accepted without this check.
             if(name.ToString().All(c=>c<128)){ushort shortSum=0;var up=name.ToString().ToUpperInvariant();foreach(char ch in up){byte[] bb=new byte[2];bb[0]=(byte)ch;foreach(byte bterm in bb)shortSum=(ushort)((shortSum>>1)+((shortSum&1)!=0?0x8000:0)+bterm);}if(shortSum!=U16(raw,36))return null;}
-            OrphanRecord rec;
-            {long length=U64(raw,56);long firstCluster=U32(raw,52);
+            long length=U64(raw,56);long firstCluster=U32(raw,52);
             // The valid data length must equal the data length. The first cluster must lie between
             // 2 and the highest valid cluster number, so partly written or out-of-range records
             // are rejected.
             if(length<=0||length>reader.Length||U64(raw,40)!=length||firstCluster<2||firstCluster>0xFFFFFFF6L)return null;
-            rec=new OrphanRecord{At=at,Cluster=firstCluster,Length=length,Name=name.ToString(),NameHash=U16(raw,36),Directory=(U16(raw,4)&0x10)!=0,Contiguous=(raw[33]&2)!=0};}
-            return rec;
+            return new OrphanRecord{At=at,Cluster=firstCluster,Length=length,Name=name.ToString(),NameHash=U16(raw,36),Directory=(U16(raw,4)&0x10)!=0,Contiguous=(raw[33]&2)!=0};
         }
     }
 }
