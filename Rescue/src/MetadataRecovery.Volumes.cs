@@ -216,8 +216,8 @@ namespace AlleZa {
             // can still be read whole.
             for(long o=v.Data;o<end;o+=4L<<20){Update(o-v.Start,"Searching exFAT file records");int n=(int)Math.Min(4L<<20,end-o);byte[] c=reader.Read(o,(int)Math.Min(n+8192,end-o));
                 for(int p=0;p<n;p+=32){if(c[p]!=0x85&&c[p]!=0x05)continue;int count=c[p+1],len=(count+1)*32;if(count<2||count>18||p+len>c.Length)continue;
-                    bool deleted=c[p]==0x05;int flags=p+32;if((c[flags]&0x7f)!=0x40||((c[flags]&0x80)==0)!=deleted||(c[flags+1]&0xfc)!=0||(c[flags+1]&1)==0)continue;
-                    bool directory=(U16(c,p+4)&0x10)!=0;int nameLength=c[flags+3];if(nameLength==0||count!=1+(nameLength+14)/15)continue;
+                    bool deleted=c[p]==0x05;int stream=p+32;if((c[stream]&0x7f)!=0x40||((c[stream]&0x80)==0)!=deleted||(c[stream+1]&0xfc)!=0||(c[stream+1]&1)==0)continue;
+                    bool directory=(U16(c,p+4)&0x10)!=0;int nameLength=c[stream+3];if(nameLength==0||count!=1+(nameLength+14)/15)continue;
                     // Entry-set checksum skips its own two bytes. A deleted set has the in-use bit
                     // (0x80) cleared in each entry type, so it is put back before summing to match
                     // the value written while the set was live.
@@ -227,11 +227,11 @@ namespace AlleZa {
                     for(int i=2;i<=count;i++){int q=p+i*32;if((c[q]&0x7f)!=0x41||((c[q]&0x80)==0)!=deleted){namesOk=false;break;}name.Append(System.Text.Encoding.Unicode.GetString(c,q+2,Math.Min(15,nameLength-name.Length)*2));}
                     if(!namesOk||!NameOK(name.ToString()))continue;
                     try{
-                        long length=U64(c,flags+24),valid=U64(c,flags+8);long first=U32(c,flags+20);
+                        long length=U64(c,stream+24),valid=U64(c,stream+8);long first=U32(c,stream+20);
                         // A valid data length smaller than the file length is counted as
                         // unsupported instead of being copied.
                         if(valid!=length){result.Unsupported++;continue;}
-                        var runs=Chain(v,first,length,(c[flags+1]&2)!=0);string parent=FolderKey(v,(ulong)(((o+p)-v.Data)/v.Cluster+2));
+                        var runs=Chain(v,first,length,(c[stream+1]&2)!=0);string parent=FolderKey(v,(ulong)(((o+p)-v.Data)/v.Cluster+2));
                         if(directory){if(first!=v.Root&&first>=2&&first<v.Clusters+2&&runs!=null){RegisterFolder(FolderKey(v,(ulong)first),new FolderNode{Name=name.ToString(),Parent=parent});RegisterClusters(v,first,runs);}}
                         else Save(name.ToString(),"exFAT / "+name+" (folder unknown)",(deleted?"Deleted record":"Surviving record")+" · check contents",length,runs,null,"ex:"+v.Start+":"+first+":"+name+":"+length,parent,Prefix(v));
                     }catch(InvalidDataException){result.Rejected++;}catch(OverflowException){result.Rejected++;}
