@@ -145,12 +145,12 @@ namespace AlleZa {
     var found=Boot(pair.Key,pair.Key,pair.Value)??ExtVolume(pair.Key+1024,pair.Key,pair.Value);
     // When the primary boot sector fails, this tries the backup copy: sector 6 for FAT32 and
     // sector 12 for exFAT, with 512- and 4096-byte sectors. A match is only accepted when the kind
-    // agrees with the component index, so a stray sector can't pass as the wrong backup.
-    if(found==null)foreach(int ss in new[]{512,4096}){foreach(int component in new[]{6,12}){long offset=pair.Key+component*ss;if(offset+512<=reader.Length){var self=Boot(pair.Key,offset,pair.Value);if(self!=null&&((component==12&&self.Kind=="exFAT")||(component==6&&self.Kind=="FAT32"))){found=self;break;}}}if(found!=null)break;}
+    // agrees with the sector number, so a stray sector can't pass as the wrong backup.
+    if(found==null)foreach(int ss in new[]{512,4096}){foreach(int sector in new[]{6,12}){long offset=pair.Key+sector*ss;if(offset+512<=reader.Length){var backup=Boot(pair.Key,offset,pair.Value);if(backup!=null&&((sector==12&&backup.Kind=="exFAT")||(sector==6&&backup.Kind=="FAT32"))){found=backup;break;}}}if(found!=null)break;}
     // NTFS keeps its backup boot sector in the last sector of the volume. It only counts if it
     // also points at a readable MFT record, because a sector that happens to look like a boot
     // sector there would otherwise claim the whole range.
-    if(found==null)foreach(int ss in new[]{512,4096}){long b2=pair.Key+pair.Value-ss;if(b2>=pair.Key&&b2<=reader.Length-512){var bu=Boot(pair.Key,b2,pair.Value);if(bu!=null&&bu.Kind=="NTFS"&&HasNtfsRecord(bu)){found=bu;break;}}}
+    if(found==null)foreach(int ss in new[]{512,4096}){long backupAt=pair.Key+pair.Value-ss;if(backupAt>=pair.Key&&backupAt<=reader.Length-512){var backup=Boot(pair.Key,backupAt,pair.Value);if(backup!=null&&backup.Kind=="NTFS"&&HasNtfsRecord(backup)){found=backup;break;}}}
     if(found!=null&&!parsed.Any(v=>found.Start<v.Start+v.Length&&v.Start<found.Start+found.Length))parsed.Add(found);}
    if(thorough)SearchLostVolumes(parsed);
    return parsed;
