@@ -79,7 +79,7 @@ public sealed partial class MetadataRecovery {
         // ignored.
         if (!thorough || U32(b,44) != 2 || (U16(b,22)&3) != 1 || ntLogStreams.Count >= 2) return; var attrs = NtAttributes(b);
         if (attrs.Any(a => a.Type == 32)) return;
-        using (var it = attrs.Where(a => a.Type == 128 && a.Name == "" && a.Nonresident && a.Low == 0).GetEnumerator()) while (it.MoveNext()) { var a = it.Current; if (!ntLogStreams.Any(x => x.Bytes.SequenceEqual(a.Bytes))) ntLogStreams.Add(a); }
+        foreach (var a in attrs.Where(a => a.Type == 128 && a.Name == "" && a.Nonresident && a.Low == 0)) { if (!ntLogStreams.Any(x => x.Bytes.SequenceEqual(a.Bytes))) ntLogStreams.Add(a); }
     }
 
     static byte[] FixedLogPage(byte[] b, string signature) {
