@@ -144,16 +144,16 @@ namespace AlleZa {
             try {
             byte[] s = reader.Read(superAt, 1024);
             if (U16(s, 56) != 0xEF53) return null;
-            uint rev = U32(s, 76), log = U32(s, 24);
+            uint rev = U32(s, 76), logBlockSize = U32(s, 24);
             // Only revisions 0 and 1, block sizes 1 to 4 KiB, and creator OS field zero are
             // accepted.
-            if (rev > 1 || log > 2 || U32(s, 72) != 0) return null;
-            int cluster = 1024 << (int)log;
+            if (rev > 1 || logBlockSize > 2 || U32(s, 72) != 0) return null;
+            int cluster = 1024 << (int)logBlockSize;
             long group = U16(s, 90);
             long first = U32(s, 20), per = U32(s, 32);
             // Block 0 holds the boot area when blocks are 1 KiB, so the first data block is 1.
             // Otherwise it is 0. Blocks per group cannot exceed the bits in one bitmap block.
-            if (first != (cluster == 1024 ? 1 : 0) || per <= 0 || per > cluster * 8 || U32(s, 28) != log
+            if (first != (cluster == 1024 ? 1 : 0) || per <= 0 || per > cluster * 8 || U32(s, 28) != logBlockSize
                 || U32(s, 36) != per) return null;
             // The primary superblock sits 1024 bytes into the volume. A backup sits at the first
             // block of its group, so the volume start can be worked back from either.
