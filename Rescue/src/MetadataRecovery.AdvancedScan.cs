@@ -205,7 +205,7 @@ namespace AlleZa
                     }
                     if (!extended) break;
                 }
-                int id = result.Files;
+                int before = result.Files;
                 foreach (OrphanRecord o in orphanRecords)
                 {
                     token.ThrowIfCancellationRequested();
@@ -224,7 +224,7 @@ namespace AlleZa
                         new List<Extent> { new Extent { Offset = at, Length = o.Length } }, null, "inferred:" + at + ":" + o.Length + ":" + o.Name, null, null, "Rebuilt layout", 0);
                 }
                 claimed.UnionWith(guess.Records);
-                log.WriteLine("Inferred exFAT data byte " + guess.Data + ", cluster bytes " + guess.Cluster + ", distinct matching files " + guess.Witnesses.Count + (guess.UpcaseMap == null ? "" : ", verified up-case table at byte " + guess.UpcaseAt) + ", new copies " + (result.Files - id) + ". No source structures changed.");
+                log.WriteLine("Inferred exFAT data byte " + guess.Data + ", cluster bytes " + guess.Cluster + ", distinct matching files " + guess.Witnesses.Count + (guess.UpcaseMap == null ? "" : ", verified up-case table at byte " + guess.UpcaseAt) + ", new copies " + (result.Files - before) + ". No source structures changed.");
             }
         }
 
