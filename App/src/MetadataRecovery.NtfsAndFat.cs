@@ -473,15 +473,15 @@ namespace AlleZa
             {
                 token.ThrowIfCancellationRequested();
                 var compressed = new byte[unitBytes];
-                int used = 0, clustersInUnit = 0;
+                int used = 0, bytesInUnit = 0;
                 bool sparse = false;
-                // Despite its name, clustersInUnit counts bytes. It gathers one unit's worth
+                // bytesInUnit gathers one unit's worth
                 // across as many runs as needed.
-                while (clustersInUnit < unitBytes)
+                while (bytesInUnit < unitBytes)
                 {
                     if (run >= runs.Count) throw new InvalidDataException("Missing compressed data run.");
                     Extent e = runs[run];
-                    int take = (int)Math.Min(unitBytes - clustersInUnit, e.Length - inRun);
+                    int take = (int)Math.Min(unitBytes - bytesInUnit, e.Length - inRun);
                     if (take <= 0) throw new InvalidDataException();
                     if (e.Zero) sparse = true;
                     else
@@ -492,7 +492,7 @@ namespace AlleZa
                         Buffer.BlockCopy(data, 0, compressed, used, take);
                         used += take;
                     }
-                    clustersInUnit += take; inRun += take;
+                    bytesInUnit += take; inRun += take;
                     if (inRun == e.Length) { run++; inRun = 0; }
                 }
                 // Only the final unit is cut short, to the file length.
