@@ -30,16 +30,16 @@ namespace AlleZa
      string oem=Ascii(b,i+3,8);bool ntfs=oem=="NTFS    ",exfat=oem=="EXFAT   ",fat32=Ascii(b,i+82,5)=="FAT32",fat16=Ascii(b,i+54,5)=="FAT16"||Ascii(b,i+54,5)=="FAT12";
      if(!ntfs&&!exfat&&!fat32&&!fat16)continue;token.ThrowIfCancellationRequested();long at=p+i;
      try{
-      int cluster=exfat?(b[i+108]>=9&&b[i+108]<=12?1<<b[i+108]:0):U16(b,i+11);if(cluster<512||cluster>4096||!Power(cluster))continue;
-      // The "cluster" value here is really the sector size. A backup boot sector is recognised
+      int sector=exfat?(b[i+108]>=9&&b[i+108]<=12?1<<b[i+108]:0):U16(b,i+11);if(sector<512||sector>4096||!Power(sector))continue;
+      // A backup boot sector is recognised
       // when the hidden-sector (FAT32) or partition-offset (exFAT) field puts the start exactly
       // "copies" sectors earlier. For example, 2048 hidden sectors of 512 bytes with a FAT32
       // backup at sector 6 gives declared 1048576 and at 1051648.
-      long declared=exfat?checked(U64(b,i+64)*cluster):U32(b,i+28)*cluster;int copies=exfat?12:fat32?U16(b,i+50):0;bool mirror=copies>0&&declared>=0&&declared<at&&at-declared==(long)copies*cluster;
+      long declared=exfat?checked(U64(b,i+64)*sector):U32(b,i+28)*sector;int copies=exfat?12:fat32?U16(b,i+50):0;bool mirror=copies>0&&declared>=0&&declared<at&&at-declared==(long)copies*sector;
       if(mirror)AddLostVolume(volumes,Boot(declared,at,reader.Length-declared));else AddLostVolume(volumes,Boot(at,at,reader.Length-at));
       // An NTFS backup boot sector lies at the end of the volume, either at sector "total" or at
       // "total-1". Both possible starts are tried.
-      if(!ntfs)continue;long bootSector=U64(b,i+40);var candidates=new List<Volume>();foreach(long start in new long[]{checked(at-bootSector*cluster),checked(at-(bootSector-1)*cluster)})
+      if(!ntfs)continue;long bootSector=U64(b,i+40);var candidates=new List<Volume>();foreach(long start in new long[]{checked(at-bootSector*sector),checked(at-(bootSector-1)*sector)})
       {if(start<0||start>=at)continue;Volume partition=Boot(start,at,reader.Length-start);if(partition!=null&&partition.Kind=="NTFS"&&HasNtfsRecord(partition))candidates.Add(partition);}
       // A start that matches the hidden-sector field wins. Two unmatched starts are logged and
       // skipped.
@@ -123,8 +123,8 @@ namespace AlleZa
     }
     // Only a walk that reaches a root yields a path. Other files keep the flat entry written by
     // Save.
-    if(!complete)continue;parts.Reverse();parts.Add(SafeName(item.Name));string ntfs=item.Prefix+"\\"+string.Join("\\",parts);
-    index.WriteLine(item.Directory+"\t"+Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("\\",parts)))+"\t"+item.State+"\t"+Convert.ToBase64String(Encoding.UTF8.GetBytes(ntfs))+"\t"+item.Method);
+    if(!complete)continue;parts.Reverse();parts.Add(SafeName(item.Name));string volumePath=item.Prefix+"\\"+string.Join("\\",parts);
+    index.WriteLine(item.Directory+"\t"+Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("\\",parts)))+"\t"+item.State+"\t"+Convert.ToBase64String(Encoding.UTF8.GetBytes(volumePath))+"\t"+item.Method);
    }
   }
   void RegisterClusters(Volume v,long first,List<Extent> runs)
