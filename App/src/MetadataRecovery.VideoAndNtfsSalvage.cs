@@ -48,9 +48,9 @@ namespace AlleZa {
                     if (MovieSamples(at, media, movie)) { matches.Add(movie); } if (matches.Count > 1) { break; } }
                 if (matches.Count != 1) { if (matches.Count > 1) { log.WriteLine("Ambiguous MP4 metadata match at byte " + at + "; reconstruction skipped."); } return; }
                 // Worked example: head 1000000 bytes plus a moov of 20000 gives 1020000 bytes.
-                var m = matches[0]; string name = "Reassembled-" + at.ToString("X") + "." + ext; string path = "Video at byte " + at + " / original folder unknown"; string state = "Separated movie metadata rejoined · check playback"; long durable = off + m.Size;
+                var m = matches[0]; string name = "Reassembled-" + at.ToString("X") + "." + ext; string path = "Video at byte " + at + " / original folder unknown"; string state = "Separated movie metadata rejoined · check playback"; long length = off + m.Size;
                 var extents = new List<Extent> { new Extent { Offset = at, Length = off }, new Extent { Offset = m.At, Length = m.Size } };
-                Save(name, path, state, durable, extents, null, "movie:" + at + ":" + m.At, null, null, "Video reconstruction"); log.WriteLine("Movie candidate: intact media at " + at + ", separated moov at " + m.At + "; sample framing checked, decoding still required."); } }
+                Save(name, path, state, length, extents, null, "movie:" + at + ":" + m.At, null, null, "Video reconstruction"); log.WriteLine("Movie candidate: intact media at " + at + ", separated moov at " + m.At + "; sample framing checked, decoding still required."); } }
         /// <summary>
         /// riff is the RIFF size field plus its 8-byte header.
         /// </summary>
