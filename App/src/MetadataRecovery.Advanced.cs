@@ -58,7 +58,7 @@ public sealed partial class MetadataRecovery
                     // toward the 500,000 limit.
                     if (b[p] >= 48 && b[p] <= 57 && b[p + 1] >= 48 && b[p + 1] <= 57 && ((b[p + 2] == 0x64 && (b[p + 3] == 0x62 || b[p + 3] == 0x63)) || (b[p + 2] == 0x77 && b[p + 3] == 0x62))) {
                         var size = U32(b, p + 4);
-                        if (size > 0 && size <= 32u * 1048576 && (long)size <= reader.Length - at - 8)
+                        if (size > 0 && size <= 32u * 1048576 && size <= reader.Length - at - 8)
                         {
                             if (++indexedChunks > 500000) throw new IOException("The video search reached its 500,000 fragment-candidate limit.");
                             var key = Ascii(b, p, 4) + ":" + size; if (!aviChunks.TryGetValue(key, out var l)) aviChunks[key] = l = [];
@@ -92,7 +92,7 @@ public sealed partial class MetadataRecovery
     void InferLayouts(List<Volume> known)
     {
         orphanIndex = orphanRecords.ToDictionary(static o => o.At);
-        var cByCheck = contentHits.GroupBy(h => h.Extension + ":" + h.Length).ToDictionary(static g => g.Key, static g => g.ToList());
+        var hitsByTypeAndLength = contentHits.GroupBy(h => h.Extension + ":" + h.Length).ToDictionary(static g => g.Key, static g => g.ToList());
         var groups = new Dictionary<string, LayoutGuess>();
         foreach (var r in orphanRecords)
         {
@@ -100,7 +100,7 @@ public sealed partial class MetadataRecovery
             if (r.Directory || !r.Contiguous) continue;
             string ext = NormalExtension(r.Name);
             // More than 64 hits of one type and size are too ambiguous to place.
-            if (!cByCheck.TryGetValue(ext + ":" + r.Length, out var hits) || hits.Count > 64) continue;
+            if (!hitsByTypeAndLength.TryGetValue(ext + ":" + r.Length, out var hits) || hits.Count > 64) continue;
             foreach (var h in hits)
                 for (var cluster = 512; cluster <= 32 * 1048576; cluster *= 2)
                 {
