@@ -86,18 +86,18 @@ internal sealed class DarkFileList : ListView
     /// </summary>
     private sealed class HeaderFill : NativeWindow
     {
-        [StructLayout(LayoutKind.Sequential)] private struct R { public int l, t, r, b; }
+        [StructLayout(LayoutKind.Sequential)] private struct RECT { public int left, top, right, bottom; }
         [DllImport("user32.dll")] private static extern bool 
-            GetClientRect(IntPtr h, out R r);
+            GetClientRect(IntPtr h, out RECT r);
         [DllImport("user32.dll", EntryPoint = "SendMessageW")] private static extern IntPtr
-            ItemRect(IntPtr h, int m, IntPtr i, ref R r);
+            ItemRect(IntPtr h, int m, IntPtr i, ref RECT r);
         protected override void WndProc(ref Message m)
         {
             base.WndProc(ref m);
             // WM_PRINTCLIENT paints into the device context passed in WParam, not the window, so
             // both cases pick their Graphics separately below.
             if (m.Msg != 0xF /*WM_PAINT*/ && m.Msg != 0x318 /*WM_PRINTCLIENT*/) return;
-            R client;
+            RECT client;
             if (!GetClientRect(Handle, out client)) return;
             int count = (int)SendMessage(Handle, 0x1200 /*HDM_GETITEMCOUNT*/, IntPtr.Zero, IntPtr.Zero);
             // Widest right edge of any column. With no columns it stays 0 and the whole header
@@ -105,16 +105,16 @@ internal sealed class DarkFileList : ListView
             int right = 0;
             for (int i = 0; i < count; i++)
             {
-                R item = new R();
+                RECT item = new RECT();
                 ItemRect(Handle, 0x1207 /*HDM_GETITEMRECT*/, (IntPtr)i, ref item);
-                right = Math.Max(right, item.r);
+                right = Math.Max(right, item.right);
             }
             // The columns reach or pass the client edge, so there is no strip to fill.
-            if (right >= client.r) return;
+            if (right >= client.right) return;
             using (Graphics g = m.Msg == 0xF
                 ? Graphics.FromHwnd(Handle) : Graphics.FromHdc(m.WParam))
             using (SolidBrush brush = new SolidBrush(ReaderTheme.Canvas))
-                g.FillRectangle(brush, right, 0, client.r - right, client.b);
+                g.FillRectangle(brush, right, 0, client.right - right, client.bottom);
         }
     }
     private HeaderFill header;
