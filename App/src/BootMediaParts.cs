@@ -277,14 +277,14 @@ namespace AlleZa {
             // The same config is written to all three grub.cfg paths GRUB may search. ASCII
             // encoding avoids a byte-order mark.
             foreach (string p in new[] { @"EFI\BOOT\grub.cfg", @"EFI\ubuntu\grub.cfg", @"boot\grub\grub.cfg" }) { string t = Path.Combine(media, p); Safety.RejectReparsePoints(t); Directory.CreateDirectory(Path.GetDirectoryName(t)); File.WriteAllText(t, password ? PasswordConfig : Config, Encoding.ASCII); }
-            Safety.RejectReparsePoints(Path.Combine(media, Marker)); Safety.RejectReparsePoints(Path.Combine(media,"MEMORY-TEST.txt")); File.WriteAllText(Path.Combine(media, Marker), (password ? "UEFI USB menu: signed-menu-v4-disk-tools" : Record) + "\r\n"); File.WriteAllText(Path.Combine(media, "MEMORY-TEST.txt"), password ? PasswordInstructions : Instructions);
+            Safety.RejectReparsePoints(Path.Combine(media, Marker)); Safety.RejectReparsePoints(Path.Combine(media,"MEMORY-TEST.txt")); File.WriteAllText(Path.Combine(media, Marker), (password ? BootChoice.Record : Record) + "\r\n"); File.WriteAllText(Path.Combine(media, "MEMORY-TEST.txt"), password ? PasswordInstructions : Instructions);
             // Password-capable menus start with the "picker" choice, so WinPE shows the tool
             // picker until a menu entry saves a choice.
             if (password) File.WriteAllBytes(Path.Combine(media, BootChoice.RelativePath), BootChoice.Create("picker"));
             ValidateMedia(media);
         }
         public static void ValidateMedia(string media) {
-            Safety.RejectReparsePoints(media); string marker = File.ReadAllText(Path.Combine(media, Marker)); bool files = marker == "UEFI USB menu: signed-menu-v3-file-manager\r\n"; bool password = marker == "UEFI USB menu: signed-menu-v2-password\r\n"; bool any = files || password || marker == "UEFI USB menu: signed-menu-v4-disk-tools\r\n";
+            Safety.RejectReparsePoints(media); string marker = File.ReadAllText(Path.Combine(media, Marker)); bool files = marker == BootChoice.PreviousRecord + "\r\n"; bool password = marker == BootChoice.OlderRecord + "\r\n"; bool any = files || password || marker == BootChoice.Record + "\r\n";
             // Every menu that offers tool selection carries a 1024-byte launch.env. It is checked
             // for size and for holding one of the known choices.
             if (any) { string choice = Path.Combine(media, BootChoice.RelativePath); Safety.RejectReparsePoints(choice); if (new FileInfo(choice).Length != 1024) throw new IOException("Invalid boot selection file."); BootChoice.Read(File.ReadAllBytes(choice)); }
@@ -296,7 +296,7 @@ namespace AlleZa {
             SignedMemtest.Validate(media); string grub = File.ReadAllText(Path.Combine(media, @"EFI\BOOT\grub.cfg")); bool pristineLegacy = grub == (any ? LegacyPasswordConfig : LegacyConfig); string expectConfig = pristineLegacy ? (any ? LegacyPasswordConfig : LegacyConfig) : (any ? (files ? PreviousPasswordConfig : (password ? OlderPasswordConfig : PasswordConfig)) : Config); string legacyInstructions = pristineLegacy ? (any ? LegacyPasswordInstructions : LegacyInstructions) : (any ? (files ? PreviousPasswordInstructions : (password ? OlderPasswordInstructions : PasswordInstructions)) : Instructions);
             // All three grub.cfg copies, the marker and the guide must match exactly. Changing any
             // menu or guide string therefore makes previously prepared media fail this check.
-            foreach (string rel in new[] { @"EFI\BOOT\grub.cfg", @"EFI\ubuntu\grub.cfg", @"boot\grub\grub.cfg", Marker, "MEMORY-TEST.txt" }) { string p = Path.Combine(media, rel); Safety.RejectReparsePoints(p); string expect = rel == Marker ? ((any ? (files ? "UEFI USB menu: signed-menu-v3-file-manager" : (password ? "UEFI USB menu: signed-menu-v2-password" : "UEFI USB menu: signed-menu-v4-disk-tools")) : Record) + "\r\n") : rel == "MEMORY-TEST.txt" ? legacyInstructions : expectConfig; if (!File.Exists(p) || File.ReadAllText(p) != expect) throw new IOException("The startup menu or its guide changed. Prepare the image again."); }
+            foreach (string rel in new[] { @"EFI\BOOT\grub.cfg", @"EFI\ubuntu\grub.cfg", @"boot\grub\grub.cfg", Marker, "MEMORY-TEST.txt" }) { string p = Path.Combine(media, rel); Safety.RejectReparsePoints(p); string expect = rel == Marker ? ((any ? (files ? BootChoice.PreviousRecord : (password ? BootChoice.OlderRecord : BootChoice.Record)) : Record) + "\r\n") : rel == "MEMORY-TEST.txt" ? legacyInstructions : expectConfig; if (!File.Exists(p) || File.ReadAllText(p) != expect) throw new IOException("The startup menu or its guide changed. Prepare the image again."); }
         }
         internal static byte[] CaptureLoader(string media) { ValidateMedia(media); return File.ReadAllBytes(Path.Combine(media, @"EFI\BOOT\BOOTX64.EFI")); }
         internal static void RestoreLoader(string media, byte[] loader) {
