@@ -164,7 +164,7 @@ namespace AlleZa {
                             // 1350311 = 1557849 bytes.
                             Read(input, null, p.Offset - at, token);
                             string o = Path.Combine(destination, p.Name); Safety.RejectReparsePoints(o); Directory.CreateDirectory(Path.GetDirectoryName(o));
-                            using (FileStream out0 = new FileStream(o, FileMode.Create, FileAccess.Write, FileShare.None)) Read(input, out0, p.Length, token);
+                            using (FileStream output = new FileStream(o, FileMode.Create, FileAccess.Write, FileShare.None)) Read(input, output, p.Length, token);
                             at = p.Offset + p.Length;
                         }
                     }
