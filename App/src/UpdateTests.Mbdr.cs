@@ -69,8 +69,7 @@ namespace AlleZa {
         // Each string breaks a different rule: a prefix, too few or too many parts, a leading
         // zero, a negative part, a part above 65535, and a pre-release suffix.
         foreach (string bad in new[] { "v0.32.0", "0.7", "0.7.4.0", "00.7.4", "1.2.-3", "65536.0.0", "1.0.0-beta" }) {
-          // A copy in a loop-local variable keeps each lambda tied to its own string.
-          string version = bad; Refused(() => UpdateTrust.ParseVersion(version), check, "Invalid version refused: " + version);
+          Refused(() => UpdateTrust.ParseVersion(bad), check, "Invalid version refused: " + bad);
         }
         // Flipping the lowest bit of the first payload byte keeps the envelope well formed while
         // breaking the signature, so Read must refuse it on signature grounds rather than on a
