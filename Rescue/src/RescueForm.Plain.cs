@@ -136,8 +136,8 @@ public sealed class RescueForm : Form {
   }
  }
  void MemoryGuide(){
-  using(var Form=new Form{Text="Memory testing · Boot instructions",Size=new Size(780,680),StartPosition=FormStartPosition.CenterParent}){
-  Form.Controls.Add(new TextBox{Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Vertical,WordWrap=true,Dock=DockStyle.Fill,Font=new Font("Segoe UI",11),Text=
+  using(var guide=new Form{Text="Memory testing · Boot instructions",Size=new Size(780,680),StartPosition=FormStartPosition.CenterParent}){
+  guide.Controls.Add(new TextBox{Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Vertical,WordWrap=true,Dock=DockStyle.Fill,Font=new Font("Segoe UI",11),Text=
 "On a USB with the new ZALDAVO startup menu, restart and choose Memory test - MemTest86 Free. This signed UEFI test is separate from the older, unsigned Memtest86+ described below. Read MEMORY-TEST.txt on the USB for its exact options.\r\n\r\n"+
 "Legacy Memtest86+ instructions:\r\n\r\n"+
 "Memtest86+ 8.10 tests RAM before Windows starts. It cannot run inside ZALDAVO Rescue.\r\n\r\n"+
@@ -151,7 +151,7 @@ public sealed class RescueForm : Form {
 "Memtest86+ is unsigned and requires Secure Boot to be off. ZALDAVO does not change firmware settings. If you choose to change Secure Boot, have your BitLocker/device-encryption recovery key available first; the change may trigger recovery. Restore the original firmware settings before normal Windows use. If settings cannot be changed, this memory tester will not boot. This does not affect the normal signed ZALDAVO recovery boot path.\r\n\r\n"+
 "TESTING\r\n"+
 "Tests start automatically after boot. Let at least one full pass complete; repeated passes give more coverage but no finite test guarantees fault-free RAM. Errors can involve RAM, CPU/memory controller or unstable settings. F1 opens options; Esc exits and reboots. Photograph results before rebooting: this integration does not save a report automatically.\r\n\r\nx64 PCs only. Memtest86+ is the free GPLv2 project, distinct from PassMark MemTest86. Unmodified upstream binary and licence are included. Matching source is available at https://downloads.vendor.example/licences/\r\nhttps://memtest.org/\r\nhttps://memtest.org/readme\r\n"});
-  Form.ShowDialog(this);
+  guide.ShowDialog(this);
 }}
  void Col(string title,string property,int width){grid.Columns.Add(new DataGridViewTextBoxColumn{HeaderText=title,DataPropertyName=property,Width=width,ReadOnly=true});}
  /// <summary>
@@ -229,7 +229,7 @@ public sealed class RescueForm : Form {
  async System.Threading.Tasks.Task Smart(){
   // SMART needs a physical drive, because an image file has no drive health data. The report
   // colour follows its severity.
-  var source=sources.SelectedItem as RecoverySource;if(Busy||source==null||source.IsImage){detail.Text="Select a physical drive for SMART.";return;}job=new CancellationTokenSource();UpdateControls();try{SmartReport report=await System.Threading.Tasks.Task.Run(()=>SmartHealth.Read(source));using(var Form=new Form{Text="SMART / Drive Health",Size=new Size(900,680),StartPosition=FormStartPosition.CenterParent}){Form.Controls.Add(new TextBox{Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Both,WordWrap=false,Dock=DockStyle.Fill,Font=new Font("Consolas",10),Text=report.ReportText(),ForeColor=report.Severity==HealthSeverity.Critical?Color.Firebrick:report.Severity==HealthSeverity.Caution?Color.DarkGoldenrod:Color.Black});Form.ShowDialog(this);}}catch(Exception ex){Error(ex);}finally{job.Dispose();job=null;UpdateControls();}
+  var source=sources.SelectedItem as RecoverySource;if(Busy||source==null||source.IsImage){detail.Text="Select a physical drive for SMART.";return;}job=new CancellationTokenSource();UpdateControls();try{SmartReport report=await System.Threading.Tasks.Task.Run(()=>SmartHealth.Read(source));using(var viewer=new Form{Text="SMART / Drive Health",Size=new Size(900,680),StartPosition=FormStartPosition.CenterParent}){viewer.Controls.Add(new TextBox{Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Both,WordWrap=false,Dock=DockStyle.Fill,Font=new Font("Consolas",10),Text=report.ReportText(),ForeColor=report.Severity==HealthSeverity.Critical?Color.Firebrick:report.Severity==HealthSeverity.Caution?Color.DarkGoldenrod:Color.Black});viewer.ShowDialog(this);}}catch(Exception ex){Error(ex);}finally{job.Dispose();job=null;UpdateControls();}
  }
  /// <summary>
  /// Headless check used by --smoke. Scans the given image through the same form logic and writes
