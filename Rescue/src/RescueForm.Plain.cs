@@ -101,13 +101,13 @@ public sealed class RescueForm : Form {
   var path=new TextBox{ReadOnly=true,Dock=DockStyle.Top};var note=new Label{Text="Files are already stored here. Double-click a folder to browse; select a file to see its full path.",Dock=DockStyle.Top,Height=44};var list=new ListBox{Dock=DockStyle.Fill,HorizontalScrollbar=true};var buttons=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=42};
   view.Controls.Add(list);view.Controls.Add(path);view.Controls.Add(note);view.Controls.Add(buttons);
   string current=root;List<string> entries=new List<string>();
-  Action<string> load=null;load=new Action<string>(delegate(string folder){
+  Action<string> load=null;load=delegate(string folder){
    Safety.RejectReparsePoints(folder);current=folder;path.Text=current;
    // Folders sort before files (false orders before true), then by name. The list box rows and
    // this list share one order, so a selected index maps straight to its full path.
    entries=Directory.GetDirectories(folder).Concat(Directory.GetFiles(folder)).OrderBy(x=>!Directory.Exists(x)).ThenBy(x=>Path.GetFileName(x)).ToList();
    list.Items.Clear();foreach(string item in entries)list.Items.Add((Directory.Exists(item)?"[Folder] ":"")+Path.GetFileName(item));
-  });
+  };
   // Up is ignored at the root, compared without case as Windows paths are.
   Button("Up one folder",buttons,delegate(){if(!string.Equals(current,root,StringComparison.OrdinalIgnoreCase))load(Path.GetDirectoryName(current));});
   Button("Close",buttons,delegate(){view.Close();});
@@ -170,7 +170,7 @@ public sealed class RescueForm : Form {
  async System.Threading.Tasks.Task RefreshSources(){
   // The drive inventory is read off the UI thread. The selection is cleared afterwards so no drive
   // is preselected and a scan cannot start on a drive the user did not choose.
-  refreshing=true;UpdateControls();try{var combo=sources;var found=await System.Threading.Tasks.Task.Run(()=>DiskInventory.Read());combo.DataSource=found;sources.SelectedIndex=-1;}catch(Exception ex){Error(ex);}finally{refreshing=false;UpdateControls();}
+  refreshing=true;UpdateControls();try{sources.DataSource=await System.Threading.Tasks.Task.Run(()=>DiskInventory.Read());sources.SelectedIndex=-1;}catch(Exception ex){Error(ex);}finally{refreshing=false;UpdateControls();}
  }
  void ChooseImage(){using(var d=new OpenFileDialog{Filter="Raw disk image|*.img;*.dd;*.raw;*.bin|All files|*.*"})if(d.ShowDialog()==DialogResult.OK){sources.DataSource=new[]{RecoverySource.Image(d.FileName)};sources.SelectedIndex=0;}}
  static void ChooseFolder(TextBox box){using(var d=new FolderBrowserDialog{Description="Choose a separate NTFS/exFAT drive to store recovered files",ShowNewFolderButton=true})if(d.ShowDialog()==DialogResult.OK)box.Text=d.SelectedPath;}
