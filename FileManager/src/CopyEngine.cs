@@ -212,7 +212,7 @@ namespace DalleZa
             const int chunk = 1024 * 1024;
             string partial = Path.Combine(Path.GetDirectoryName(target),
                 ".mbcopy-" + Guid.NewGuid().ToString("N") + ".partial");
-            bool keep = false;
+            bool removePartial = false;
             long copied = 0;
             try
             {
@@ -224,7 +224,7 @@ namespace DalleZa
                     // Set only after the output stream opens, because FileMode.CreateNew means the
                     // partial file exists from that point and must be removed if anything later
                     // throws.
-                    keep = true;
+                    removePartial = true;
                     long length = input.Length;
                     var timer = System.Diagnostics.Stopwatch.StartNew();
                     long nextReport = 0;
@@ -272,7 +272,7 @@ namespace DalleZa
                 else if (!MoveFileEx(Native(partial), Native(target),
                     WriteThrough | (replace ? ReplaceExisting : 0)))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
-                keep = false;
+                removePartial = false;
                 result.Bytes += copied;
             }
             finally
@@ -280,7 +280,7 @@ namespace DalleZa
                 // Runs whenever the partial file was opened but not moved into place, including
                 // after a failed read, a cancel or a failed move. Delete errors are swallowed so
                 // they never mask the original exception.
-                if (keep) try { File.Delete(partial); }
+                if (removePartial) try { File.Delete(partial); }
                 catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
         }
