@@ -22,7 +22,7 @@ namespace AlleZa
                 return;
             }
             // The handle is disposed on every failure path before the exception is rethrown.
-            SafeFileHandle handle = CreateFile(source.Path, unchecked((uint)0x80000000), 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
+            SafeFileHandle handle = CreateFile(source.Path, 0x80000000, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
             try
             {
                 if (handle.IsInvalid) throw new IOException("Cannot open the source for reading.");
