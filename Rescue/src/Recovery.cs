@@ -274,7 +274,7 @@ namespace AlleZa
                         // Rechecked for every block, so the folder is checked again each time, not
                         // only when copying starts.
                         SafePath(folder);
-                        int length = (int)Math.Min((long)BlockSize, input.Length - result.Copied);
+                        int length = (int)Math.Min(BlockSize, input.Length - result.Copied);
                         if (available() < length + Reserve) throw new IOException("Destination space is low. Progress is saved; free space before resuming.");
                         var regions = new List<ImageGap>();
                         var block = new byte[length];
