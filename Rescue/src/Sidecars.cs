@@ -144,7 +144,7 @@ public static class FileHealth {
     static string CheckAvi(FileStream f,System.Threading.CancellationToken token){long p=0;bool first=true,hdrl=false,movi=false;int count=0;
         while(p<f.Length){token.ThrowIfCancellationRequested();var h=Read(f,p,12);long size=BitConverter.ToUInt32(h,4);string type=System.Text.Encoding.ASCII.GetString(h,8,4);
         // The first RIFF chunk must be "AVI ", and any later ones must be "AVIX" extensions.
-        if(System.Text.Encoding.ASCII.GetString(h,0,4)!="RIFF"||size<4||size>(long)(f.Length-p-8)||(first?type!="AVI ":type!="AVIX"))throw new InvalidDataException("AVI RIFF section is missing or truncated.");
+        if(System.Text.Encoding.ASCII.GetString(h,0,4)!="RIFF"||size<4||size>f.Length-p-8||(first?type!="AVI ":type!="AVIX"))throw new InvalidDataException("AVI RIFF section is missing or truncated.");
         long end=p+8+size;long q=p+12;while(q<end){token.ThrowIfCancellationRequested();if(++count>100000)throw new NotSupportedException("Too many AVI sections for this check.");if(end-q<8)throw new InvalidDataException("Incomplete AVI section header.");var ch=Read(f,q,8);long csize=BitConverter.ToUInt32(ch,4);if(csize>end-q-8)throw new InvalidDataException("AVI section extends beyond its container.");
         if(System.Text.Encoding.ASCII.GetString(ch,0,4)=="LIST"&&csize>=4){string n=System.Text.Encoding.ASCII.GetString(Read(f,q+8,4));if(n=="hdrl")hdrl=true;if(n=="movi"&&csize>4)movi=true;}
         // RIFF chunks are padded to an even length, so an odd size adds one byte; the sub-chunks
