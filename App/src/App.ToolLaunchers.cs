@@ -26,7 +26,6 @@ using System.Windows.Shapes;
 using Microsoft.Win32;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using InputWindow = System.Windows.Input;
 using InputKeyboard = System.Windows.Input.Keyboard;
 using InputKey = System.Windows.Input.Key;
 using InputKeyEventArgs = System.Windows.Input.KeyEventArgs;
@@ -43,12 +42,10 @@ using WindowVerticalAlignment = System.Windows.VerticalAlignment;
 using WindowResizeMode = System.Windows.ResizeMode;
 using WindowVisibility = System.Windows.Visibility;
 using WindowImageSource = System.Windows.Media.ImageSource;
-using WindowStringCollection = System.Collections.Specialized.StringCollection;
 using WindowMessageBox = System.Windows.MessageBox;
 using WindowMessageBoxButton = System.Windows.MessageBoxButton;
 using WindowMessageBoxImage = System.Windows.MessageBoxImage;
 using WindowMessageBoxResult = System.Windows.MessageBoxResult;
-using ToggleSwitch = System.Windows.Controls.Primitives.ToggleButton;
 using CheckBox = System.Windows.Controls.CheckBox;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Button = System.Windows.Controls.Button;
@@ -83,17 +80,10 @@ using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 using System.Windows.Media.TextFormatting;
 using DialogResult = System.Windows.Forms.DialogResult;
 using MessageBox = System.Windows.Forms.MessageBox;
-using MessageBoxButton = System.Windows.Forms.MessageBoxButtons;
 using MessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
-using RichTextBox = System.Windows.Controls.TextBox;
-using RTEncoding = System.Text.Encoding;
-using SForm = System.Windows.Forms.Form;
 using CheckState = System.Windows.Forms.CheckState;
-using HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility;
-using HorizontalContentAlignment = System.Windows.HorizontalAlignment;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using Process = System.Diagnostics.Process;
-using NumericTextBox = System.Windows.Controls.TextBox;
 
 namespace AlleZa {
     public sealed partial class App {
