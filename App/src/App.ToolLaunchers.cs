@@ -168,11 +168,11 @@ namespace AlleZa {
                         hintText.Text = ((list.Count == 0) ? "No physical drives reported." : "Choose a physical drive. This reads SMART information only.");
                     }
                 }
-                catch (Exception e2) {
+                catch (Exception error) {
                     // A failed read is shown in the hint instead of being rethrown, and only while
                     // the dialog is open. A read that fails after close is swallowed.
                     if (!closed) {
-                        hintText.Text = e2.Message;
+                        hintText.Text = error.Message;
                     }
                 }
             };
@@ -251,15 +251,13 @@ namespace AlleZa {
                 session.form.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
                 session.form.MinimumSize = new System.Drawing.Size(760, 560);
                 session.form.Dock = System.Windows.Forms.DockStyle.Fill;
-                System.Windows.Forms.Integration.WindowsFormsHost windowsFormsHost = new System.Windows.Forms.Integration.WindowsFormsHost();
-                windowsFormsHost.Child = session.form;
-                session.bridge = windowsFormsHost;
-                ToolkitPageWindow toolkitPageWindow = new ToolkitPageWindow();
-                toolkitPageWindow.Title = "Apple Drive Reader";
-                toolkitPageWindow.MinWidth = 880.0;
-                toolkitPageWindow.MinHeight = 650.0;
-                toolkitPageWindow.Content = session.bridge;
-                session.page = toolkitPageWindow;
+                session.bridge = new System.Windows.Forms.Integration.WindowsFormsHost();
+                session.bridge.Child = session.form;
+                session.page = new ToolkitPageWindow();
+                session.page.Title = "Apple Drive Reader";
+                session.page.MinWidth = 880.0;
+                session.page.MinHeight = 650.0;
+                session.page.Content = session.bridge;
                 App.StyleDialog(session.page, window);
                 // The page asks the form whether work is running, and the form
                 // asks the page whether it may start work. Each side sees the
