@@ -59,15 +59,15 @@ public sealed partial class App
         // Imaging is not started while an export, a running scan or an inspection is in progress.
         if (exporting || runner?.Running == true || inspectionCancellation != null) return;
         var selected = Get<ComboBox>("SourceCombo").SelectedItem as RecoverySource; if (selected == null) { Error(new IOException("Choose the source drive or image first.")); return; }
-        var window = new ImagingWindow(this.window, selected, appDirectory); await window.ShowPageAsync(null, "Data Recovery");
+        var imaging = new ImagingWindow(window, selected, appDirectory); await imaging.ShowPageAsync(null, "Data Recovery");
         // The toolkit may have started closing while the imaging window was open, so the result is
         // dropped then.
-        if (window.SelectedImage == null || closingToolkit) return;
+        if (imaging.SelectedImage == null || closingToolkit) return;
         try
         {
             // Only one image entry is kept: earlier images are removed, devices stay, and the new
             // image becomes the selection.
-            var image = RecoverySource.Image(window.SelectedImage); var items = (Get<ComboBox>("SourceCombo").ItemsSource as IEnumerable<RecoverySource>) ?? new RecoverySource[0]; var list = items.Where(item => !item.IsImage).ToList(); list.Add(image); Get<ComboBox>("SourceCombo").ItemsSource = list; Get<ComboBox>("SourceCombo").SelectedItem = image;
+            var image = RecoverySource.Image(imaging.SelectedImage); var items = (Get<ComboBox>("SourceCombo").ItemsSource as IEnumerable<RecoverySource>) ?? new RecoverySource[0]; var list = items.Where(item => !item.IsImage).ToList(); list.Add(image); Get<ComboBox>("SourceCombo").ItemsSource = list; Get<ComboBox>("SourceCombo").SelectedItem = image;
             Text("StatusTitle").Text = "Image ready to scan"; Text("StatusDetail").Text = "Choose your scan workspace, then start a scan. Check the image report for unreadable areas.";
         }
         catch (Exception error) { Error(error); }
