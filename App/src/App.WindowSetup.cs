@@ -238,9 +238,9 @@ public sealed partial class App {
             checks[size.Width + " result columns fit"] = results.Columns.Where(c => c.Visibility == Visibility.Visible).Sum(c => c.ActualWidth) <= results.ActualWidth;
             foreach (var name in new[] { "DestinationBox", "SearchBox" }) {
                 var box = Get<TextBox>(name);
-                var host2 = (ScrollViewer)box.Template.FindName("PART_ContentHost", box);
+                var contentHost = (ScrollViewer)box.Template.FindName("PART_ContentHost", box);
                 var line = box.GetRectFromCharacterIndex(0);
-                checks[size.Width + " " + name + " text has visible height"] = host2.ViewportHeight >= line.Height && line.Height > 0 && line.Y >= 0 && line.Bottom <= box.ActualHeight;
+                checks[size.Width + " " + name + " text has visible height"] = contentHost.ViewportHeight >= line.Height && line.Height > 0 && line.Y >= 0 && line.Bottom <= box.ActualHeight;
                 // Allows 5 pixels of slack; a larger offset means the padding was applied twice.
                 checks[size.Width + " " + name + " padding applied once"] = line.X >= box.Padding.Left && line.X <= box.Padding.Left + 5;
             }
