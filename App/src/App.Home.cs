@@ -39,8 +39,8 @@ internal void BindHome(){
   // columns. Its old row is collapsed to zero height so it leaves no gap.
   recovery.Children.Remove(actionBar);
   recovery.RowDefinitions[0].Height=new GridLength(0);
-  var actionTextGrid=(StackPanel)actionBar.Children[0];
-  actionTextGrid.Children.Insert(0,new TextBlock{Text="MELRORIA   ›   Data Recovery",FontSize=10,Foreground=ToolkitDesign.Muted,Margin=new Thickness(0,0,0,6)});
+  var actionText=(StackPanel)actionBar.Children[0];
+  actionText.Children.Insert(0,new TextBlock{Text="MELRORIA   ›   Data Recovery",FontSize=10,Foreground=ToolkitDesign.Muted,Margin=new Thickness(0,0,0,6)});
   actionBar.Margin=new Thickness(28,26,28,20);
   // Row 0 is sized automatically for the action bar, which stays in the default row. Row 1 fills
   // the rest and holds the recovery grid and stage border.
