@@ -43,15 +43,14 @@ using SortDescription = System.ComponentModel.SortDescription;
 namespace AlleZa {
     public sealed partial class App {
         private Window MakeFilters() {
-            Window w = new Window();
-            w.Title="Filter and organise results"; w.Width=480;
+            Window dialog = new Window();
+            dialog.Title="Filter and organise results"; dialog.Width=480;
             double available = SystemParameters.WorkArea.Height;
             // The height is capped to fit the work area with a margin; the scroll viewer handles
             // content that no longer fits.
-            w.Height=Math.Min(650, available - 60); w.ResizeMode=ResizeMode.NoResize;
+            dialog.Height=Math.Min(650, available - 60); dialog.ResizeMode=ResizeMode.NoResize;
             // Sharing the main window's resources makes the "Primary" button style available here.
-            w.WindowStartupLocation=WindowStartupLocation.CenterOwner; w.FontFamily=window.FontFamily; w.FontSize=14; w.Background=window.Background; w.Resources=window.Resources;
-            Window dialog = w;
+            dialog.WindowStartupLocation=WindowStartupLocation.CenterOwner; dialog.FontFamily=window.FontFamily; dialog.FontSize=14; dialog.Background=window.Background; dialog.Resources=window.Resources;
             ScrollViewer shell = new ScrollViewer(); dialog.Content=shell;
             StackPanel panel=new StackPanel(){Margin=new Thickness(24)}; shell.Content=panel;
             shell.VerticalScrollBarVisibility=ScrollBarVisibility.Auto;
@@ -390,7 +389,7 @@ namespace AlleZa {
                 item.Expanded+=(sender,e)=>{
                     // Expanded bubbles up from nested items, so only this item's own event loads
                     // its children, and only once.
-                    if (e.OriginalSource!=(object)item || loaded) return;
+                    if (e.OriginalSource!=item || loaded) return;
                     loaded=true;
                     item.Items.Clear();
                     foreach (FolderBranch child in branch.Children.Values) item.Items.Add(BranchItem(child));
