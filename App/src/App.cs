@@ -117,7 +117,7 @@ namespace AlleZa
                 // The empty call at idle priority runs only after every queued higher-priority
                 // item. This includes the page teardown, so pageStack is read only after that work
                 // has run.
-                window.Dispatcher.Invoke((Action)(() => { }),
+                window.Dispatcher.Invoke(() => { },
                     DispatcherPriority.ApplicationIdle);
                 checks["closed page is released"] = pageStack.Count == 0;
                 var cancelled = new ToolkitPageWindow { Title = "Guarded page", Content = new TextBlock { Text = "Guarded page" } };
