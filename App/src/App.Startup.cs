@@ -237,8 +237,8 @@ namespace AlleZa
                 }
                 if (args.Length == 4 && (args[0] == "--ui-smoke" || args[0] == "--ui-record-smoke" || args[0] == "--ui-thorough-smoke" || args[0] == "--ui-advanced-smoke" || args[0] == "--ui-compression-smoke"))
                 {
-                    // Names are used as they stand: advanced is true only for plain --ui-smoke.
-                    bool advanced = args[0] == "--ui-smoke", compressionTest = args[0] == "--ui-compression-smoke", advancedTest = args[0] == "--ui-advanced-smoke";
+                    // plainSmoke is true only for --ui-smoke itself.
+                    bool plainSmoke = args[0] == "--ui-smoke", compressionTest = args[0] == "--ui-compression-smoke", advancedTest = args[0] == "--ui-advanced-smoke";
                     // Installed for the same reason as in the disk-tools smoke: awaits inside the
                     // scan must return to this thread.
                     SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext());
@@ -260,7 +260,7 @@ namespace AlleZa
                         // This condition must stay identical to the one computing completed below.
                         // Expected counts are 1 for compression, 4 for --ui-smoke and 2 otherwise.
                         // The thorough run also needs a lost-filesystem scan method.
-                        if ((controller.session != null && controller.session.Status == "Completed" && controller.catalog.Count >= (compressionTest ? 1 : (advanced ? 4 : 2)) && (args[0] != "--ui-thorough-smoke" || controller.session.ScanMethod.StartsWith("Lost filesystems"))) || DateTime.UtcNow > deadline)
+                        if ((controller.session != null && controller.session.Status == "Completed" && controller.catalog.Count >= (compressionTest ? 1 : (plainSmoke ? 4 : 2)) && (args[0] != "--ui-thorough-smoke" || controller.session.ScanMethod.StartsWith("Lost filesystems"))) || DateTime.UtcNow > deadline)
                         {
                             waitTimer.Stop();
                             frame.Continue = false;
@@ -272,8 +272,8 @@ namespace AlleZa
                     controller.timer.Stop();
                     // Re-evaluated because the loop may have ended on the deadline rather than on
                     // success.
-                    bool completed = controller.session != null && controller.session.Status == "Completed" && controller.catalog.Count >= (compressionTest ? 1 : (advanced ? 4 : 2)) && (args[0] != "--ui-thorough-smoke" || controller.session.ScanMethod.StartsWith("Lost filesystems"));
-                    if (!advanced)
+                    bool completed = controller.session != null && controller.session.Status == "Completed" && controller.catalog.Count >= (compressionTest ? 1 : (plainSmoke ? 4 : 2)) && (args[0] != "--ui-thorough-smoke" || controller.session.ScanMethod.StartsWith("Lost filesystems"));
+                    if (!plainSmoke)
                     {
                         // For --ui-smoke the method filter is left unchanged.
                         controller.Get<ComboBox>("MethodCombo").SelectedIndex = compressionTest ? 8 : (advancedTest ? 3 : 1);
@@ -282,7 +282,7 @@ namespace AlleZa
                     DataGrid grid = controller.Get<DataGrid>("ResultsGrid");
                     // Exactly one row must remain. Except for --ui-smoke, every remaining row must
                     // also be record-based.
-                    bool filtered = grid.Items.Count == 1 && (advanced || System.Linq.Enumerable.All(System.Linq.Enumerable.Cast<RecoveredFile>(grid.Items), f => f.IsRecordBased));
+                    bool filtered = grid.Items.Count == 1 && (plainSmoke || System.Linq.Enumerable.All(System.Linq.Enumerable.Cast<RecoveredFile>(grid.Items), f => f.IsRecordBased));
                     grid.SelectedIndex = 0;
                     bool previewReady = compressionTest ? controller.Text("PreviewDetail").Text.Contains("Compressed NTFS") : controller.Get<Image>("PreviewImage").Source != null;
                     bool controlsIdle = controller.Get<Button>("StartButton").IsEnabled && controller.Get<Button>("StopButton").Visibility == Visibility.Collapsed;
@@ -307,7 +307,7 @@ namespace AlleZa
                     // Filtering to png hides the checked jpg row. The summary must then report it
                     // as hidden while saving stays enabled.
                     controller.Get<TextBox>("SearchBox").Text = "png";
-                    if (!advanced) { controller.Get<ComboBox>("MethodCombo").SelectedIndex = 2; }
+                    if (!plainSmoke) { controller.Get<ComboBox>("MethodCombo").SelectedIndex = 2; }
                     bool hiddenSelectionSurvived = controller.Text("SelectionSummary").Text.Contains("1 hidden") && controller.Get<Button>("SaveSelectedButton").IsEnabled;
                     controller.PersistSelection();
                     // A null row or session throws here. The outer catch then writes the error
@@ -334,7 +334,7 @@ namespace AlleZa
                     // png at all.
                     bool onlySelectedSaved = result != null && result.Copied == 1 && result.Errors.Count == 0 && Directory.GetFiles(result.Folder, compressionTest ? "mixed-4096.txt" : "*.jpg", SearchOption.AllDirectories).Length == 1 && Directory.GetFiles(result.Folder, "*.png", SearchOption.AllDirectories).Length == 0;
                     // Exporting must not remove the scan copy from the workspace.
-                    bool scanKeptFile = File.Exists(row.Path) && controller.catalog.Count >= (compressionTest ? 1 : (advanced ? 4 : 2));
+                    bool scanKeptFile = File.Exists(row.Path) && controller.catalog.Count >= (compressionTest ? 1 : (plainSmoke ? 4 : 2));
                     controller.SetShownSelection(false);
                     bool cleared = controller.selectedPaths.Count == 0 && !controller.Get<Button>("SaveSelectedButton").IsEnabled;
                     // The runner is disposed before the report is written and the process exits.
