@@ -23,7 +23,7 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using SdPath = System.IO.Path;
+using Path = System.IO.Path;
 using WrapPanel = System.Windows.Controls.WrapPanel;
 using TextBox = System.Windows.Controls.TextBox;
 using Button = System.Windows.Controls.Button;
@@ -173,7 +173,7 @@ namespace AlleZa {
                 Text("PreviewDetail").Text = "Still scanning. This file may not be complete yet.";
                 return;
             }
-            string extension = SdPath.GetExtension(file.Path).ToLowerInvariant();
+            string extension = Path.GetExtension(file.Path).ToLowerInvariant();
             // Only common image types up to 32 MiB are decoded inline.
             if (new[]{".jpg",".jpeg",".png",".gif",".bmp"}.Contains(extension) && file.Length <= 32L*1024*1024) {
                 try {
