@@ -25,7 +25,6 @@ using System.Numerics;
 using System.Security.Cryptography.X509Certificates;
 using Forms = System.Windows.Forms;
 using Media = System.Windows.Media;
-using Management = System.Management.ManagementObject;
 using System.Security.Cryptography;
 
 namespace AlleZa
@@ -201,26 +200,26 @@ namespace AlleZa
                     checks[size.Width + " workspace retains complete path and tooltip"] = Get<TextBox>("DestinationBox").Text == longDestination && Convert.ToString(Get<TextBox>("DestinationBox").ToolTip) == longDestination;
                 }
                 root.Dispatcher.Invoke(delegate { }, DispatcherPriority.ApplicationIdle);
-                ComboBox perspective = Get<ComboBox>("ScanModeCombo");
-                checks["Standard scan is default"] = perspective.SelectedIndex == 0;
+                ComboBox mode = Get<ComboBox>("ScanModeCombo");
+                checks["Standard scan is default"] = mode.SelectedIndex == 0;
                 checks["Scan info button available"] = Get<Button>("ScanInfoButton").IsEnabled;
-                perspective.ApplyTemplate();
+                mode.ApplyTemplate();
                 // The scan mode combo uses a custom template, so its drop-down toggle is found in
                 // the visual tree, checked, and its binding pushed by hand so the test covers the
                 // binding path rather than setting IsDropDownOpen directly.
-                ToggleButton toggle = VisualChildren(perspective).OfType<ToggleButton>().First();
+                ToggleButton toggle = VisualChildren(mode).OfType<ToggleButton>().First();
                 toggle.SetCurrentValue(ToggleButton.IsCheckedProperty, true);
                 BindingExpression binding = toggle.GetBindingExpression(ToggleButton.IsCheckedProperty);
                 if (binding != null) binding.UpdateSource();
                 root.Dispatcher.Invoke(delegate { }, DispatcherPriority.Render);
-                checks["Custom dropdown opens from toggle binding"] = perspective.IsDropDownOpen;
-                perspective.SelectedIndex = 2;
-                checks["Dropdown changes selected scan method"] = ((ComboBoxItem)perspective.SelectedItem).Content.ToString() == "Content scan";
-                perspective.IsDropDownOpen = false;
+                checks["Custom dropdown opens from toggle binding"] = mode.IsDropDownOpen;
+                mode.SelectedIndex = 2;
+                checks["Dropdown changes selected scan method"] = ((ComboBoxItem)mode.SelectedItem).Content.ToString() == "Content scan";
+                mode.IsDropDownOpen = false;
 
                 // Walks up to the nearest ScrollViewer holding the setup panel; the cast fails if
                 // the combo is not inside one.
-                DependencyObject parent = perspective; while (parent != null && !(parent is ScrollViewer)) parent = VisualTreeHelper.GetParent(parent);
+                DependencyObject parent = mode; while (parent != null && !(parent is ScrollViewer)) parent = VisualTreeHelper.GetParent(parent);
                 ScrollViewer scroll = (ScrollViewer)parent; scroll.ScrollToTop(); root.UpdateLayout();
                 // Only the scroll bar templated directly by this ScrollViewer is used, so bars
                 // belonging to nested lists are not picked up.
