@@ -33,9 +33,9 @@ public sealed partial class App {
    // field changes, so a failed load leaves the open scan intact.
    PersistSelection();
    var loaded=RecoverySession.Load(d.FileName);
-   var map=SelectionStore.Load(loaded.Folder);
+   var restored=SelectionStore.Load(loaded.Folder);
    session=loaded;
-   selectedPaths=map;
+   selectedPaths=restored;
    selectionDirty=false;
    folderFilter=null;
    lastSavedFolder=null;
