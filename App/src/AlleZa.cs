@@ -75,8 +75,7 @@ public sealed partial class App {
    PersistSelection();
    // The token is read inside the worker; the finally block disposes the source only after the
    // await completes.
-   Func<ExportResult> work=()=>SelectionExporter.Save(session,set,destination,progress,exportCancellation.Token);
-   var result=await Task.Run(work);
+   var result=await Task.Run(()=>SelectionExporter.Save(session,set,destination,progress,exportCancellation.Token));
    lastSavedFolder=result.Folder;
    Get<Button>("OpenSavedButton").IsEnabled=true;
    Text("StatusTitle").Text=result.Cancelled?"Copy cancelled":result.Errors.Count>0?"Copy finished with errors":"Selected files copied";
@@ -100,7 +99,7 @@ public sealed partial class App {
  async Task RefreshTemperatures(){
   if(temperatureBusy||temperatureClosed)return;
   temperatureBusy=true;
-  try{Func<TemperatureSnapshot> work=ReadTemperatures;var snapshot=await Task.Run(work);
+  try{var snapshot=await Task.Run(ReadTemperatures);
    // A snapshot that arrives after the panel closed is dropped.
    if(!temperatureClosed){temperatures=snapshot;DisplayTemperatures(snapshot);}}
   finally{temperatureBusy=false;}
