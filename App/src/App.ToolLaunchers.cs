@@ -26,7 +26,6 @@ using System.Windows.Shapes;
 using Microsoft.Win32;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using InputWindow = System.Windows.Input;
 using InputKeyboard = System.Windows.Input.Keyboard;
 using InputKey = System.Windows.Input.Key;
 using InputKeyEventArgs = System.Windows.Input.KeyEventArgs;
@@ -43,12 +42,10 @@ using WindowVerticalAlignment = System.Windows.VerticalAlignment;
 using WindowResizeMode = System.Windows.ResizeMode;
 using WindowVisibility = System.Windows.Visibility;
 using WindowImageSource = System.Windows.Media.ImageSource;
-using WindowStringCollection = System.Collections.Specialized.StringCollection;
 using WindowMessageBox = System.Windows.MessageBox;
 using WindowMessageBoxButton = System.Windows.MessageBoxButton;
 using WindowMessageBoxImage = System.Windows.MessageBoxImage;
 using WindowMessageBoxResult = System.Windows.MessageBoxResult;
-using ToggleSwitch = System.Windows.Controls.Primitives.ToggleButton;
 using CheckBox = System.Windows.Controls.CheckBox;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Button = System.Windows.Controls.Button;
@@ -83,17 +80,10 @@ using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 using System.Windows.Media.TextFormatting;
 using DialogResult = System.Windows.Forms.DialogResult;
 using MessageBox = System.Windows.Forms.MessageBox;
-using MessageBoxButton = System.Windows.Forms.MessageBoxButtons;
 using MessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
-using RichTextBox = System.Windows.Controls.TextBox;
-using RTEncoding = System.Text.Encoding;
-using SForm = System.Windows.Forms.Form;
 using CheckState = System.Windows.Forms.CheckState;
-using HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility;
-using HorizontalContentAlignment = System.Windows.HorizontalAlignment;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using Process = System.Diagnostics.Process;
-using NumericTextBox = System.Windows.Controls.TextBox;
 
 namespace AlleZa {
     public sealed partial class App {
@@ -178,11 +168,11 @@ namespace AlleZa {
                         hintText.Text = ((list.Count == 0) ? "No physical drives reported." : "Choose a physical drive. This reads SMART information only.");
                     }
                 }
-                catch (Exception e2) {
+                catch (Exception error) {
                     // A failed read is shown in the hint instead of being rethrown, and only while
                     // the dialog is open. A read that fails after close is swallowed.
                     if (!closed) {
-                        hintText.Text = e2.Message;
+                        hintText.Text = error.Message;
                     }
                 }
             };
@@ -261,15 +251,13 @@ namespace AlleZa {
                 session.form.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
                 session.form.MinimumSize = new System.Drawing.Size(760, 560);
                 session.form.Dock = System.Windows.Forms.DockStyle.Fill;
-                System.Windows.Forms.Integration.WindowsFormsHost windowsFormsHost = new System.Windows.Forms.Integration.WindowsFormsHost();
-                windowsFormsHost.Child = session.form;
-                session.bridge = windowsFormsHost;
-                ToolkitPageWindow toolkitPageWindow = new ToolkitPageWindow();
-                toolkitPageWindow.Title = "Apple Drive Reader";
-                toolkitPageWindow.MinWidth = 880.0;
-                toolkitPageWindow.MinHeight = 650.0;
-                toolkitPageWindow.Content = session.bridge;
-                session.page = toolkitPageWindow;
+                session.bridge = new System.Windows.Forms.Integration.WindowsFormsHost();
+                session.bridge.Child = session.form;
+                session.page = new ToolkitPageWindow();
+                session.page.Title = "Apple Drive Reader";
+                session.page.MinWidth = 880.0;
+                session.page.MinHeight = 650.0;
+                session.page.Content = session.bridge;
                 App.StyleDialog(session.page, window);
                 // The page asks the form whether work is running, and the form
                 // asks the page whether it may start work. Each side sees the
