@@ -82,11 +82,11 @@ namespace AlleZa
         {
             // An empty or null active path protects nothing.
             if (!string.IsNullOrEmpty(active) && string.Equals(Full(active), Full(item.Folder), StringComparison.OrdinalIgnoreCase)) throw new IOException("The current build is protected.");
-            var checked_ = Read(parent, item.Folder);
+            var reread = Read(parent, item.Folder);
             // Re-reads the folder and compares it with the listed snapshot, so a build replaced
             // after listing is not deleted.
-            if (checked_.Record != item.Record || checked_.Created != item.Created) throw new IOException("The build changed. Refresh the list before deleting it.");
-            DeleteTree(checked_.Folder);
+            if (reread.Record != item.Record || reread.Created != item.Created) throw new IOException("The build changed. Refresh the list before deleting it.");
+            DeleteTree(reread.Folder);
         }
         static void DeleteTree(string path)
         {

@@ -43,13 +43,13 @@ namespace AlleZa
         public async Task<VerifiedUpdate> CheckPackage(string kind, CancellationToken cancel)
         {
             if (kind != "app" && kind != "iso" && kind != "usb") { throw new IOException("Unknown download."); }
-            VerifiedUpdate checked_ = await CheckFeed(kind + ".json", cancel).ConfigureAwait(false);
+            VerifiedUpdate verified = await CheckFeed(kind + ".json", cancel).ConfigureAwait(false);
             // Format 2 releases name their kind. Older releases are accepted only for the app
             // feed.
-            if ((checked_.Release.format == 2 && checked_.Release.kind != kind)
-                || (checked_.Release.format != 2 && kind != "app"))
+            if ((verified.Release.format == 2 && verified.Release.kind != kind)
+                || (verified.Release.format != 2 && kind != "app"))
             { throw new IOException("The service supplied the wrong download type."); }
-            return checked_;
+            return verified;
         }
 
         private async Task<VerifiedUpdate> CheckFeed(string feed, CancellationToken cancel)
