@@ -170,16 +170,16 @@ public static class BootMedia
   if(CleanWinPe.Preferred(kit))return CleanWinPe.Build(kit,parent,app,boot2023,includeMemtest,drivers,token,progress);
   var build=new RescueBuild{Folder=Path.Combine(parent,"MBDR-Rescue-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N").Substring(0,8)),Kit=kit,Boot2023=boot2023};
   Directory.CreateDirectory(build.Folder);build.Work=Path.Combine(build.Folder,"winpe");build.Iso=Path.Combine(build.Folder,"MB-Rescue-x64.iso");build.IncludeMemtest=includeMemtest;
-  string mount=Path.Combine(build.Work,"mount"),log=Path.Combine(build.Folder,"build.log");bool mounted=false;bool memtestAdded=false;
+  string mount=Path.Combine(build.Work,"mount"),log=Path.Combine(build.Folder,"build.log");bool mounted=false;bool addingPackages=false;
   using(var w=new StreamWriter(log,false,Encoding.UTF8))
   {
    try
    {
     token.ThrowIfCancellationRequested();Batch(kit,"call \""+kit.CopyScript+"\" amd64 \""+build.Work+"\"",build.Folder,w,progress);
     if(includeMemtest){token.ThrowIfCancellationRequested();MemtestMedia.Stage(app,Path.Combine(build.Work,"media"),build.Folder);progress("Legacy Memtest86+ files added; signed UEFI USB menu will be installed after ISO creation.");}
-    // memtestAdded is true only while the package loop below runs; it marks the window in which a
+    // addingPackages is true only while the package loop below runs; it marks the window in which a
     // package failure may switch to the clean WinPE build.
-    token.ThrowIfCancellationRequested();Run(kit.Dism,"/Mount-Image /ImageFile:"+Format.Quote(Path.Combine(build.Work,@"media\sources\boot.wim"))+" /Index:1 /MountDir:"+Format.Quote(mount),build.Folder,w,progress);mounted=true;memtestAdded=true;
+    token.ThrowIfCancellationRequested();Run(kit.Dism,"/Mount-Image /ImageFile:"+Format.Quote(Path.Combine(build.Work,@"media\sources\boot.wim"))+" /Index:1 /MountDir:"+Format.Quote(mount),build.Folder,w,progress);mounted=true;addingPackages=true;
     foreach(var id in RescueKit.Packages)
     {
      foreach(var cab in new[]{Path.Combine(kit.OCs,id+".cab"),Path.Combine(kit.OCs,"en-us",id+"_en-us.cab")})
@@ -189,7 +189,7 @@ public static class BootMedia
     }
     // From here on a failure is reported to the caller and never retried through the clean WinPE
     // path.
-    memtestAdded=false;
+    addingPackages=false;
     progress("Adding "+drivers.Length+" verified storage driver packages for automatic matching at boot…");
     foreach(var driver in drivers){token.ThrowIfCancellationRequested();Run(kit.Dism,"/Image:"+Format.Quote(mount)+" /Add-Driver /Driver:"+Format.Quote(driver),build.Folder,w,progress);}
     token.ThrowIfCancellationRequested();
@@ -232,7 +232,7 @@ public static class BootMedia
     // The fallback is taken only after the mount was discarded and only for a failure during
     // package adding, so a half-serviced image is never reused; the clean build starts again from
     // the original parameters.
-    if(memtestAdded && !mounted && CleanWinPe.CompatibleFailure(ex))
+    if(addingPackages && !mounted && CleanWinPe.CompatibleFailure(ex))
     {
      progress("Clean build: Windows component setup returned error 87. Switching automatically to a fresh Windows PE environment. Original log: "+build.Folder);
      return CleanWinPe.Build(kit,parent,app,boot2023,includeMemtest,drivers,token,progress);
