@@ -193,11 +193,11 @@ public static class BootMedia
     progress("Adding "+drivers.Length+" verified storage driver packages for automatic matching at boot…");
     foreach(var driver in drivers){token.ThrowIfCancellationRequested();Run(kit.Dism,"/Image:"+Format.Quote(mount)+" /Add-Driver /Driver:"+Format.Quote(driver),build.Folder,w,progress);}
     token.ThrowIfCancellationRequested();
-    string app2=Path.Combine(mount,"MBDR");Directory.CreateDirectory(app2);
-    File.Copy(Path.Combine(app,"ZALDAVO.Rescue.exe"),Path.Combine(app2,"ZALDAVO.Rescue.exe"));File.Copy(Path.Combine(app,"ZALDAVO.BootLauncher.exe"),Path.Combine(app2,"ZALDAVO.BootLauncher.exe"));File.Copy(Path.Combine(app,"SelsaFen.dll"),Path.Combine(app2,"SelsaFen.dll"));
-    CopyFolder(Path.Combine(app,"PasswordRecovery"),Path.Combine(app2,"PasswordRecovery"));CopyFolder(Path.Combine(app,"engine"),Path.Combine(app2,"engine"));
+    string imageApp=Path.Combine(mount,"MBDR");Directory.CreateDirectory(imageApp);
+    File.Copy(Path.Combine(app,"ZALDAVO.Rescue.exe"),Path.Combine(imageApp,"ZALDAVO.Rescue.exe"));File.Copy(Path.Combine(app,"ZALDAVO.BootLauncher.exe"),Path.Combine(imageApp,"ZALDAVO.BootLauncher.exe"));File.Copy(Path.Combine(app,"SelsaFen.dll"),Path.Combine(imageApp,"SelsaFen.dll"));
+    CopyFolder(Path.Combine(app,"PasswordRecovery"),Path.Combine(imageApp,"PasswordRecovery"));CopyFolder(Path.Combine(app,"engine"),Path.Combine(imageApp,"engine"));
     File.WriteAllText(Path.Combine(mount,@"Windows\System32\startnet.cmd"),Startup(),Encoding.ASCII);
-    File.WriteAllText(Path.Combine(app2,"RESCUE-README.txt"),"MBDR Rescue uses the MBDR recovery engine. Scan to a separate NTFS/exFAT drive, then save selected files. X: is temporary RAM. BitLocker volumes need your recovery key and must be unlocked before access. Bundled storage drivers are selected automatically by Windows when hardware matches. Additional drivers can be loaded with drvload from the command prompt. No scan or repair starts automatically.\r\n",Encoding.UTF8);
+    File.WriteAllText(Path.Combine(imageApp,"RESCUE-README.txt"),"MBDR Rescue uses the MBDR recovery engine. Scan to a separate NTFS/exFAT drive, then save selected files. X: is temporary RAM. BitLocker volumes need your recovery key and must be unlocked before access. Bundled storage drivers are selected automatically by Windows when hardware matches. Additional drivers can be loaded with drvload from the command prompt. No scan or repair starts automatically.\r\n",Encoding.UTF8);
     Run(kit.Dism,"/Image:"+Format.Quote(mount)+" /Set-ScratchSpace:512",build.Folder,w,progress);
     token.ThrowIfCancellationRequested();Run(kit.Dism,"/Unmount-Image /MountDir:"+Format.Quote(mount)+" /Commit",build.Folder,w,progress);mounted=false;
     // 4294967295 bytes is the largest FAT32 file size, 4 GiB minus one byte; the WIM must stay
