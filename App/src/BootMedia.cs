@@ -364,7 +364,7 @@ public static class BootMedia
   if(!Safety.IsAdministrator)throw new IOException("USB creation requires administrator access.");
   // The space check reserves 64 MiB. On a USB that will be split, only 8 GiB is counted; for
   // example, a 7.98 GiB image is refused on a split stick even when the stick is 64 GiB.
-  long required=ValidateMedia(b);var target=Recheck(selected,b,app);if(required>(LargeUsb.NeedsSplit(target)?(8L<<30):target.PartitionSize)-(64L<<20))throw new IOException("The USB partition is too small for this rescue image. Choose a larger USB.");
+  long required=ValidateMedia(b);var target=Recheck(selected,b,app);if(required>(LargeUsb.NeedsSplit(target)?LargeUsb.BootSize:target.PartitionSize)-(64L<<20))throw new IOException("The USB partition is too small for this rescue image. Choose a larger USB.");
   using(var log=new StreamWriter(Path.Combine(b.Folder,"usb-write.log"),true,Encoding.UTF8)){
   log.WriteLine("Confirmed destination: "+target.Label+" | "+target.Identity+" | "+target.VolumeId);log.Flush();
   Action<string> wroteProgress=new Action<string>(line=>{log.WriteLine(line);log.Flush();progress(line);});
