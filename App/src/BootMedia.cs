@@ -367,7 +367,7 @@ public static class BootMedia
   long required=ValidateMedia(b);var target=Recheck(selected,b,app);if(required>(LargeUsb.NeedsSplit(target)?LargeUsb.BootSize:target.PartitionSize)-(64L<<20))throw new IOException("The USB partition is too small for this rescue image. Choose a larger USB.");
   using(var log=new StreamWriter(Path.Combine(b.Folder,"usb-write.log"),true,Encoding.UTF8)){
   log.WriteLine("Confirmed destination: "+target.Label+" | "+target.Identity+" | "+target.VolumeId);log.Flush();
-  Action<string> wroteProgress=new Action<string>(line=>{log.WriteLine(line);log.Flush();progress(line);});
+  Action<string> wroteProgress=line=>{log.WriteLine(line);log.Flush();progress(line);};
   // Once the large-USB split has run, the partition layout differs from the user's selection, so
   // later rechecks compare against the prepared target instead of the original choice.
   var confirmed=selected;Action recheck=()=>Recheck(confirmed,b,app);
