@@ -188,9 +188,9 @@ public class AppleReader : SurfaceForm
         Action arrange = () => {
             // Compact layout applies below 700 pixels of client height. The early return skips the
             // relayout unless the mode actually changes.
-            bool tall = ClientSize.Height < 700;
-            if (compact == tall) return;
-            compact = tall;
+            bool shortWindow = ClientSize.Height < 700;
+            if (compact == shortWindow) return;
+            compact = shortWindow;
             layout.SuspendLayout();
             layout.Padding = new Padding(compact ? 12 : 24);
             layout.RowStyles[0].Height = compact ? 58 : 64;
