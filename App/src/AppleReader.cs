@@ -403,12 +403,12 @@ public class AppleReader : SurfaceForm
                             // This loop runs on a thread-pool thread, so control updates go
                             // through BeginInvoke to the UI thread. The text and numbers are
                             // computed here, before the hand-off.
-                            BeginInvoke((Delegate)(new Action(delegate {
+                            BeginInvoke(new Action(delegate {
                                 status.Text = text;
                                 // The bar is clamped to 0–100, e.g. 250 of 1000 bytes gives 25.
                                 // When total is 0 the marquee stays on and no division happens.
                                 if (total > 0) { activity.Style = ProgressBarStyle.Blocks; activity.Value = (int)Math.Max(0, Math.Min(100, 100.0 * completed / total)); }
-                            })));
+                            }));
                         } else final = item;
                     }
                     child.WaitForExit(); errors.Wait();
