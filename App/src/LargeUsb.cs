@@ -161,11 +161,11 @@ internal static class LargeUsb
             // volumes.
             using(ManagementObject probe=Disk(original,build,app,plan)){}
             List<RescueUsb> devices=BootMedia.UsbDevices();
-            RescueUsb l=devices.SingleOrDefault(x=>x.Number==original.Number);
+            RescueUsb prepared=devices.SingleOrDefault(x=>x.Number==original.Number);
             // The result must be the same physical device, with the original letter and a data
             // partition of the planned size.
-            if(l!=null && SamePhysical(original,l) && l.Letter==original.Letter && Fits(l,l.DataPartition) && l.DataPartition.PartitionSize==plan[3])
-            {BootMedia.ValidateUsb(l,new int[0]);progress("Verified both new partitions on the original USB device.");return l;}
+            if(prepared!=null && SamePhysical(original,prepared) && prepared.Letter==original.Letter && Fits(prepared,prepared.DataPartition) && prepared.DataPartition.PartitionSize==plan[3])
+            {BootMedia.ValidateUsb(prepared,new int[0]);progress("Verified both new partitions on the original USB device.");return prepared;}
             // Twenty polls of 250 ms give volumes about five seconds to appear.
             Thread.Sleep(250);
         }
