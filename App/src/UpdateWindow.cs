@@ -56,8 +56,8 @@ namespace AlleZa
             status.FontSize = 23; status.FontWeight = FontWeights.SemiBold; status.Text = "Ready to check for updates.";
             status.TextWrapping = TextWrapping.Wrap; status.TextAlignment = TextAlignment.Center; status.Margin = new Thickness(0, 0, 0, 10);
             Grid.SetRow(status, 1); g.Children.Add(status);
-            var units = new TextBlock { Text = "Installed version: " + UpdateTrust.Installed, FontSize = 12, Foreground = ToolkitDesign.Muted, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 0, 0, 22) };
-            Grid.SetRow(units, 2); g.Children.Add(units);
+            var version = new TextBlock { Text = "Installed version: " + UpdateTrust.Installed, FontSize = 12, Foreground = ToolkitDesign.Muted, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 0, 0, 22) };
+            Grid.SetRow(version, 2); g.Children.Add(version);
             var panel = new DockPanel();
             var heading = new TextBlock { Text = "Update information", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 12) };
             DockPanel.SetDock(heading, Dock.Top); panel.Children.Add(heading);
