@@ -50,7 +50,7 @@ public static class PackageUpdate {
   try{
    // The temp file is deleted in finally on every path, so a failed join or verify never leaves a
    // half-written payload behind.
-   UpdateInstaller.RequireNormalPath(temp,false);using(var outFileA=new FileStream(temp,FileMode.Create,FileAccess.Write,FileShare.None,65536,true))foreach(var part in r.parts){cancel.ThrowIfCancellationRequested();using(var input=new FileStream(Path.Combine(folder,part.file),FileMode.Open,FileAccess.Read,FileShare.Read))await input.CopyToAsync(outFileA,65536,cancel).ConfigureAwait(false);}     cancel.ThrowIfCancellationRequested(); UpdateTrust.VerifyFile(temp,r); File.Move(temp,final);return final;}finally{if(File.Exists(temp))File.Delete(temp);}
+   UpdateInstaller.RequireNormalPath(temp,false);using(var joined=new FileStream(temp,FileMode.Create,FileAccess.Write,FileShare.None,65536,true))foreach(var part in r.parts){cancel.ThrowIfCancellationRequested();using(var input=new FileStream(Path.Combine(folder,part.file),FileMode.Open,FileAccess.Read,FileShare.Read))await input.CopyToAsync(joined,65536,cancel).ConfigureAwait(false);}     cancel.ThrowIfCancellationRequested(); UpdateTrust.VerifyFile(temp,r); File.Move(temp,final);return final;}finally{if(File.Exists(temp))File.Delete(temp);}
  }
  /// <summary>
  /// Each path segment is limited to a small character set and may not be ".", "..", or a reserved
