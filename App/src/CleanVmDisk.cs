@@ -22,7 +22,7 @@ if(Environment.OSVersion.Platform!=PlatformID.Unix)DeviceIoControl(f.SafeFileHan
 byte[]fi=new byte[512];Put(fi,0,0x41615252,4);Put(fi,484,0x61417272,4);Put(fi,488,clusters-2,4);Put(fi,492,4,4);Put(fi,508,0xAA550000,4);foreach(int s in new int[]{1,7}){f.Position=Offset+s*512;f.Write(fi,0,512);}
 // Entries 0 and 1 are reserved. Clusters 2 (root) and 3 (tag file) are each a one-cluster chain
 // ended by an end-of-chain mark. Both FAT copies get the same entries.
-byte[]fat2=new byte[16];Put(fat2,0,0x0FFFFFF8,4);Put(fat2,4,0xFFFFFFFF,4);Put(fat2,8,0x0FFFFFFF,4);Put(fat2,12,0x0FFFFFFF,4);for(int i=0;i<2;i++){f.Position=Offset+(32+i*(long)fat)*512;f.Write(fat2,0,fat2.Length);}
+byte[]fatEntries=new byte[16];Put(fatEntries,0,0x0FFFFFF8,4);Put(fatEntries,4,0xFFFFFFFF,4);Put(fatEntries,8,0x0FFFFFFF,4);Put(fatEntries,12,0x0FFFFFFF,4);for(int i=0;i<2;i++){f.Position=Offset+(32+i*(long)fat)*512;f.Write(fatEntries,0,fatEntries.Length);}
 // Cluster 3, the tag file's only cluster, begins one 8 KiB cluster after the root directory at
 // cluster 2. That is why the nonce is written at root+8192.
 byte[]d=new byte[32];Encoding.ASCII.GetBytes(marker.Split('.')[0].PadRight(8)+"TAG").CopyTo(d,0);d[11]=0x20;Put(d,26,3,2);byte[]nb=Encoding.ASCII.GetBytes(nonce+"\r\n");Put(d,28,(uint)nb.Length,4);long root=Offset+(32+2L*fat)*512;f.Position=root;f.Write(d,0,d.Length);f.Position=root+8192;f.Write(nb,0,nb.Length);f.Flush(true);}}
