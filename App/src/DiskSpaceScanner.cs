@@ -117,7 +117,7 @@ public static class DiskSpaceScan
         var clock = System.Diagnostics.Stopwatch.StartNew();
         // Starting at -250 makes the first progress report fire at once, because 0 - (-250) >=
         // 200.
-        var nextProgress = -250L;
+        var lastProgress = -250L;
         long files = 0, bytes = 0;
         try
         {
@@ -154,9 +154,9 @@ public static class DiskSpaceScan
                             bytes += item.Bytes;
                             topFiles.Add(Path.Combine(current, item.Name), item.Bytes);
                         }
-                        if (progress != null && clock.ElapsedMilliseconds - nextProgress >= 200)
+                        if (progress != null && clock.ElapsedMilliseconds - lastProgress >= 200)
                         {
-                            nextProgress = clock.ElapsedMilliseconds;
+                            lastProgress = clock.ElapsedMilliseconds;
                             // Folders excludes the root.
                             progress(new SpaceProgress { Path = current, Files = files, Folders = folders.Count - 1, Bytes = bytes });
                         }
