@@ -62,8 +62,7 @@ namespace AlleZa
         {
             // Checked again here because the checkbox may have changed after the button was
             // enabled.
-            bool? confirmed = backedUp.IsChecked;
-            if (!(confirmed == true) || volumes.SelectedItem == null)
+            if (backedUp.IsChecked != true || volumes.SelectedItem == null)
                 return;
             DiskVolume volume = (DiskVolume)volumes.SelectedItem;
             DiskCheckMode mode = modes.SelectedIndex == 0 ? DiskCheckMode.FixFilesystem : DiskCheckMode.RecoverBadClusters;
