@@ -44,28 +44,28 @@ namespace AlleZa
         {
             var fi = new FileInfo(path);
             var selected = new RecoveredFile { Path = fi.FullName, Name = fi.Name, Length = fi.Length };
-            var tip = new PreviewWindow(null, selected);
-            tip.WindowStartupLocation=WindowStartupLocation.Manual; tip.Left=-10000; tip.Top=-10000; tip.ShowActivated=false; tip.ShowInTaskbar=false;
+            var preview = new PreviewWindow(null, selected);
+            preview.WindowStartupLocation=WindowStartupLocation.Manual; preview.Left=-10000; preview.Top=-10000; preview.ShowActivated=false; preview.ShowInTaskbar=false;
             bool worked=false, started=false;
             // The nested frame pumps the dispatcher until the preview works or 18 seconds pass,
             // which leaves room for the 15-second video open limit.
             var frame=new DispatcherFrame(); var start=DateTime.UtcNow; var deadline=start.AddSeconds(18);
             var timer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(100)}; timer.Tick+=(s,e)=>{
-                if(tip.body.Children.OfType<Image>().Any()||tip.body.Children.OfType<TextBox>().Any()) worked=true;
+                if(preview.body.Children.OfType<Image>().Any()||preview.body.Children.OfType<TextBox>().Any()) worked=true;
                 // Playback counts only after the position passes 0.3 seconds, because an opened
                 // video with a width alone has not decoded frames.
-                if(tip.media!=null && tip.media.NaturalVideoWidth>0){ if(!started){tip.media.Play();started=true;} if(tip.media.Position.TotalSeconds>0.3) worked=true; }
+                if(preview.media!=null && preview.media.NaturalVideoWidth>0){ if(!started){preview.media.Play();started=true;} if(preview.media.Position.TotalSeconds>0.3) worked=true; }
                 if(worked||DateTime.UtcNow>deadline) frame.Continue=false;
             };
-            tip.Show(); timer.Start(); Dispatcher.PushFrame(frame); timer.Stop();
-            File.WriteAllText(report,"Preview displayed/played: "+worked+"\n"+tip.message.Text+"\n");
-            var visual=(FrameworkElement)tip.Content;
+            preview.Show(); timer.Start(); Dispatcher.PushFrame(frame); timer.Stop();
+            File.WriteAllText(report,"Preview displayed/played: "+worked+"\n"+preview.message.Text+"\n");
+            var visual=(FrameworkElement)preview.Content;
             // Renders at the window's actual size, so the screenshot needs the window shown and
             // laid out first, even off-screen.
-            var bmp=new RenderTargetBitmap((int)tip.ActualWidth,(int)tip.ActualHeight,96,96,System.Windows.Media.PixelFormats.Pbgra32); bmp.Render(visual);
+            var bmp=new RenderTargetBitmap((int)preview.ActualWidth,(int)preview.ActualHeight,96,96,System.Windows.Media.PixelFormats.Pbgra32); bmp.Render(visual);
             var enc=new PngBitmapEncoder(); enc.Frames.Add(BitmapFrame.Create(bmp)); using(var fs=File.Create(report+".png")) enc.Save(fs);
             // Returns 0 when something displayed or played and 1 otherwise.
-            tip.Close(); return worked ? 0 : 1;
+            preview.Close(); return worked ? 0 : 1;
         }
 
         public PreviewWindow(Window owner, RecoveredFile selected)
