@@ -170,16 +170,16 @@ public static class BootMedia
   if(CleanWinPe.Preferred(kit))return CleanWinPe.Build(kit,parent,app,boot2023,includeMemtest,drivers,token,progress);
   var build=new RescueBuild{Folder=Path.Combine(parent,"MBDR-Rescue-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N").Substring(0,8)),Kit=kit,Boot2023=boot2023};
   Directory.CreateDirectory(build.Folder);build.Work=Path.Combine(build.Folder,"winpe");build.Iso=Path.Combine(build.Folder,"MB-Rescue-x64.iso");build.IncludeMemtest=includeMemtest;
-  string mount=Path.Combine(build.Work,"mount"),log=Path.Combine(build.Folder,"build.log");bool mounted=false;bool memtestAdded=false;
+  string mount=Path.Combine(build.Work,"mount"),log=Path.Combine(build.Folder,"build.log");bool mounted=false;bool addingPackages=false;
   using(var w=new StreamWriter(log,false,Encoding.UTF8))
   {
    try
    {
     token.ThrowIfCancellationRequested();Batch(kit,"call \""+kit.CopyScript+"\" amd64 \""+build.Work+"\"",build.Folder,w,progress);
     if(includeMemtest){token.ThrowIfCancellationRequested();MemtestMedia.Stage(app,Path.Combine(build.Work,"media"),build.Folder);progress("Legacy Memtest86+ files added; signed UEFI USB menu will be installed after ISO creation.");}
-    // memtestAdded is true only while the package loop below runs; it marks the window in which a
+    // addingPackages is true only while the package loop below runs; it marks the window in which a
     // package failure may switch to the clean WinPE build.
-    token.ThrowIfCancellationRequested();Run(kit.Dism,"/Mount-Image /ImageFile:"+Format.Quote(Path.Combine(build.Work,@"media\sources\boot.wim"))+" /Index:1 /MountDir:"+Format.Quote(mount),build.Folder,w,progress);mounted=true;memtestAdded=true;
+    token.ThrowIfCancellationRequested();Run(kit.Dism,"/Mount-Image /ImageFile:"+Format.Quote(Path.Combine(build.Work,@"media\sources\boot.wim"))+" /Index:1 /MountDir:"+Format.Quote(mount),build.Folder,w,progress);mounted=true;addingPackages=true;
     foreach(var id in RescueKit.Packages)
     {
      foreach(var cab in new[]{Path.Combine(kit.OCs,id+".cab"),Path.Combine(kit.OCs,"en-us",id+"_en-us.cab")})
@@ -189,15 +189,15 @@ public static class BootMedia
     }
     // From here on a failure is reported to the caller and never retried through the clean WinPE
     // path.
-    memtestAdded=false;
+    addingPackages=false;
     progress("Adding "+drivers.Length+" verified storage driver packages for automatic matching at boot…");
     foreach(var driver in drivers){token.ThrowIfCancellationRequested();Run(kit.Dism,"/Image:"+Format.Quote(mount)+" /Add-Driver /Driver:"+Format.Quote(driver),build.Folder,w,progress);}
     token.ThrowIfCancellationRequested();
-    string app2=Path.Combine(mount,"MBDR");Directory.CreateDirectory(app2);
-    File.Copy(Path.Combine(app,"ZALDAVO.Rescue.exe"),Path.Combine(app2,"ZALDAVO.Rescue.exe"));File.Copy(Path.Combine(app,"ZALDAVO.BootLauncher.exe"),Path.Combine(app2,"ZALDAVO.BootLauncher.exe"));File.Copy(Path.Combine(app,"SelsaFen.dll"),Path.Combine(app2,"SelsaFen.dll"));
-    CopyFolder(Path.Combine(app,"PasswordRecovery"),Path.Combine(app2,"PasswordRecovery"));CopyFolder(Path.Combine(app,"engine"),Path.Combine(app2,"engine"));
+    string imageApp=Path.Combine(mount,"MBDR");Directory.CreateDirectory(imageApp);
+    File.Copy(Path.Combine(app,"ZALDAVO.Rescue.exe"),Path.Combine(imageApp,"ZALDAVO.Rescue.exe"));File.Copy(Path.Combine(app,"ZALDAVO.BootLauncher.exe"),Path.Combine(imageApp,"ZALDAVO.BootLauncher.exe"));File.Copy(Path.Combine(app,"SelsaFen.dll"),Path.Combine(imageApp,"SelsaFen.dll"));
+    CopyFolder(Path.Combine(app,"PasswordRecovery"),Path.Combine(imageApp,"PasswordRecovery"));CopyFolder(Path.Combine(app,"engine"),Path.Combine(imageApp,"engine"));
     File.WriteAllText(Path.Combine(mount,@"Windows\System32\startnet.cmd"),Startup(),Encoding.ASCII);
-    File.WriteAllText(Path.Combine(app2,"RESCUE-README.txt"),"MBDR Rescue uses the MBDR recovery engine. Scan to a separate NTFS/exFAT drive, then save selected files. X: is temporary RAM. BitLocker volumes need your recovery key and must be unlocked before access. Bundled storage drivers are selected automatically by Windows when hardware matches. Additional drivers can be loaded with drvload from the command prompt. No scan or repair starts automatically.\r\n",Encoding.UTF8);
+    File.WriteAllText(Path.Combine(imageApp,"RESCUE-README.txt"),"MBDR Rescue uses the MBDR recovery engine. Scan to a separate NTFS/exFAT drive, then save selected files. X: is temporary RAM. BitLocker volumes need your recovery key and must be unlocked before access. Bundled storage drivers are selected automatically by Windows when hardware matches. Additional drivers can be loaded with drvload from the command prompt. No scan or repair starts automatically.\r\n",Encoding.UTF8);
     Run(kit.Dism,"/Image:"+Format.Quote(mount)+" /Set-ScratchSpace:512",build.Folder,w,progress);
     token.ThrowIfCancellationRequested();Run(kit.Dism,"/Unmount-Image /MountDir:"+Format.Quote(mount)+" /Commit",build.Folder,w,progress);mounted=false;
     // 4294967295 bytes is the largest FAT32 file size, 4 GiB minus one byte; the WIM must stay
@@ -232,7 +232,7 @@ public static class BootMedia
     // The fallback is taken only after the mount was discarded and only for a failure during
     // package adding, so a half-serviced image is never reused; the clean build starts again from
     // the original parameters.
-    if(memtestAdded && !mounted && CleanWinPe.CompatibleFailure(ex))
+    if(addingPackages && !mounted && CleanWinPe.CompatibleFailure(ex))
     {
      progress("Clean build: Windows component setup returned error 87. Switching automatically to a fresh Windows PE environment. Original log: "+build.Folder);
      return CleanWinPe.Build(kit,parent,app,boot2023,includeMemtest,drivers,token,progress);
@@ -364,10 +364,10 @@ public static class BootMedia
   if(!Safety.IsAdministrator)throw new IOException("USB creation requires administrator access.");
   // The space check reserves 64 MiB. On a USB that will be split, only 8 GiB is counted; for
   // example, a 7.98 GiB image is refused on a split stick even when the stick is 64 GiB.
-  long required=ValidateMedia(b);var target=Recheck(selected,b,app);if(required>(LargeUsb.NeedsSplit(target)?(8L<<30):target.PartitionSize)-(64L<<20))throw new IOException("The USB partition is too small for this rescue image. Choose a larger USB.");
+  long required=ValidateMedia(b);var target=Recheck(selected,b,app);if(required>(LargeUsb.NeedsSplit(target)?LargeUsb.BootSize:target.PartitionSize)-(64L<<20))throw new IOException("The USB partition is too small for this rescue image. Choose a larger USB.");
   using(var log=new StreamWriter(Path.Combine(b.Folder,"usb-write.log"),true,Encoding.UTF8)){
   log.WriteLine("Confirmed destination: "+target.Label+" | "+target.Identity+" | "+target.VolumeId);log.Flush();
-  Action<string> wroteProgress=new Action<string>(line=>{log.WriteLine(line);log.Flush();progress(line);});
+  Action<string> wroteProgress=line=>{log.WriteLine(line);log.Flush();progress(line);};
   // Once the large-USB split has run, the partition layout differs from the user's selection, so
   // later rechecks compare against the prepared target instead of the original choice.
   var confirmed=selected;Action recheck=()=>Recheck(confirmed,b,app);
