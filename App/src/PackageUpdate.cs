@@ -34,7 +34,7 @@ public static class PackageUpdate {
   // the parts it already has. Otherwise up to three attempts are made, with a one-second pause
   // between them.
   if(!Matches(partPath,part.size,part.sha256)){if(File.Exists(partPath))File.Delete(partPath); for(int attempt=0;;attempt++){try{
-   using(var timeout=CancellationTokenSource.CreateLinkedTokenSource(cancel)){timeout.CancelAfter(TimeSpan.FromMinutes(5)); using(var response=await http.GetAsync("https://updates.example/releases/"+part.file,HttpCompletionOption.ResponseHeadersRead,timeout.Token).ConfigureAwait(false)){if(response.StatusCode!=System.Net.HttpStatusCode.OK)throw new IOException("Download service returned "+(int)response.StatusCode+".");long? len=response.Content.Headers.ContentLength;if(len.HasValue&&len.Value!=part.size)throw new IOException("Unexpected download size.");UpdateInstaller.RequireNormalPath(work,false);
+   using(var timeout=CancellationTokenSource.CreateLinkedTokenSource(cancel)){timeout.CancelAfter(TimeSpan.FromMinutes(5)); using(var response=await http.GetAsync(UpdateTrust.Site+"/releases/"+part.file,HttpCompletionOption.ResponseHeadersRead,timeout.Token).ConfigureAwait(false)){if(response.StatusCode!=System.Net.HttpStatusCode.OK)throw new IOException("Download service returned "+(int)response.StatusCode+".");long? len=response.Content.Headers.ContentLength;if(len.HasValue&&len.Value!=part.size)throw new IOException("Unexpected download size.");UpdateInstaller.RequireNormalPath(work,false);
      // Disposing the stream when the timeout fires stops a read that has stalled. The progress
      // figure scales the bytes finished so far against the whole release: for example, 30 MB done
      // plus half of a 20 MB part, out of 100 MB, reports 40.

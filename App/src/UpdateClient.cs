@@ -58,7 +58,7 @@ namespace AlleZa
             {
                 request.CancelAfter(TimeSpan.FromSeconds(20));
                 using (HttpRequestMessage check = new HttpRequestMessage(HttpMethod.Get,
-                    "https://updates.example/" + feed))
+                    UpdateTrust.Site + "/" + feed))
                 {
                     // This asks caches not to serve or keep an old copy of the feed.
                     check.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
@@ -108,7 +108,7 @@ namespace AlleZa
                 try
                 {
                     using (HttpResponseMessage response = await http
-                        .GetAsync("https://updates.example/releases/" + update.Release.file,
+                        .GetAsync(UpdateTrust.Site + "/releases/" + update.Release.file,
                             HttpCompletionOption.ResponseHeadersRead, net.Token).ConfigureAwait(false))
                     {
                         CheckResponse(response);
