@@ -348,7 +348,7 @@ async void ShowSystemDetails(int index){
         // The link jumps to the start of the picked hour. Marking the event handled keeps the
         // click from bubbling to parent elements.
         link.MouseLeftButtonDown+=(a,b)=>{move(new DateTime(picker.Value.Year,picker.Value.Month,picker.Value.Day,picker.Value.Hour,0,0));b.Handled=true;};
-        var help=new TextBlock{Text=SafeShell.Minesweeper?"Each hour cell was sampled. A bright cell has a history record; a muted cell falls back to the live estimate.":"Each hour cell is a cached sample. Dates can overlap and complete hours are marked with I.",FontSize=11,Foreground=ToolkitDesign.Muted,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(4,18,0,0)};
+        var help=new TextBlock{Text=MemoryWording.RecordedHistory?"Each hour cell was sampled. A bright cell has a history record; a muted cell falls back to the live estimate.":"Each hour cell is a cached sample. Dates can overlap and complete hours are marked with I.",FontSize=11,Foreground=ToolkitDesign.Muted,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(4,18,0,0)};
         move(target);
         stack.Children.Add(ToolkitDesign.ActionBar(search,host,earlierButton,link));
         stack.Children.Add(help);
@@ -379,7 +379,7 @@ async void ShowSystemDetails(int index){
         var info=new TextBlock{Text="i",Foreground=ToolkitDesign.Brush("#88D8FF"),FontWeight=FontWeights.Bold,Cursor=Cursors.Hand,Margin=new Thickness(7,0,0,0),ToolTip="Shows working-set memory used right now by processes that can be identified."};
         info.MouseLeftButtonDown+=(x,y)=>System.Windows.MessageBox.Show("This list uses each process's current working-set memory. Kernel memory, shared and reserved RAM can still include other figures.","Current memory use",MessageBoxButton.OK,MessageBoxImage.Information);
         header.Children.Add(info);stack.Children.Add(header);stack.Children.Add(processes);await updateProcesses();};
-      var notice=!SafeShell.Minesweeper?null:new TextBlock{Text="Estimates use clear documented ratios. Paged and non-paged pool come from Windows.",TextWrapping=TextWrapping.Wrap,FontSize=11,Foreground=ToolkitDesign.Muted,Margin=new Thickness(0,10,0,0)};
+      var notice=!MemoryWording.RecordedHistory?null:new TextBlock{Text="Estimates use clear documented ratios. Paged and non-paged pool come from Windows.",TextWrapping=TextWrapping.Wrap,FontSize=11,Foreground=ToolkitDesign.Muted,Margin=new Thickness(0,10,0,0)};
       if(notice!=null)stack.Children.Add(notice);await updateFrequency();await updateProcesses();
       updateMemory();var local=new DispatcherTimer{Interval=TimeSpan.FromSeconds(10)};
       local.Tick+=(x,y)=>updateMemory();local.Start();EventHandler closed=(x,y)=>local.Stop();

@@ -65,9 +65,9 @@ namespace AlleZa
     /// Wording switch of the Memory page. On, the hour cells of the trend graph are described as
     /// MemoryTrendGraph draws them: bright with a history record, muted with the live estimate.
     /// </summary>
-    internal static class SafeShell
+    internal static class MemoryWording
     {
-        internal static readonly bool Minesweeper = true;
+        internal static readonly bool RecordedHistory = true;
     }
 
     internal static class SaveLog
