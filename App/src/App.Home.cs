@@ -307,10 +307,12 @@ async void ShowSystemDetails(int index){
       // A frequency that is not cached is read in the background and remembered only when
       // positive. Errors are ignored.
       if(frequency<=0)Task.Run(()=>{try{frequency=new BigInteger(SafeNativeMethods.FrequencyCounter());if(frequency>0)MemoryMonitor.RememberClockFrequency(frequency);}catch{}});
-      var gauge=new MemoryGauge();var trend=new MemoryTrendGraph();
+      var gauge=new MemoryGauge();var trend=new MemoryTrendGraph();bool pickerShown=false;
       gauge.SetPressure(MemoryMonitor.Pressure(),"Standby "+MemoryMonitor.SizeText(MemoryMonitor.StandbyBytes()));
       trend.SetPressures(MemoryMonitor.PressureHistory());
       trend.MouseLeftButtonDown+=(s,e)=>{
+        // The time picker is added once; a later click leaves it as it is.
+        if(pickerShown)return;pickerShown=true;
         var picker=new System.Windows.Forms.DateTimePicker{Format=System.Windows.Forms.DateTimePickerFormat.Custom,CustomFormat="dd MMM yyyy HH:mm",ShowUpDown=true,Value=DateTime.Now};
         var host=new WindowsFormsHost{Width=220,Height=24,Child=picker,Margin=new Thickness(0,0,10,0)};
         // The target is cut back to the start of the current hour, e.g. 14:37 becomes 14:00.
@@ -329,7 +331,7 @@ async void ShowSystemDetails(int index){
           picker.Value=value;earlierButton.IsEnabled=false;
           // Results run on the UI thread, and a result is applied only if no newer move has
           // started since this one.
-          MemoryReplay.Show(trend,historyIndex,40).ContinueWith(completed=>window.Dispatcher.Invoke(()=>{if(!temperatureOpen||generationForMove!=generation)return;
+          MemoryReplay.Show(trend,historyIndex,40).ContinueWith(completed=>window.Dispatcher.Invoke(()=>{if(temperatureOpen||generationForMove!=generation)return;
             // A failed replay undoes the move count, shows the live history again and sets Earlier
             // from the requested index.
             if(!completed.Result){moves--;trend.SetPressures(MemoryMonitor.PressureHistory());earlier=historyIndex>0;earlierButton.IsEnabled=earlier;return;}

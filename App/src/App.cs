@@ -50,9 +50,9 @@ namespace AlleZa
                 ToolkitPageWindow.PresentAsync = PresentToolkitPageAsync;
                 Action<int, int, string> capture = (first, frame, probe) =>
                 {
-                    var image = new RenderTargetBitmap((int)window.RenderSize.Width, (int)window.RenderSize.Height,
+                    var image = new RenderTargetBitmap((int)surface.RenderSize.Width, (int)surface.RenderSize.Height,
                         96, 96, PixelFormats.Pbgra32);
-                    image.Render(window);
+                    image.Render(surface);
                     var encoder = new PngBitmapEncoder();
                     encoder.Frames.Add(BitmapFrame.Create(image));
                     // Each probe writes to probe-<probe in lower case>-<first>-<frame>.png. A
@@ -122,11 +122,11 @@ namespace AlleZa
                 checks["closed page is released"] = pageStack.Count == 0;
                 var cancelled = new ToolkitPageWindow { Title = "Guarded page", Content = new TextBlock { Text = "Guarded page" } };
                 bool block = true;
-                // The close stays refused while block is true. The later callback clears it, so
-                // the page can finally close.
+                // The close stays refused while block is true. The page is shown without waiting,
+                // so the later callback runs, clears it, and the page can finally close.
                 cancelled.Closing += (source, arguments) => arguments.Cancel = block;
                 window.Dispatcher.BeginInvoke((Action)delegate { cancelled.Close(); }, DispatcherPriority.Background);
-                cancelled.ShowDialog();
+                cancelled.ShowPageAsync();
                 var retry = new ToolkitPageWindow { Title = "Disk Tools", Content = new TextBlock { Text = "Parent" } };
                 window.Dispatcher.BeginInvoke((Action)delegate
                 {
